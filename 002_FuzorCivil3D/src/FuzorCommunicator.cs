@@ -7,10 +7,9 @@ using System.Threading;
 using System.Windows.Forms;
 using System.IO;
 using System.IO.Compression;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Colors;
+using Autodesk.Navisworks.Api;
+using Fuzor_Navisworks;
+using VelneTo;
 using System.Diagnostics;
 
 namespace Fuzor_Civil3D
@@ -254,7 +253,7 @@ namespace Fuzor_Civil3D
             HashSet<FuzorCommand> removePendingCommands = new HashSet<FuzorCommand>();
             foreach (FuzorCommand command in pendingCommandsSnapshot)
             {
-                if (command.mAsyncTask == null || command.mAsyncTask.IsCompleted)
+                if (command.mAsyncTask == null || command.mAsyncTask.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                 {
                     command.SendImmediate();
                     removePendingCommands.Add(command);
@@ -452,10 +451,11 @@ namespace Fuzor_Civil3D
             mSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
             try
             {
-                mSocket.BeginConnect(IPAddress.Loopback, 8010, new AsyncCallback(ConnectedCallback), mSocket);
-                // The timeout is measured from here.
+                // The timeout is measured from here. The state is set first, so a fast callback's
+                // Connected or ConnectFailed is not overwritten.
                 mConnectTime = DateTime.Now;
                 mConnectState = ConnectState.Connecting;
+                mSocket.BeginConnect(IPAddress.Loopback, 8010, new AsyncCallback(ConnectedCallback), mSocket);
             }
             catch (Exception e)
             {

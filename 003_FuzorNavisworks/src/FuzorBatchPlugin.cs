@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
 using Autodesk.Navisworks.Api.Plugins;
+using Fuzor_Civil3D;
 
 namespace Fuzor_Navisworks
 {
@@ -166,7 +167,7 @@ namespace Fuzor_Navisworks
         {
             // Disabled whenever a connection has left the Initial state, so a second batch cannot
             // start mid-export.
-            if (mFuzorComm.mConnectState != ConnectState.Initial)
+            if (mFuzorComm.mConnectState != ConnectState.NotConnected)
                 return new CommandState(false);
             else
                 return new CommandState(true);

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using VelneTo;
+using Color = Fuzor_Civil3D.Color;
 
 namespace Fuzor_Navisworks
 {
@@ -42,7 +44,7 @@ namespace Fuzor_Navisworks
 				haveTransparencyFromTransparencyPart = true;
 			}
 
-			VelneTo.CategoryInfo[] materialCategories = documentNode.GetMaterialCategories();
+			List<VelneTo.CategoryInfo> materialCategories = documentNode.GetMaterialCategories();
 			foreach( VelneTo.CategoryInfo materialCategory in materialCategories )
 			{
 				string tempName = null;

@@ -211,10 +211,10 @@ namespace Fuzor_Navisworks
                     DOCUNIT2METER = 0.000001;
                     break;
                 case Units.Mils:
-                    DOCUNIT2METER = 25.4;
+                    DOCUNIT2METER = 0.0254 / 1000.0;
                     break;
                 case Units.Microinches:
-                    DOCUNIT2METER = 25400;
+                    DOCUNIT2METER = 0.0254 / 1000000.0;
                     break;
             }
         }

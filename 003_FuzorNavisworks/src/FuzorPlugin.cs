@@ -20,6 +20,7 @@ using Visibility = Autodesk.Navisworks.Api.Visibility;
 using Point3D = Autodesk.Navisworks.Api.Point3D;
 
 using VelneTo;
+using Fuzor_Civil3D;
 
 namespace Fuzor_Navisworks
 {
@@ -107,7 +108,7 @@ namespace Fuzor_Navisworks
         // as most commands cannot run without an active document.
         public override CommandState CanExecute()
         {
-            if (mFuzorComm.mConnectState != ConnectState.None)
+            if (mFuzorComm.mConnectState != ConnectState.NotConnected)
             {
                 return new CommandState(false);
             }
@@ -156,7 +157,7 @@ namespace Fuzor_Navisworks
 
         public override int Execute(params string[] parameters)
         {
-            if (mFuzorComm.mConnectState != ConnectState.None)
+            if (mFuzorComm.mConnectState != ConnectState.NotConnected)
             {
                 return 0;
             }
@@ -295,7 +296,7 @@ namespace Fuzor_Navisworks
         {
             // Returns true on no connection, a lost connection, a cancelled progress or
             // application shutdown.
-            if (mFuzorComm.mConnectState == ConnectState.None || mFuzorComm.mConnectState == ConnectState.Disconnected)
+            if (mFuzorComm.mConnectState == ConnectState.NotConnected || mFuzorComm.mConnectState == ConnectState.Disconnected)
             {
                 return true;
             }
@@ -1682,7 +1683,6 @@ namespace Fuzor_Navisworks
                     newDocBucket.nodes = new List<DocumentNode>();
                     newDocBucket.nodes.Add(subDocumentNode);
 
-                    MyPoint size = bounds.Size;
 
                     double minX = bounds.Min.X - epsilon;
                     double minY = bounds.Min.Y - epsilon;

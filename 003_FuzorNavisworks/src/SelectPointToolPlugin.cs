@@ -7,6 +7,7 @@ using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.ComApi;
 using Autodesk.Navisworks.Api.Plugins;
 using ComApi = Autodesk.Navisworks.Api.Interop.ComApi;
+using VelneTo;
 
 namespace Fuzor_Navisworks
 {

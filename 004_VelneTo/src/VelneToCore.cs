@@ -25,8 +25,8 @@ namespace VelneTo
         public bool m_bHasPointDescendents = false;
         public int m_dwNumGeometryDescendents = 0; 
         public int m_dwNumOtherInstances = 0;
-        public bool m_bUsedByCyratra = false; 
-        public ulong m_qwCyratraObjectId = 0;
+        public bool m_bUsedByFuzor = false; 
+        public ulong m_qwFuzorObjectId = 0;
         public List<SubListSelTree> m_SelTreeSubList = null;
         public bool m_bHaveAppearance = false;
         public Appearance Appearance;
@@ -307,7 +307,7 @@ namespace VelneTo
             GC.SuppressFinalize(this);
         }
     }
-    public class DocumentTree : IDisposable
+    public partial class DocumentTree : IDisposable
     {
         internal string m_UserNameInternalName = null;
         internal string m_UserNameDisplayName = null;
@@ -611,7 +611,7 @@ namespace VelneTo
             GC.SuppressFinalize(this);
         }
     }
-    public class FragmentGeometry : IDisposable
+    public partial class FragmentGeometry : IDisposable
     {
         public double[] m_Triangles = null;
         public double[] m_Lines = null;

@@ -1,0 +1,224 @@
+// Host example for the Navisworks plug-in: does the host's part on the host stand-in and no more.
+// It opens the model file named on the command line, loads the add-in's [Plugin] classes, lists
+// the add-in commands as the Add-Ins tab would, runs the one named, and raises Idle while a
+// handler is attached.
+//
+// Usage: NavisworksHost.exe <model file> ["<command display name>"]
+//
+// Model file format (plain text, one statement a line, '#' starts a comment, "..." quotes a field):
+//   units <Meters|Feet|Millimeters|...>          document units
+//   geometry <name>                               starts a geometry; the lines below add to it:
+//   tri x y z  x y z  x y z                       a triangle
+//   line x y z  x y z                             a line
+//   point x y z                                   a point
+//   model <file name>                             a model; its root item is depth 0
+//   item <depth> <display name> <class name> [<class display name>]
+//   frag <geometry> [tx ty tz]                    a fragment of the last item, moved by (tx, ty, tz)
+//   prop <category> <category display> <name> <display> <string|int|bool|double|length|area|volume|angle> <value>
+//   guid <guid>                                   the last item's instance GUID
+//   hidden                                        the last item is hidden
+// Items on a line below another item with a greater depth are its children.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Autodesk.Navisworks.Api;
+using Autodesk.Navisworks.Api.Plugins;
+
+namespace NavisworksHost
+{
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.WriteLine("usage: NavisworksHost.exe <model file> [\"<command>\"]");
+                return 2;
+            }
+            Application.ModelLoader = Load;
+            Application.Automation.OpenFile(args[0]);
+            Console.WriteLine("host: opened " + args[0] + " (" + Application.MainDocument.Models.Count + " models)");
+
+            string addIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fuzor.dll");
+            Application.Plugins.RegisterPlugins(Assembly.LoadFrom(addIn));
+            List<AddInPlugin> commands = new List<AddInPlugin>();
+            foreach (Type type in Assembly.LoadFrom(addIn).GetTypes())
+            {
+                PluginAttribute attribute = (PluginAttribute)Attribute.GetCustomAttribute(type, typeof(PluginAttribute));
+                if (attribute != null && typeof(AddInPlugin).IsAssignableFrom(type))
+                {
+                    AddInPlugin plugin = (AddInPlugin)Application.Plugins.FindPlugin(attribute.Name + "." + attribute.DeveloperId).LoadPlugin();
+                    Console.WriteLine("host: Add-Ins tab: \"" + (attribute.DisplayName ?? attribute.Name) + "\"");
+                    if (args.Length > 1 && (attribute.DisplayName ?? attribute.Name) == args[1])
+                    {
+                        commands.Add(plugin);
+                    }
+                }
+            }
+            foreach (AddInPlugin command in commands)
+            {
+                bool enabled = command.CanExecute().IsEnabled;
+                Console.WriteLine("host: running \"" + args[1] + "\"" + (enabled ? "" : " (disabled)"));
+                if (enabled)
+                {
+                    command.Execute();
+                }
+                while (Application.RaiseIdle())
+                {
+                    System.Windows.Forms.Application.DoEvents();
+                    Thread.Sleep(1);
+                }
+            }
+            Application.Gui.RaiseClosed();
+            Console.WriteLine("host: done");
+            return 0;
+        }
+
+        /// <summary>
+        /// Reads a model file in the format above into models.
+        /// </summary>
+        internal static IEnumerable<Model> Load(string fileName)
+        {
+            List<Model> models = new List<Model>();
+            Dictionary<string, PrimitiveGeometry> geometries = new Dictionary<string, PrimitiveGeometry>();
+            PrimitiveGeometry geometry = null;
+            List<ModelItem> path = new List<ModelItem>();
+            ModelItem item = null;
+            foreach (string line in File.ReadAllLines(fileName))
+            {
+                List<string> f = Split(line);
+                if (f.Count == 0)
+                {
+                    continue;
+                }
+                switch (f[0])
+                {
+                    case "units":
+                        if (Application.MainDocument == null)
+                        {
+                            Application.SetMainDocument(new Document());
+                        }
+                        Application.MainDocument.Units = (Units)Enum.Parse(typeof(Units), f[1]);
+                        break;
+                    case "geometry":
+                        geometry = new PrimitiveGeometry();
+                        geometries[f[1]] = geometry;
+                        break;
+                    case "tri":
+                        geometry.AddTriangle(Vertex(f, 1), Vertex(f, 4), Vertex(f, 7));
+                        break;
+                    case "line":
+                        geometry.AddLine(Vertex(f, 1), Vertex(f, 4));
+                        break;
+                    case "point":
+                        geometry.AddPoint(Vertex(f, 1));
+                        break;
+                    case "model":
+                        item = new ModelItem(f[1], "LcOaPartition", "File");
+                        models.Add(new Model(f[1], item));
+                        path.Clear();
+                        path.Add(item);
+                        break;
+                    case "item":
+                        int depth = int.Parse(f[1]);
+                        path.RemoveRange(depth, path.Count - depth);
+                        item = path[depth - 1].AddChild(new ModelItem(f[2], f[3], f.Count > 4 ? f[4] : f[3]));
+                        path.Add(item);
+                        break;
+                    case "frag":
+                        double[] localToWorld = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+                        for (int i = 0; i < 3 && f.Count > 2 + i; ++i)
+                        {
+                            localToWorld[12 + i] = Number(f[2 + i]);
+                        }
+                        item.AddFragment(geometries[f[1]], localToWorld);
+                        break;
+                    case "prop":
+                        PropertyCategory category = item.PropertyCategories.FirstOrDefault(c => c.Name == f[1]);
+                        if (category == null)
+                        {
+                            category = new PropertyCategory(f[1], f[2]);
+                            item.PropertyCategories.Add(category);
+                        }
+                        category.Properties.Add(new DataProperty(f[3], f[4], Value(f[5], f[6])));
+                        break;
+                    case "guid":
+                        item.InstanceGuid = new Guid(f[1]);
+                        break;
+                    case "hidden":
+                        item.IsHidden = true;
+                        break;
+                    default:
+                        throw new InvalidDataException(fileName + ": unknown statement '" + f[0] + "'");
+                }
+            }
+            return models;
+        }
+
+        private static VariantData Value(string type, string text)
+        {
+            switch (type)
+            {
+                case "string": return VariantData.FromDisplayString(text);
+                case "int": return VariantData.FromInt32(int.Parse(text, CultureInfo.InvariantCulture));
+                case "bool": return VariantData.FromBoolean(bool.Parse(text));
+                case "double": return VariantData.FromDouble(Number(text));
+                case "length": return VariantData.FromDoubleLength(Number(text));
+                case "area": return VariantData.FromDoubleArea(Number(text));
+                case "volume": return VariantData.FromDoubleVolume(Number(text));
+                case "angle": return VariantData.FromDoubleAngle(Number(text));
+            }
+            throw new InvalidDataException("unknown property type '" + type + "'");
+        }
+
+        private static PrimitiveVertex Vertex(List<string> f, int start)
+        {
+            return new PrimitiveVertex(Number(f[start]), Number(f[start + 1]), Number(f[start + 2]));
+        }
+
+        private static double Number(string text)
+        {
+            return double.Parse(text, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Splits a line into whitespace-separated fields; "..." keeps spaces, '#' ends the line.
+        /// </summary>
+        private static List<string> Split(string line)
+        {
+            List<string> fields = new List<string>();
+            int i = 0;
+            while (i < line.Length)
+            {
+                if (char.IsWhiteSpace(line[i]))
+                {
+                    ++i;
+                }
+                else if (line[i] == '#')
+                {
+                    break;
+                }
+                else if (line[i] == '"')
+                {
+                    int end = line.IndexOf('"', i + 1);
+                    fields.Add(line.Substring(i + 1, end - i - 1));
+                    i = end + 1;
+                }
+                else
+                {
+                    int start = i;
+                    while (i < line.Length && !char.IsWhiteSpace(line[i]))
+                    {
+                        ++i;
+                    }
+                    fields.Add(line.Substring(start, i - start));
+                }
+            }
+            return fields;
+        }
+    }
+}

@@ -1,0 +1,298 @@
+// Stand-in for the viewer that the plug-ins launch as Fuzor.exe. It listens on 127.0.0.1:8010 (the
+// environment variable VIEWER_PORT may give another port, for tests), accepts one connection, reads
+// the length-prefixed frames, decodes the envelope and the parts of each body that tests look at,
+// and prints one line per message. It never writes to the socket. When the plug-in closes the
+// connection it prints a closing line, writes the session's lines to the path of the last
+// SAVECLOSE (if one came) and exits with code 0. Under Mono it runs itself as a child process of a
+// copy of the runtime named "fuzor", because the plug-ins look for a process of that name.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace Viewer
+{
+    internal static class Program
+    {
+        // Lines of the session, written to the SAVECLOSE path when the connection ends.
+        private static List<string> mLines = new List<string>();
+        private static string mSavePath = null;
+
+        [DllImport("libc")]
+        private static extern int prctl(int option, IntPtr arg2, IntPtr arg3, IntPtr arg4, IntPtr arg5);
+
+        private static int Main(string[] args)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono names its own process after the entry assembly, so the runtime's name is
+                // read from argv[0].
+                if (Path.GetFileName(File.ReadAllText("/proc/self/cmdline").Split('\0')[0]) != "fuzor")
+                {
+                    return RunAsFuzor(args);
+                }
+                // Dies with the waiting parent (PR_SET_PDEATHSIG, SIGKILL), so killing the started
+                // process by its id leaves no listener behind.
+                prctl(1, (IntPtr)9, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            }
+
+            int port = 8010;
+            string portText = Environment.GetEnvironmentVariable("VIEWER_PORT");
+            if (!string.IsNullOrEmpty(portText))
+            {
+                port = int.Parse(portText);
+            }
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Print("viewer: listening on 127.0.0.1:" + port + " args=[" + string.Join(" ", args) + "]", false);
+
+            int messages = 0;
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                listener.Stop();
+                Print("viewer: connected", false);
+
+                NetworkStream stream = client.GetStream();
+                byte[] lengthBytes = new byte[4];
+                // The length prefix counts its own 4 bytes.
+                while (ReadFull(stream, lengthBytes, 4))
+                {
+                    int length = BitConverter.ToInt32(lengthBytes, 0) - 4;
+                    byte[] payload = new byte[length];
+                    if (!ReadFull(stream, payload, length))
+                    {
+                        Print("viewer: frame cut short (" + length + " bytes expected)", true);
+                        break;
+                    }
+                    Decode(payload);
+                    ++messages;
+                }
+            }
+
+            Print("viewer: connection closed after " + messages + " messages", true);
+            if (mSavePath != null)
+            {
+                WriteSession(mSavePath);
+            }
+            return 0;
+        }
+
+        // Under Mono a process is named after the runtime binary (mono-sgen), and the process that
+        // started it keeps that name for it even after an exec; the plug-ins look for a process
+        // named "fuzor". So the runtime is copied beside this exe as "fuzor" and runs this exe as a
+        // child process; this one waits for it and passes on its exit code.
+        private static int RunAsFuzor(string[] args)
+        {
+            string exe = Assembly.GetEntryAssembly().Location;
+            string runtime = Path.Combine(Path.GetDirectoryName(exe), "fuzor");
+            if (!File.Exists(runtime))
+            {
+                File.Copy("/proc/self/exe", runtime);
+            }
+            ProcessStartInfo info = new ProcessStartInfo(runtime, "\"" + exe + "\" " + string.Join(" ", args));
+            info.UseShellExecute = false;
+            using (Process viewer = Process.Start(info))
+            {
+                viewer.WaitForExit();
+                return viewer.ExitCode;
+            }
+        }
+
+        private static void Print(string line, bool record)
+        {
+            Console.WriteLine(line);
+            Console.Out.Flush();
+            if (record)
+            {
+                mLines.Add(line);
+            }
+        }
+
+        // Reads exactly count bytes; false when the connection ends first.
+        private static bool ReadFull(Stream stream, byte[] buffer, int count)
+        {
+            int read = 0;
+            while (read < count)
+            {
+                int n = stream.Read(buffer, read, count - read);
+                if (n <= 0)
+                {
+                    return false;
+                }
+                read += n;
+            }
+            return true;
+        }
+
+        // Envelope: Str8 header name, int32 version, uint64 object id, then the body.
+        private static void Decode(byte[] payload)
+        {
+            BinaryReader reader = new BinaryReader(new MemoryStream(payload));
+            string header = ReadString(reader, Encoding.UTF8);
+            reader.ReadInt32();
+            ulong objectId = reader.ReadUInt64();
+
+            string line = header + " id=" + objectId;
+            try
+            {
+                line += DecodeBody(header, reader);
+            }
+            catch (Exception ex)
+            {
+                line += " (cannot decode body: " + ex.Message + ")";
+            }
+            Print(line, true);
+        }
+
+        private static string DecodeBody(string header, BinaryReader reader)
+        {
+            switch (header)
+            {
+                case "SHADOWCACHEMESH":
+                case "RIPPMESHIDX32":
+                {
+                    reader.ReadUInt64();            // geometry symbol id
+                    reader.ReadUInt32();            // family symbol id
+                    Skip(reader, 128);              // matrix
+                    Skip(reader, reader.ReadInt32() * 4L); // material ids
+                    int vertices = SkipArray(reader);
+                    SkipArray(reader);              // aux UV 1
+                    SkipArray(reader);              // aux UV 2
+                    SkipArray(reader);              // tangents
+                    SkipArray(reader);              // vertex colors
+                    Skip(reader, 2);                // two bools
+                    int indices = SkipArray(reader);
+                    SkipArray(reader);              // material ids per triangle
+                    SkipArray(reader);              // corner attributes
+                    SkipArray(reader);              // composite indices
+                    SkipArray(reader);              // OBB
+                    SkipArray(reader);              // material AABBs
+                    int parameters = reader.ReadInt32(); // BIM parameters: count only, elements vary in size
+                    return " vertices=" + vertices + " triangles=" + (indices / 3) + " params=" + parameters;
+                }
+                case "FUZORINSTANCE":
+                {
+                    ulong symbol = reader.ReadUInt64();
+                    Skip(reader, 128 + 32 + 32 + 2); // matrix, two vectors, two bools
+                    int parameters = reader.ReadInt32();
+                    return " symbol=" + symbol + " params=" + parameters;
+                }
+                case "FZPTCLOUDRO":
+                {
+                    reader.ReadUInt64();            // geometry symbol id
+                    reader.ReadUInt32();            // family symbol id
+                    Skip(reader, 128);              // matrix
+                    reader.ReadUInt32();            // block id
+                    Skip(reader, reader.ReadInt32() * 4L); // material ids
+                    return " vertices=" + SkipArray(reader);
+                }
+                case "FUZORQR":
+                {
+                    float x = reader.ReadSingle();
+                    float y = reader.ReadSingle();
+                    float z = reader.ReadSingle();
+                    Skip(reader, 4 + 16 + 16);      // w, up, right
+                    string label = ReadString(reader, Encoding.Unicode);
+                    return string.Format(CultureInfo.InvariantCulture, " position=({0}, {1}, {2}) label=\"{3}\"", x, y, z, label);
+                }
+                case "FuzorMaterial":
+                {
+                    reader.ReadUInt32();            // document id
+                    uint material = reader.ReadUInt32();
+                    return " material=" + material + " name=\"" + ReadString(reader, Encoding.UTF8) + "\"";
+                }
+                case "SELECTIONTREE":
+                {
+                    reader.ReadUInt32();            // document id
+                    int entries = reader.ReadInt32();
+                    int nodes = 0;
+                    for (int i = 0; i < entries; ++i)
+                    {
+                        // 0 = a node (object id, name); ')' closes the last open node.
+                        if (reader.ReadByte() == 0)
+                        {
+                            reader.ReadUInt64();
+                            ReadString(reader, Encoding.UTF8);
+                            ++nodes;
+                        }
+                    }
+                    return " nodes=" + nodes;
+                }
+                case "DOCUMENTOPEN":
+                {
+                    int count = reader.ReadInt32();
+                    List<string> names = new List<string>();
+                    for (int i = 0; i < count; ++i)
+                    {
+                        names.Add("\"" + ReadString(reader, Encoding.UTF8) + "\"");
+                        Skip(reader, 128);          // document matrix
+                    }
+                    return " documents=" + string.Join(",", names);
+                }
+                case "SAVECLOSE":
+                    mSavePath = ReadString(reader, Encoding.UTF8);
+                    return " path=\"" + mSavePath + "\"";
+                case "STARTSYNC":
+                    return " count=" + reader.ReadInt32();
+                case "SAVEREADY":
+                    return " final=" + (reader.ReadBoolean() ? "true" : "false");
+                default:
+                    return "";
+            }
+        }
+
+        // Int32 byte count, then the bytes.
+        private static string ReadString(BinaryReader reader, Encoding encoding)
+        {
+            int count = reader.ReadInt32();
+            byte[] bytes = reader.ReadBytes(count);
+            if (bytes.Length != count)
+            {
+                throw new EndOfStreamException();
+            }
+            return encoding.GetString(bytes);
+        }
+
+        // A fixed-size array: int32 count, int32 element size, then the elements. Returns the count.
+        private static int SkipArray(BinaryReader reader)
+        {
+            int count = reader.ReadInt32();
+            int size = reader.ReadInt32();
+            Skip(reader, (long)count * size);
+            return count;
+        }
+
+        private static void Skip(BinaryReader reader, long bytes)
+        {
+            if (reader.BaseStream.Position + bytes > reader.BaseStream.Length)
+            {
+                throw new EndOfStreamException();
+            }
+            reader.BaseStream.Position += bytes;
+        }
+
+        // Writes the session's lines to the SAVECLOSE path. A Windows-style path that does not exist
+        // as given is tried with '/' in place of '\'.
+        private static void WriteSession(string path)
+        {
+            if (!File.Exists(path) && !Directory.Exists(Path.GetDirectoryName(path)))
+            {
+                path = path.Replace('\\', '/');
+            }
+            string folder = Path.GetDirectoryName(path);
+            if (!string.IsNullOrEmpty(folder))
+            {
+                Directory.CreateDirectory(folder);
+            }
+            File.WriteAllLines(path, mLines);
+            Print("viewer: wrote " + path, false);
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Linq;
+using Fuzor_Navisworks;
+using Xunit;
+
+namespace Fuzor.Tests
+{
+    [Collection("Link")]
+    public class NavisworksSyncTests
+    {
+        [Fact]
+        public void SyncSendsTheWholeModelToTheViewer()
+        {
+            TestModel.Site();
+            List<string> lines;
+            using (ViewerProcess viewer = new ViewerProcess())
+            {
+                // Batch mode runs the sync without the options dialog; the viewer already runs.
+                FuzorPlugin plugin = new FuzorPlugin { m_bIsBatchSync = true };
+                Assert.True(plugin.CanExecute().IsEnabled);
+                plugin.Execute();
+                ViewerProcess.PumpIdle();
+                lines = viewer.WaitForExit();
+            }
+            List<string> messages = lines.Where(l => !l.StartsWith("viewer:")).Select(l => l.Substring(0, l.IndexOf(" id="))).ToList();
+            Assert.Equal(new[] { "VERSION", "PREPROCESSING", "DOCUMENTOPEN", "BOOKMARK", "NORTHANGLE", "STARTSYNC", "SELECTIONTREE",
+                "FuzorMaterial", "SHADOWCACHEMESH", "FUZORINSTANCE", "FuzorMaterial", "SHADOWCACHEMESH", "STOPSYNC", "SAVEREADY", "STOPSYNC", "SAVEREADY" }, messages);
+            Assert.Contains("DOCUMENTOPEN id=0 documents=\"Site.nwc\"", lines);
+            Assert.Contains("STARTSYNC id=0 count=3", lines);
+            // The tree's root, Site.nwc, Level 1 and the three triangle items; the line item is out while lines are off.
+            Assert.Contains("SELECTIONTREE id=0 nodes=6", lines);
+            Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Concrete\""));
+            Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Oak\""));
+            // The box welds to 24 vertices (4 a face, as the face normals differ) and 12 triangles.
+            Assert.Contains(lines, l => l.StartsWith("SHADOWCACHEMESH") && l.EndsWith("vertices=24 triangles=12 params=3"));
+            // The floor's parameters hold its user tab: file, item, class and the tab's property, and more.
+            Assert.Contains(lines, l => l.StartsWith("SHADOWCACHEMESH") && l.Contains("vertices=4 triangles=2"));
+            Assert.Equal("SAVEREADY id=0 final=true", lines.Last(l => l.StartsWith("SAVEREADY")));
+        }
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Autodesk.Navisworks.Api;
+
+namespace Fuzor.Tests
+{
+    /// <summary>
+    /// Runs the stand-in viewer as the plug-in's peer on 127.0.0.1:8010 and collects what it prints.
+    /// </summary>
+    sealed class ViewerProcess : IDisposable
+    {
+        public static readonly string Folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+            "..", "..", "..", "..", "stubs", "Viewer", "bin", Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))), "net48")) + "/";
+
+        private readonly Process mProcess;
+        private readonly List<string> mLines = new List<string>();
+        private readonly ManualResetEvent mListening = new ManualResetEvent(false);
+
+        public ViewerProcess()
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Folder + "Fuzor.exe\"");
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            mProcess = Process.Start(info);
+            mProcess.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data == null)
+                {
+                    return;
+                }
+                lock (mLines)
+                {
+                    mLines.Add(e.Data);
+                }
+                if (e.Data.StartsWith("viewer: listening"))
+                {
+                    mListening.Set();
+                }
+            };
+            mProcess.BeginOutputReadLine();
+            if (!mListening.WaitOne(60000))
+            {
+                throw new TimeoutException("the viewer did not start listening");
+            }
+        }
+
+        /// <summary>
+        /// Waits for the viewer to exit (it does when the plug-in closes the link) and returns its lines.
+        /// </summary>
+        public List<string> WaitForExit()
+        {
+            if (!mProcess.WaitForExit(60000))
+            {
+                throw new TimeoutException("the viewer did not exit");
+            }
+            mProcess.WaitForExit();
+            lock (mLines)
+            {
+                return new List<string>(mLines);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!mProcess.HasExited)
+            {
+                mProcess.Kill();
+            }
+        }
+
+        /// <summary>
+        /// Raises the host's Idle while a handler is attached, as the host does between messages.
+        /// </summary>
+        public static void PumpIdle()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (Application.RaiseIdle())
+            {
+                System.Windows.Forms.Application.DoEvents();
+                if (watch.ElapsedMilliseconds > 120000)
+                {
+                    throw new TimeoutException("Idle handler still attached");
+                }
+            }
+        }
+    }
+}
