@@ -77,12 +77,20 @@ namespace Fuzor.Tests
         public static void PumpIdle()
         {
             Stopwatch watch = Stopwatch.StartNew();
-            while (Application.RaiseIdle())
+            // A failed link shows a modal message box inside Idle, which would hang the run: end it instead.
+            using (new Timer(_ =>
             {
-                System.Windows.Forms.Application.DoEvents();
-                if (watch.ElapsedMilliseconds > 120000)
+                Console.Error.WriteLine("a test is stuck in the plug-in's Idle handler (a message box?): ending the test run");
+                Environment.Exit(3);
+            }, null, 300000, Timeout.Infinite))
+            {
+                while (Application.RaiseIdle())
                 {
-                    throw new TimeoutException("Idle handler still attached");
+                    System.Windows.Forms.Application.DoEvents();
+                    if (watch.ElapsedMilliseconds > 120000)
+                    {
+                        throw new TimeoutException("Idle handler still attached");
+                    }
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using Autodesk.Revit.DB;
+using Fuzor;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using System.Windows.Forms;

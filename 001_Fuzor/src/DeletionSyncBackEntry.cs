@@ -1,5 +1,6 @@
 using System;
 using Autodesk.Revit.DB;
+using Fuzor;
 
 /// <summary>
 /// Removes a model element that was deleted in the linked tool.

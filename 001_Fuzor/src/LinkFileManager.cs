@@ -10,7 +10,7 @@ using Autodesk.Revit;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
-using Cyratra;
+using Fuzor;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -47,8 +47,8 @@ public class LinkFileManager
             }
 
             // Add the need to open documents
-            CyratraDocumentOpenTask pOpenDocTask = new CyratraDocumentOpenTask(pOpenDocQueue);
-            CyratraTaskManager.Get().AddTask(pOpenDocTask);
+            FuzorDocumentOpenTask pOpenDocTask = new FuzorDocumentOpenTask(pOpenDocQueue);
+            FuzorTaskManager.Get().AddTask(pOpenDocTask);
         }
     }
 
@@ -193,7 +193,7 @@ public class LinkFileManager
                 }
             }
 
-            Cyratra.Matrix4x4v pCurTransform = Command.TransformToMatrix(pCurRevitLink.GetTransform());
+            Fuzor.Matrix4x4v pCurTransform = Command.TransformToMatrix(pCurRevitLink.GetTransform());
             pLinkDocInfo.m_mTransform = pCurTransform;
 
             m_pLinkFileManager.InsertEntry(pLinkDocInfo);
@@ -241,7 +241,7 @@ public class LinkFileManager
                     if ((int)pDocInfo.m_dwLinkInstanceId == pCurRevitLink.Id.IntegerValue)
                     {
                         // Get the link transform and update the queue
-                        Cyratra.Matrix4x4v pCurTransform = Command.TransformToMatrix(pCurRevitLink.GetTransform());
+                        Fuzor.Matrix4x4v pCurTransform = Command.TransformToMatrix(pCurRevitLink.GetTransform());
                         pLinkDocInfo = pDocInfo;
                         pLinkDocInfo.m_mTransform = pCurTransform;
 
@@ -309,8 +309,8 @@ public class LinkFileManager
                     pOpenDocQueue.Enqueue(pDocInfo);
                 }
 
-                CyratraDocumentOpenTask pOpenDocTask = new CyratraDocumentOpenTask(pOpenDocQueue);
-                CyratraTaskManager.Get().AddTask(pOpenDocTask);
+                FuzorDocumentOpenTask pOpenDocTask = new FuzorDocumentOpenTask(pOpenDocQueue);
+                FuzorTaskManager.Get().AddTask(pOpenDocTask);
             }
          }
     }
@@ -523,7 +523,7 @@ public class LinkFileManager
                         pLinkPath = ElementInfoTuple.GetFilePathFromDocument(pCurDocument, false);
                         if (File.Exists(pLinkPath))
                         {
-                            Module1.chg(pLinkPath, fileName, pCurDocument.IsLinked, pList);
+                            Module1.AddFileNameAndLength(pLinkPath, fileName, pCurDocument.IsLinked, pList);
                         }
                     }
                     else
@@ -535,12 +535,12 @@ public class LinkFileManager
                         {
                             if (!string.IsNullOrEmpty(ButtonManager.Get().m_szOriginalOpenedFilePath) && File.Exists(ButtonManager.Get().m_szOriginalOpenedFilePath))
                             {
-                                Module1.chg(ButtonManager.Get().m_szOriginalOpenedFilePath, fileName, pCurDocument.IsLinked, pList);
+                                Module1.AddFileNameAndLength(ButtonManager.Get().m_szOriginalOpenedFilePath, fileName, pCurDocument.IsLinked, pList);
                             }
                         }
                         else
                         {
-                            Module1.chg(pCurDocument.PathName, fileName, pCurDocument.IsLinked, pList);
+                            Module1.AddFileNameAndLength(pCurDocument.PathName, fileName, pCurDocument.IsLinked, pList);
                         }
                     }
                 }

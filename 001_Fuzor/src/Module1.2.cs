@@ -15,7 +15,7 @@ internal partial class Module1
         {
             Autodesk.Revit.DB.BoundingBoxXYZ testBounds; System.Collections.Generic.List<Autodesk.Revit.DB.Plane> planes; Autodesk.Revit.DB.PointClouds.PointCollection testPoints; int pointCount;
             System.Collections.Generic.List <Autodesk.Revit.DB.BoundingBoxXYZ> largePointBounds = new System.Collections.Generic.List<Autodesk.Revit.DB.BoundingBoxXYZ>();
-            cpa (boundsOrg, largePointBounds);
+            SplitIntoOctants (boundsOrg, largePointBounds);
             for (int d = 0; d < largePointBounds.Count; d ++)
             {
                 testBounds = largePointBounds[d];

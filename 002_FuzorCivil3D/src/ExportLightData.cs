@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using VelneTo;
 
 namespace Fuzor_Civil3D
 {

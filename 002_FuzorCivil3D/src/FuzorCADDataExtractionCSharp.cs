@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using VelneTo;
 
 namespace Fuzor_Civil3D
 {
@@ -17,7 +18,7 @@ namespace Fuzor_Civil3D
         public bool m_bHasPoints;
         public bool m_bHasTriangles;
         protected string m_sStyleName = "";
-        public abstract Color Color { get; }
+        public abstract Autodesk.AutoCAD.Colors.Color Color { get; }
         /// <summary>
         /// Implementations shown return false and leave a_trans unchanged when they wrap no entity.
         /// </summary>

@@ -109,13 +109,13 @@ namespace Fuzor_Civil3D
             public PolyFaceMesh m_PolyFaceMesh;
             public Matrix3d m_Transform = Matrix3d.Identity;
 
-            public override Color Color
+            public override Autodesk.AutoCAD.Colors.Color Color
             {
                 get
                 {
                     if (m_PolyFaceMesh != null)
                         return m_PolyFaceMesh.Color;
-                    return Color.FromColor(System.Drawing.Color.White);
+                    return Autodesk.AutoCAD.Colors.Color.FromColor(System.Drawing.Color.White);
                 }
             }
 
@@ -293,7 +293,7 @@ namespace Fuzor_Civil3D
             /// No member checks for null, so oSurface must be assigned before any property is read.
             /// </summary>
             public Surface oSurface;
-            public override Color Color
+            public override Autodesk.AutoCAD.Colors.Color Color
             {
                 get
                 {
@@ -455,13 +455,13 @@ namespace Fuzor_Civil3D
         {
             public Entity m_AecEntity;
             public Matrix3d m_Transform = Matrix3d.Identity;
-            public override Color Color
+            public override Autodesk.AutoCAD.Colors.Color Color
             {
                 get
                 {
                     if (m_AecEntity != null)
                         return m_AecEntity.Color;
-                    return Color.FromColor(System.Drawing.Color.White);
+                    return Autodesk.AutoCAD.Colors.Color.FromColor(System.Drawing.Color.White);
                 }
             }
 

@@ -3,9 +3,30 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Linq;
+using Fuzor_Navisworks;
+using VelneTo;
 
 namespace Fuzor_Civil3D
 {
+    /// <summary>
+    /// The unit systems FuzorMath converts from; Undefined stands for any drawing unit without one.
+    /// </summary>
+    enum Units {
+        Undefined,
+        Inches,
+        Feet,
+        Miles,
+        Millimeters,
+        Centimeters,
+        Meters,
+        Kilometers,
+        Microinches,
+        Mils,
+        Yards,
+        Micrometers,
+        USSurveyFeet
+    }
+
     /// Math Tools for Fuzor
     static class FuzorMath
     {
@@ -120,14 +141,19 @@ namespace Fuzor_Civil3D
         // here we turn AutoCAD's units into Fuzor's unit enum
         // undefined is returned for unsupported value
         public static Units ToUnits(Autodesk.AutoCAD.DatabaseServices.UnitsValue a_UnitVal) {
-            // Units with no case here, such as the US survey units, map to Undefined, which
-            // SetUnit then treats as meters.
+            // The survey inch, yard and mile map to their international units (2 ppm apart). Units
+            // with no case here, such as decimeters, map to Undefined, which SetUnit then treats as
+            // meters.
             switch (a_UnitVal) {
                 case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Inches:
+                case Autodesk.AutoCAD.DatabaseServices.UnitsValue.USSurveyInch:
                     return Units.Inches;
                 case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Feet:
                     return Units.Feet;
+                case Autodesk.AutoCAD.DatabaseServices.UnitsValue.USSurveyFeet:
+                    return Units.USSurveyFeet;
                 case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Miles:
+                case Autodesk.AutoCAD.DatabaseServices.UnitsValue.USSurveyMile:
                     return Units.Miles;
                 case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Millimeters:
                     return Units.Millimeters;
@@ -142,7 +168,10 @@ namespace Fuzor_Civil3D
                 case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Mils:
                     return Units.Mils;
                 case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Yards:
+                case Autodesk.AutoCAD.DatabaseServices.UnitsValue.USSurveyYard:
                     return Units.Yards;
+                case Autodesk.AutoCAD.DatabaseServices.UnitsValue.Microns:
+                    return Units.Micrometers;
                 default:
                     return Units.Undefined;
             }
@@ -174,6 +203,9 @@ namespace Fuzor_Civil3D
                     break;
                 case Units.Feet:
                     DOCUNIT2METER = 12f * 0.0254;
+                    break;
+                case Units.USSurveyFeet:
+                    DOCUNIT2METER = 1200.0 / 3937.0;
                     break;
                 case Units.Inches:
                     DOCUNIT2METER = 0.0254;
@@ -1034,7 +1066,7 @@ namespace Fuzor_Civil3D
         private static readonly object stringHashesLock = new object();
         public static HashSet<UInt32> sStringHashes = new HashSet<uint>();
 
-        public BIMParameter(String name, String value, String groupname, UInt32 compositeId) {
+        public BIMParameter(String name, String value, String groupname, UInt32 compositeId = UInt32.MaxValue) {
             mParamName = name;
             // Hashes are taken over UTF-16 little-endian bytes, two per char, so they differ from
             // UTF16StringHash32, which folds whole chars.

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Fuzor_Navisworks;
+using VelneTo;
 
 
 namespace Fuzor_Civil3D
@@ -347,8 +349,9 @@ namespace Fuzor_Civil3D
             }
         }
         /// <summary>
-        /// Uses the payload the async task prepared, or builds it now if there is none. The cache
-        /// is dropped after writing, so a second call rebuilds it.
+        /// Builds the payload now, when the command is sent, so that the BIM parameters' strings go
+        /// in full in the first message that is sent with them (the tasks finish in any order). The
+        /// cache is dropped after writing, so a second call rebuilds it.
         /// </summary>
         protected override void SerializeTo(BinaryWriter writer)
         {
@@ -410,7 +413,6 @@ namespace Fuzor_Civil3D
                         mHeaderName = "RIPPMESHIDX32";
                     }
                 }
-                GenerateSerializeData();
             });
         }
 
@@ -538,6 +540,8 @@ namespace Fuzor_Civil3D
 
                 // Face normal from the cross product of (p2 - p3) and (p1 - p2).
                 Vector normal = Vector.Normalize(Vector.Cross(Vector.Normalize(Vector.Subtract(p2, p3)), Vector.Normalize(Vector.Subtract(p1, p2))));
+                // A zero-area triangle (a line's) has no plane to project on: it keeps UV (0, 0).
+                if (double.IsNaN(normal.x)) continue;
 
                 Vector anchor = new Vector();
                 // The first triangle's p1 becomes the anchor. Later triangles use the anchor
@@ -546,13 +550,13 @@ namespace Fuzor_Civil3D
                 {
                     vAnchorPt = p1;
                     bHaveAnchorPt = true;
-                    Vector.Set(anchor, vAnchorPt);
+                    Vector.Set(ref anchor, vAnchorPt);
                 }
                 else
                 {
                     Vector dir = p1;
                     double ptOffset = Vector.Dot(Vector.Subtract(vAnchorPt, dir), normal);
-                    Vector.Set(anchor, Vector.Subtract(vAnchorPt, Vector.Scale(normal, ptOffset)));
+                    Vector.Set(ref anchor, Vector.Subtract(vAnchorPt, Vector.Scale(normal, ptOffset)));
                 }
 
                 for (int j = 0; j < 3; j++)

@@ -39,7 +39,7 @@ namespace Fuzor_Civil3D
         [CommandMethod("FuzorAddInRibbon")]
         public void EntryPoint()
         {
-
+            cr();
         }
 
         void ComponentManager_ItemInitialized(object sender, RibbonItemEventArgs e)

@@ -127,8 +127,16 @@ namespace Fuzor_Navisworks
                 var button = MessageBoxButtons.OK;
 
                 MessageBox.Show(message, caption, button);
-                // open the folder the cached files were saved to
-                System.Diagnostics.Process.Start(SaveFileDirectory);
+                // open the folder the cached files were saved to; where no program opens folders
+                // (Mono without xdg-open) this throws, which would take the host down after a
+                // finished batch.
+                try
+                {
+                    System.Diagnostics.Process.Start(SaveFileDirectory);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                }
             }
             else
             {
@@ -165,7 +173,7 @@ namespace Fuzor_Navisworks
         // Check if we're already exporting to Fuzor
         public override CommandState CanExecute()
         {
-            // Disabled whenever a connection has left the Initial state, so a second batch cannot
+            // Disabled whenever a connection has left the NotConnected state, so a second batch cannot
             // start mid-export.
             if (mFuzorComm.mConnectState != ConnectState.NotConnected)
                 return new CommandState(false);

@@ -322,14 +322,17 @@ namespace Fuzor_Navisworks
     {
         public string m_sDisplayName;
         public ulong m_qwObjectId;
+        public int m_dwNodeKind;
 
         /// <summary>
-        /// An in-between path node of a split (the caller passes 1); the int is not sent.
+        /// An in-between path node of a split (the caller passes 1): the ')' that closes the split
+        /// entry after it closes it too.
         /// </summary>
         public FuzorSelectionTreeNode(DocumentNode node, int nodeKind)
         {
             m_sDisplayName = node.DisplayName;
             m_qwObjectId = node.m_qwFuzorObjectId;
+            m_dwNodeKind = nodeKind;
         }
 
         /// <summary>
@@ -361,8 +364,9 @@ namespace Fuzor_Navisworks
     }
 
     /// <summary>
-    /// "SELECTIONTREE": uint32 document id; int32 n; n x (uint8 marker: 0 = a node, followed by
-    /// uint64 object id and string name; ')' = closes the last open node).
+    /// "SELECTIONTREE": uint32 document id; int32 n; n x (uint8 marker: 0 = a node, 1 = an in-between
+    /// path node of a split part, each followed by uint64 object id and string name; ')' = closes the
+    /// last open node, and the path nodes opened just before it).
     /// </summary>
     class FuzorSelectionTreeCommand : FuzorCommand
     {
@@ -381,11 +385,15 @@ namespace Fuzor_Navisworks
             writer.Write(m_List.Count);
             foreach (FuzorSelectionSerializeNode entry in m_List)
             {
-                writer.Write((byte)entry.m_cMarker);
                 if (entry.m_cMarker == '\0')
                 {
+                    writer.Write((byte)entry.m_Node.m_dwNodeKind);
                     writer.Write(entry.m_Node.m_qwObjectId);
                     SerializeString(entry.m_Node.m_sDisplayName, Encoding.UTF8, writer);
+                }
+                else
+                {
+                    writer.Write((byte)entry.m_cMarker);
                 }
             }
         }

@@ -720,9 +720,9 @@ namespace Fuzor_Navisworks
 				{
 					if( name.Contains( "_glossiness" ) )
 					{
-						mShininess = floatValue;
+						info.mShininess = floatValue;
 						if( name.Contains( "solidglass" ) )
-							mShininess = 1 - mShininess;
+							info.mShininess = 1 - info.mShininess;
 					}
 					else if( name.Contains( "_reflectance" ) || name.Contains( "_reflectivity_at_0deg" ) )
 					{

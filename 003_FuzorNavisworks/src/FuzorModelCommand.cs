@@ -1808,7 +1808,7 @@ namespace Fuzor_Navisworks
           // the same command keep that anchor.
           vAnchorPt = vPos1;
           bHaveAnchorPt = true;
-          Vector.Set(n, vAnchorPt);
+          Vector.Set(ref n, vAnchorPt);
         }
         else
         {
@@ -1817,7 +1817,7 @@ namespace Fuzor_Navisworks
           // anchor is moved back along the normal by its signed distance.
           double t_loc = Vector.Dot(Vector.Subtract(vAnchorPt, point), localNorm);
           Vector U_loc = Vector.Subtract(vAnchorPt, Vector.Scale(localNorm, t_loc));
-          Vector.Set(n, U_loc);
+          Vector.Set(ref n, U_loc);
         }
         // Switch between vertices
         for (int indexInTri = 0; indexInTri < 3; indexInTri++)

@@ -677,8 +677,8 @@ namespace Fuzor_Navisworks
                                         {
                                             // The right axis is north × up, giving a right-handed
                                             // frame when only up and north are known.
-                                            Vector upv = new Vector(m.UpVector.X, m.UpVector.Y, m.UpVector.Z, 1.0);
-                                            Vector northv = new Vector(m.NorthVector.X, m.NorthVector.Y, m.NorthVector.Z, 1.0);
+                                            Vector upv = new Vector(upvector.X, upvector.Y, upvector.Z, 1.0);
+                                            Vector northv = new Vector(northvector.X, northvector.Y, northvector.Z, 1.0);
                                             Vector rightv = Vector.Cross(northv, upv);
 
                                             rightvector = new Autodesk.Navisworks.Api.UnitVector3D(rightv.x, rightv.y, rightv.z);

@@ -66,10 +66,9 @@ namespace VelneTo
         }
 
         /// <summary>
-        /// Copies source into target. Both are passed by value, so the caller's target is not
-        /// changed.
+        /// Copies source into target.
         /// </summary>
-        public static void Set(Vector target, Vector source)
+        public static void Set(ref Vector target, Vector source)
         {
             target.x = source.x;
             target.y = source.y;

@@ -1,9 +1,11 @@
 // Host example for the Navisworks plug-in: does the host's part on the host stand-in and no more.
 // It opens the model file named on the command line, loads the add-in's [Plugin] classes, lists
-// the add-in commands as the Add-Ins tab would, runs the one named, and raises Idle while a
-// handler is attached.
+// the add-in commands as the Add-Ins tab would, then takes the steps named in order: a command runs
+// (Idle is raised while a handler is attached); "--click x y" moves the mouse to view point (x, y),
+// redraws and clicks there, sent to the active tool plug-in. The stand-in's view picks by a
+// straight-down ray at model point (x, y) (View.PickItemFromPoint), so a click hits top faces.
 //
-// Usage: NavisworksHost.exe <model file> ["<command display name>"]
+// Usage: NavisworksHost.exe <model file> ["<command display name>" | --click <x> <y>] ...
 //
 // Model file format (plain text, one statement a line, '#' starts a comment, "..." quotes a field):
 //   units <Meters|Feet|Millimeters|...>          document units
@@ -36,7 +38,7 @@ namespace NavisworksHost
         {
             if (args.Length < 1)
             {
-                Console.WriteLine("usage: NavisworksHost.exe <model file> [\"<command>\"]");
+                Console.WriteLine("usage: NavisworksHost.exe <model file> [\"<command>\" | --click <x> <y>] ...");
                 return 2;
             }
             Application.ModelLoader = Load;
@@ -45,7 +47,7 @@ namespace NavisworksHost
 
             string addIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fuzor.dll");
             Application.Plugins.RegisterPlugins(Assembly.LoadFrom(addIn));
-            List<AddInPlugin> commands = new List<AddInPlugin>();
+            Dictionary<string, AddInPlugin> commands = new Dictionary<string, AddInPlugin>();
             foreach (Type type in Assembly.LoadFrom(addIn).GetTypes())
             {
                 PluginAttribute attribute = (PluginAttribute)Attribute.GetCustomAttribute(type, typeof(PluginAttribute));
@@ -53,16 +55,25 @@ namespace NavisworksHost
                 {
                     AddInPlugin plugin = (AddInPlugin)Application.Plugins.FindPlugin(attribute.Name + "." + attribute.DeveloperId).LoadPlugin();
                     Console.WriteLine("host: Add-Ins tab: \"" + (attribute.DisplayName ?? attribute.Name) + "\"");
-                    if (args.Length > 1 && (attribute.DisplayName ?? attribute.Name) == args[1])
-                    {
-                        commands.Add(plugin);
-                    }
+                    commands[attribute.DisplayName ?? attribute.Name] = plugin;
                 }
             }
-            foreach (AddInPlugin command in commands)
+            for (int i = 1; i < args.Length; ++i)
             {
+                if (args[i] == "--click")
+                {
+                    Click(int.Parse(args[i + 1]), int.Parse(args[i + 2]));
+                    i += 2;
+                    continue;
+                }
+                AddInPlugin command;
+                if (!commands.TryGetValue(args[i], out command))
+                {
+                    Console.WriteLine("host: no command \"" + args[i] + "\"");
+                    continue;
+                }
                 bool enabled = command.CanExecute().IsEnabled;
-                Console.WriteLine("host: running \"" + args[1] + "\"" + (enabled ? "" : " (disabled)"));
+                Console.WriteLine("host: running \"" + args[i] + "\"" + (enabled ? "" : " (disabled)"));
                 if (enabled)
                 {
                     command.Execute();
@@ -76,6 +87,46 @@ namespace NavisworksHost
             Application.Gui.RaiseClosed();
             Console.WriteLine("host: done");
             return 0;
+        }
+
+        /// <summary>
+        /// A mouse move, a redraw and a left click at view point (x, y), sent to the active tool
+        /// plug-in; prints what is under the cursor and the models the click appended, with their
+        /// user tabs, as the host's status bar and Properties window would show them.
+        /// </summary>
+        private static void Click(int x, int y)
+        {
+            Document document = Application.ActiveDocument;
+            ToolPlugin tool = document.Tool.CustomToolPlugin;
+            PickItemResult pick = document.ActiveView.PickItemFromPoint(x, y);
+            Console.WriteLine("host: click at (" + x + ", " + y + ") on " + (pick == null ? "nothing"
+                : "\"" + pick.ModelItem.DisplayName + "\" at " + string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", pick.Point.X, pick.Point.Y, pick.Point.Z))
+                + (tool == null ? " (no tool plug-in active)" : ""));
+            if (tool == null)
+            {
+                return;
+            }
+            int modelCount = document.Models.Count;
+            tool.MouseMove(document.ActiveView, KeyModifiers.None, x, y, 0);
+            tool.Render(document.ActiveView, new Graphics());
+            tool.MouseDown(document.ActiveView, KeyModifiers.None, 1, x, y, 0);
+            for (int i = modelCount; i < document.Models.Count; ++i)
+            {
+                ModelItem root = document.Models[i].RootItem;
+                Console.WriteLine("host: appended " + document.Models[i].FileName + string.Concat(root.PropertyCategories
+                    .Where(c => c.Name == "LcOaPropOverrideCat")
+                    .Select(c => "; tab \"" + c.DisplayName + "\": " + string.Join(", ", c.Properties.Select(p => p.DisplayName + " = " + Text(p.Value))))));
+            }
+            if (modelCount == document.Models.Count)
+            {
+                Console.WriteLine("host: nothing appended");
+            }
+        }
+
+        private static string Text(VariantData value)
+        {
+            return value.IsDisplayString ? value.ToDisplayString() : value.IsInt32 ? value.ToInt32().ToString(CultureInfo.InvariantCulture)
+                : value.ToAnyDouble().ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>

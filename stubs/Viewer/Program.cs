@@ -23,6 +23,8 @@ namespace Viewer
         // Lines of the session, written to the SAVECLOSE path when the connection ends.
         private static List<string> mLines = new List<string>();
         private static string mSavePath = null;
+        // BIM parameter strings of the session by their hash.
+        private static Dictionary<uint, string> mStrings = new Dictionary<uint, string>();
 
         [DllImport("libc")]
         private static extern int prctl(int option, IntPtr arg2, IntPtr arg3, IntPtr arg4, IntPtr arg5);
@@ -175,7 +177,21 @@ namespace Viewer
                     SkipArray(reader);              // OBB
                     SkipArray(reader);              // material AABBs
                     int parameters = reader.ReadInt32(); // BIM parameters: count only, elements vary in size
-                    return " vertices=" + vertices + " triangles=" + (indices / 3) + " params=" + parameters;
+                    string layer = null;
+                    for (int i = 0; i < parameters; ++i)
+                    {
+                        // Name, value (each a string the first time in the session, else its hash),
+                        // group, composite ids, unit flag.
+                        string name = ReadHashedString(reader);
+                        string value = ReadHashedString(reader);
+                        ReadString(reader, Encoding.Unicode);
+                        Skip(reader, reader.ReadInt32() * 4L + 1);
+                        if (name == "Layer")
+                        {
+                            layer = value;
+                        }
+                    }
+                    return " vertices=" + vertices + " triangles=" + (indices / 3) + " params=" + parameters + (layer != null ? " layer=\"" + layer + "\"" : "");
                 }
                 case "FUZORINSTANCE":
                 {
@@ -206,7 +222,72 @@ namespace Viewer
                 {
                     reader.ReadUInt32();            // document id
                     uint material = reader.ReadUInt32();
-                    return " material=" + material + " name=\"" + ReadString(reader, Encoding.UTF8) + "\"";
+                    string name = ReadString(reader, Encoding.UTF8);
+                    Skip(reader, 16 + 12);          // colour, three floats
+                    ReadString(reader, Encoding.UTF8);      // thumbnail
+                    string texture = ReadString(reader, Encoding.UTF8);
+                    return " material=" + material + " name=\"" + name + "\"" + (texture.Length > 0 ? " texture=\"" + Path.GetFileName(texture.Replace('\\', '/')) + "\"" : "");
+                }
+                // The Revit plug-in's messages: one line each with its counts.
+                case "DOCUMENTINFO":
+                {
+                    int count = reader.ReadInt32();
+                    List<string> names = new List<string>();
+                    for (int i = 0; i < count; ++i)
+                    {
+                        Skip(reader, 12);           // document, parent and link instance ids
+                        string title = ReadString(reader, Encoding.UTF8);
+                        ReadString(reader, Encoding.UTF8);  // path
+                        Skip(reader, 8 + 1 + 16 + 128);     // time, location, transform
+                        bool link = reader.ReadBoolean();
+                        bool sync = reader.ReadBoolean();
+                        reader.ReadBoolean();
+                        ReadString(reader, Encoding.UTF8);  // sync view
+                        names.Add("\"" + title + "\"" + (link ? "(link" + (sync ? ")" : ", off)") : ""));
+                    }
+                    return " documents=" + string.Join(",", names);
+                }
+                case "DOCUMENTCLOSE":
+                case "PARAMETERS":
+                case "MESHDELETE":
+                    return " count=" + reader.ReadInt32();
+                case "GRIDLINES":
+                case "SAVEDVIEWS3D":
+                {
+                    int count = reader.ReadInt32();
+                    List<string> names = new List<string>();
+                    for (int i = 0; i < count; ++i)
+                    {
+                        if (header == "GRIDLINES")
+                        {
+                            reader.ReadUInt32();
+                            names.Add("\"" + ReadString(reader, Encoding.UTF8) + "\"");
+                            Skip(reader, 64);
+                        }
+                        else
+                        {
+                            ReadString(reader, Encoding.UTF8);
+                            names.Add("\"" + ReadString(reader, Encoding.UTF8) + "\"");
+                            Skip(reader, 64);
+                            Skip(reader, reader.ReadBoolean() ? 64 + 128 : 0);
+                        }
+                    }
+                    return " names=" + string.Join(",", names);
+                }
+                case "PHASES":
+                {
+                    int phases = reader.ReadInt32();
+                    for (int i = 0; i < phases; ++i)
+                    {
+                        ReadString(reader, Encoding.UTF8);
+                    }
+                    int filters = reader.ReadInt32();
+                    for (int i = 0; i < filters; ++i)
+                    {
+                        ReadString(reader, Encoding.UTF8);
+                        Skip(reader, reader.ReadInt32() * 4L);
+                    }
+                    return " phases=" + phases + " filters=" + filters + " filter=\"" + ReadString(reader, Encoding.UTF8) + "\" phase=\"" + ReadString(reader, Encoding.UTF8) + "\"";
                 }
                 case "SELECTIONTREE":
                 {
@@ -215,8 +296,8 @@ namespace Viewer
                     int nodes = 0;
                     for (int i = 0; i < entries; ++i)
                     {
-                        // 0 = a node (object id, name); ')' closes the last open node.
-                        if (reader.ReadByte() == 0)
+                        // 0 = a node, 1 = a path node (object id, name); ')' closes the last open node.
+                        if (reader.ReadByte() != ')')
                         {
                             reader.ReadUInt64();
                             ReadString(reader, Encoding.UTF8);
@@ -235,6 +316,32 @@ namespace Viewer
                         Skip(reader, 128);          // document matrix
                     }
                     return " documents=" + string.Join(",", names);
+                }
+                case "LIGHTDATA":
+                {
+                    // The Civil 3D plug-in's lights (SendLightCommand.cs): int32 count, then each
+                    // light's fields; printed: the count and each light's position and web file.
+                    int count = reader.ReadInt32();
+                    List<string> lights = new List<string>();
+                    for (int i = 0; i < count; ++i)
+                    {
+                        Skip(reader, 10 * 4 + 3 + 8); // intensity, colour, losses, filter, fixture id
+                        int sources = reader.ReadInt32();
+                        reader.ReadInt32();
+                        List<string> at = new List<string>();
+                        for (int k = 0; k < sources; ++k)
+                        {
+                            at.Add(string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()));
+                            reader.ReadDouble();
+                        }
+                        SkipArray(reader);          // pole positions
+                        Skip(reader, 32 + 32);      // distribution, shape
+                        ReadString(reader, Encoding.UTF8);  // web file data
+                        string file = ReadString(reader, Encoding.UTF8);
+                        Skip(reader, 1 + 4);        // deleted, category
+                        lights.Add(string.Join(" ", at) + (file.Length > 0 ? " \"" + file + "\"" : ""));
+                    }
+                    return " lights=" + count + " at=" + string.Join(",", lights);
                 }
                 case "SAVECLOSE":
                     mSavePath = ReadString(reader, Encoding.UTF8);
@@ -258,6 +365,20 @@ namespace Viewer
                 throw new EndOfStreamException();
             }
             return encoding.GetString(bytes);
+        }
+
+        // A BIM parameter string: bool known, uint32 hash, then (when not known) the UTF-16 string,
+        // which the session's later parameters give by its hash alone.
+        private static string ReadHashedString(BinaryReader reader)
+        {
+            bool known = reader.ReadBoolean();
+            uint hash = reader.ReadUInt32();
+            if (!known)
+            {
+                mStrings[hash] = ReadString(reader, Encoding.Unicode);
+            }
+            string value;
+            return mStrings.TryGetValue(hash, out value) ? value : "#" + hash;
         }
 
         // A fixed-size array: int32 count, int32 element size, then the elements. Returns the count.

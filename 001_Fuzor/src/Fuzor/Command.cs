@@ -848,6 +848,7 @@ namespace Fuzor
 
       private void SortCollection(ArrayList curList, int sortType)
       {
+        curList.Sort(Comparer<object>.Create((a, b) => ((ElementInfoTuple)a).m_ullFinalElementId.CompareTo(((ElementInfoTuple)b).m_ullFinalElementId)));
       }
 
       /// <summary>
