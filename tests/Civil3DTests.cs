@@ -15,6 +15,7 @@ namespace Fuzor.Tests
     /// The rules the Civil 3D export rests on: how each kind of entity becomes triangles and lines,
     /// which material a fragment gets, and the unit factors.
     /// </summary>
+    [Collection("Link")]
     public class Civil3DTests
     {
         private static readonly Document sDocument = new Document("Site.dwg", new Database());

@@ -96,7 +96,7 @@ public class DocumentInfo
     public uint m_dwParentDocumentId;
     public string m_szDocumentTitle;
     public string m_szDocumentFullPath;
-    public string m_szSyncView;
+    public string m_szSyncView = "";
     public ulong m_qwLastModiTime;
     public float m_fAngle;
     public float m_fElevation;

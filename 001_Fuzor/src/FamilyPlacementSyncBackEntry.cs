@@ -172,6 +172,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             {
                 if (pSymb != null && pSymb.Family != null && pSymb.Family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted)
                 {
+                    pTrans.RollBack();
                     return TryResolveExecute(pSymb.Family.Name + " is level based while host element does not contain any level info");
                 }
 
@@ -214,11 +215,13 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             }
             catch (System.Exception)
             {
+                pTrans.RollBack();
                 return TryResolveExecute("Failed creating instance from " + szReport);
             }
             
             if (pFamilyInstance == null)
             {
+                pTrans.RollBack();
                 return TryResolveExecute("Failed creating instance from " + szReport);
             }
 
@@ -243,6 +246,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             string szPlaceResult = TryPlaceInstance(ref pFamilyInstance,false);
             if (szPlaceResult != null)
             {
+                pTrans.RollBack();
                 return TryResolveExecute(szPlaceResult);
             }
         }
@@ -320,6 +324,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             string szResult = TryPlaceInstance(ref pFamilyInstance, true);
             if (szResult != null)
             {
+                pTrans.RollBack();
                 return TryResolveExecute(szResult);
             }
 
@@ -356,6 +361,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
 		if (pEle == null)
 		{
 			// Face hosting needs a host element.
+			pTrans.RollBack();
 			return TryResolveExecute(szReport + "Cannot place correctly in Revit, please manually fix the placement");
 		}
 
@@ -374,6 +380,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
 
         if (targetFace == null)
         {
+            pTrans.RollBack();
             return TryResolveExecute(szReport + "Cannot place correctly in Revit, please manually fix the placement");
         }
 
@@ -418,17 +425,20 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
                 string szPlaceResult2 = TryPlaceInstance(ref pFamilyInstance, true);
                 if (szPlaceResult2 != null)
                 {
+                    pTrans.RollBack();
                     return TryResolveExecute(szPlaceResult2);
                 }
             }
             else
             {
+                pTrans.RollBack();
                 return TryResolveExecute(szReport + "Cannot place correctly in Revit, please manually fix the placement");
             }
         }
         catch (System.Exception)
         {
             
+            pTrans.RollBack();
             return TryResolveExecute(szReport + "Cannot place correctly in Revit, please manually fix the placement");
         }
         
@@ -577,7 +587,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
                     // request a mirror below.
                     if (iLoopCount++ > 10)
                     {
-                        if (Math.Abs(dRotationRad) - Math.PI < 0.01)
+                        if (Math.Abs(Math.Abs(dRotationRad) - Math.PI) < 0.01)
                         {
                             bReverse = true;
                         }

@@ -25,6 +25,10 @@ public class FuzorTaskManager
     public HashSet<int> m_ElementPendingExportSet = new HashSet<int>();
     public HashSet<int> m_MaterialPendingExportSet = new HashSet<int>();
     public bool m_bNeedExport;
+    /// <summary>
+    /// The next sync exports every element again.
+    /// </summary>
+    public bool m_bForceFullSync;
     public ArrayList m_MaterialExportDocs = new ArrayList();
     public List<int> m_UpdateExclusionList = new List<int>();
     /// <summary>
@@ -180,10 +184,12 @@ public class FuzorTaskManager
     }
 
     /// <summary>
-    /// The link-file dialog changed what is synced.
+    /// The link-file dialog changed what is synced: the next sync removes the documents turned off
+    /// and sends every element of the others again, by the dialog's options.
     /// </summary>
     public void LinkFormAccept()
     {
+        m_bForceFullSync = true;
     }
 
     /// <summary>

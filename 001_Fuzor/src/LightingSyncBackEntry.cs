@@ -76,6 +76,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                 catch (System.Exception e)
                 {
                     FuzorTaskManager.Get().m_InvalidLightFamilyIdHash.Add(ele.Symbol.Family.Id.IntegerValue, 0);
+                    t.RollBack();
                     return "Invalid Light Type, this lighting fixture does not have valid light information";
                 }
             }
@@ -181,6 +182,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                 {
                     // Only basic and advanced loss factors are handled. Any other kind ends the
                     // entry here.
+                    t.RollBack();
                     return "Invalid Light Loss Type, this lighting fixture is neither basic nor advanced";
                 }
 
@@ -268,6 +270,7 @@ public class LightingSyncBackEntry : SyncBackEntry
 
                         if (bNewTypeFound == false)
                         {
+                            t.RollBack();
                             return "Invalid Light Type, this lighting fixture does not have completed lighting information";
                         }
 
@@ -276,12 +279,14 @@ public class LightingSyncBackEntry : SyncBackEntry
             }
             else
             {
+                t.RollBack();
                 return "Invalid Light Type, this lighting fixture does not have valid light information";
             }
 
         }
         else
         {
+            t.RollBack();
             return "Cannot Find Light In The File";
         }
 

@@ -254,6 +254,31 @@ public class LinkFileManager
         }
     }
 
+    /// <summary>
+    /// Drops the record of a deleted link instance of the document dwParentDocId. Returns the
+    /// link's document id when that was its last instance, and 0 otherwise.
+    /// </summary>
+    public uint RemoveLink(uint dwParentDocId, int dwLinkInstanceId)
+    {
+        foreach (Queue<DocumentInfo> pQueue in m_ActiveDocumentHash.Values)
+        {
+            foreach (DocumentInfo pDocInfo in pQueue)
+            {
+                if (pDocInfo.m_bIsLinkFile && pDocInfo.m_dwParentDocumentId == dwParentDocId && (int)pDocInfo.m_dwLinkInstanceId == dwLinkInstanceId)
+                {
+                    if (pQueue.Count > 1)
+                    {
+                        m_ActiveDocumentHash[pDocInfo.m_dwDocumentId] = new Queue<DocumentInfo>(pQueue.Where(p => p != pDocInfo));
+                        return 0;
+                    }
+                    m_ActiveDocumentHash.Remove(pDocInfo.m_dwDocumentId);
+                    return pDocInfo.m_dwDocumentId;
+                }
+            }
+        }
+        return 0;
+    }
+
     [return: MarshalAs(UnmanagedType.U1)]
     public bool GetStatus(string pLinkName)
     {
@@ -506,11 +531,9 @@ public class LinkFileManager
                                         }
                                     }
                                 }
-                                // sizeFound is 1 only when the newest cached copy has nonzero
-                                // length. With no matching cache folder, nothing is added to pList
-                                // for this document.
-                                byte sizeFound = (largestSize > 0) ? (byte) 1 : (byte) 0;
-                                pList.Add(new FileNameAndLength(fileName, (uint)((pCurDocument.IsLinked)? 1 : 0), sizeFound != 0));
+                                // The size is that of the newest cached copy. With no matching
+                                // cache folder, nothing is added to pList for this document.
+                                pList.Add(new FileNameAndLength(fileName, largestSize, pCurDocument.IsLinked));
                             }
                         }
                         catch (Exception e2)

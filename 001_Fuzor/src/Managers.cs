@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
@@ -84,12 +86,33 @@ namespace Fuzor
     }
 
     /// <summary>
-    /// Applies the viewer's edits to the active document. The session gives it the application.
+    /// Applies the viewer's edits to the active document. The session gives it the application and
+    /// the external event, and hands it every message the viewer sends (Receive).
+    ///
+    /// A message from the viewer (a frame's payload): int32 kind, a value of
+    /// Fuzor_Navisworks.FuzorToRevit, then the body. Vector is 4 x float64 (x, y, z, w; w unused),
+    /// in document feet; Str8 is an int32 byte count and UTF-8; ids are the ones the plug-in sent.
+    ///   DeletionData         uint32 document id, uint32 element id
+    ///   CctvData             uint32 camera type (2 dome, 1 large, else regular), uint32 document id,
+    ///                        uint64 the camera's element id (0 for a new camera), Vector position,
+    ///                        float32 focal length, pitch, pan (as the family's parameters take them),
+    ///                        int32 family type id, uint32 the viewer's camera index, Str8 name
+    ///   LightData            uint32 document id, uint32 element id, float32 colour temperature (K),
+    ///                        intensity (lm), loss factor, then the dirt, tilt, ballast, temperature,
+    ///                        voltage, surface and lumen loss factors (float32 each)
+    ///   FamilyPlacementData  int32 family type id, uint32 host document id (0 unhosted), uint32 host
+    ///                        element id, Vector position, facing, host face normal, uint64 the
+    ///                        viewer's object token, bool type mismatch, Str8 family name, Str8 type
+    ///                        name, bool mirrored
+    ///   InvokeBacksync       empty: apply the edits received so far, through the external event
+    /// Other kinds are ignored.
     /// </summary>
     public class SyncBackManager
     {
         private static SyncBackManager m_pSyncBackManager = new SyncBackManager();
         public UIApplication m_pUIApp;
+        public ExternalEvent m_pAutoBackSyncEvent;
+        public List<SyncBackEntry> m_Entries = new List<SyncBackEntry>();
         public HashSet<int> m_MovedObjectSet = new HashSet<int>();
         public Dictionary<uint, uint> m_ResolvedLightHash = new Dictionary<uint, uint>();
         public string m_szDefaultTreePath;
@@ -132,6 +155,122 @@ namespace Fuzor
         public void SetDefaultTreePath(string szPath)
         {
             m_szDefaultTreePath = szPath;
+        }
+
+        public void Receive(byte[] pPayload)
+        {
+            BinaryReader reader = new BinaryReader(new MemoryStream(pPayload));
+            switch ((Fuzor_Navisworks.FuzorToRevit)reader.ReadInt32())
+            {
+                case Fuzor_Navisworks.FuzorToRevit.DeletionData:
+                    DeletionSyncBackEntry pDeletion = new DeletionSyncBackEntry();
+                    pDeletion.m_dwDocumentId = reader.ReadUInt32();
+                    pDeletion.m_dwObjectId = reader.ReadUInt32();
+                    m_Entries.Add(pDeletion);
+                    break;
+                case Fuzor_Navisworks.FuzorToRevit.CctvData:
+                    CCTVSyncBackEntry pCCTV = new CCTVSyncBackEntry();
+                    pCCTV.m_dwCCTVType = reader.ReadUInt32();
+                    pCCTV.m_dwDocumentId = reader.ReadUInt32();
+                    pCCTV.m_qwCCTVId = reader.ReadUInt64();
+                    pCCTV.m_vPos = ReadVector(reader);
+                    pCCTV.m_fFocalLength = reader.ReadSingle();
+                    pCCTV.m_fPitchAngle = reader.ReadSingle();
+                    pCCTV.m_fPanAngle = reader.ReadSingle();
+                    pCCTV.m_dwSymbolId = reader.ReadInt32();
+                    pCCTV.m_dwFuzorIdx = reader.ReadUInt32();
+                    pCCTV.m_sCCTVName = ReadString(reader);
+                    m_Entries.Add(pCCTV);
+                    break;
+                case Fuzor_Navisworks.FuzorToRevit.LightData:
+                    LightingSyncBackEntry pLight = new LightingSyncBackEntry();
+                    pLight.m_dwDocumentId = reader.ReadUInt32();
+                    pLight.m_dwElementId = reader.ReadUInt32();
+                    pLight.m_fColorTemperature = reader.ReadSingle();
+                    pLight.m_fIntensity = reader.ReadSingle();
+                    pLight.m_fLossFactor = reader.ReadSingle();
+                    pLight.m_fDirtLossFactor = reader.ReadSingle();
+                    pLight.m_fTiltLossFactor = reader.ReadSingle();
+                    pLight.m_fBallastLossFactor = reader.ReadSingle();
+                    pLight.m_fTemperatureLossFactor = reader.ReadSingle();
+                    pLight.m_fVoltageLossFactor = reader.ReadSingle();
+                    pLight.m_fSurfaceLossFactor = reader.ReadSingle();
+                    pLight.m_fLumenLossFactor = reader.ReadSingle();
+                    m_Entries.Add(pLight);
+                    break;
+                case Fuzor_Navisworks.FuzorToRevit.FamilyPlacementData:
+                    FamilyPlacementSyncBackEntry pPlacement = new FamilyPlacementSyncBackEntry();
+                    pPlacement.m_dwRevitSymbolId = reader.ReadInt32();
+                    pPlacement.m_dwHostDocId = reader.ReadUInt32();
+                    pPlacement.m_dwHostObjId = reader.ReadUInt32();
+                    pPlacement.m_vObjPos = ReadVector(reader);
+                    pPlacement.m_vObjFacing = ReadVector(reader);
+                    pPlacement.m_vObjHostNormal = ReadVector(reader);
+                    pPlacement.m_qwFuzorTokenId = reader.ReadUInt64();
+                    pPlacement.m_bIsMismatch = reader.ReadBoolean();
+                    pPlacement.m_szFamilyName = ReadString(reader);
+                    pPlacement.m_szSymbolName = ReadString(reader);
+                    pPlacement.m_bIsMirrored = reader.ReadBoolean();
+                    m_Entries.Add(pPlacement);
+                    break;
+                case Fuzor_Navisworks.FuzorToRevit.InvokeBacksync:
+                    m_pAutoBackSyncEvent.Raise();
+                    break;
+            }
+        }
+
+        private static XYZ ReadVector(BinaryReader reader)
+        {
+            XYZ v = new XYZ(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
+            reader.ReadDouble();
+            return v;
+        }
+
+        private static string ReadString(BinaryReader reader)
+        {
+            return Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32()));
+        }
+
+        /// <summary>
+        /// Runs the received entries in the order they came and forgets them; one line (the entry's
+        /// name and message) for each entry that was not applied.
+        /// </summary>
+        public List<string> ExecuteEntries()
+        {
+            List<SyncBackEntry> entries = m_Entries;
+            m_Entries = new List<SyncBackEntry>();
+            List<string> messages = new List<string>();
+            foreach (SyncBackEntry pEntry in entries)
+            {
+                string szMessage = pEntry.Execute();
+                if (szMessage != null)
+                {
+                    messages.Add(pEntry.GetEntryName() + ": " + szMessage);
+                }
+            }
+            return messages;
+        }
+    }
+
+    /// <summary>
+    /// The handler of the sync-back external event: applies the viewer's edits in the host's API
+    /// context and shows the messages of those that were not applied.
+    /// </summary>
+    public class SyncBackEventHandler : IExternalEventHandler
+    {
+        public void Execute(UIApplication app)
+        {
+            SyncBackManager.Get().m_pUIApp = app;
+            List<string> messages = SyncBackManager.Get().ExecuteEntries();
+            if (messages.Count > 0)
+            {
+                TaskDialog.Show("Fuzor Sync Back", string.Join("\n", messages));
+            }
+        }
+
+        public string GetName()
+        {
+            return "Fuzor Sync Back";
         }
     }
 

@@ -33,12 +33,11 @@ public enum XML_STAGE
 }
 
 /// <summary>
-/// Survey coordinates are the shared ones, so SURVEY names the same member as Shared.
+/// The coordinates the viewer places the project by; with Shared it gets the north angle.
 /// </summary>
 public enum ProjectCoordinates
 {
     Shared = 0,
-    SURVEY = Shared,
     Site = 1
 }
 

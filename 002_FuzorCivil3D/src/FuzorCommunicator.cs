@@ -390,13 +390,13 @@ namespace Fuzor_Civil3D
                                     }
                                 }
                             }
-                            // Completed inbound packets are discarded each tick, so this queue
-                            // does not grow.
+                            // Completed inbound packets go to ReceiveHandler each tick, or are
+                            // discarded without one, so this queue does not grow.
                             lock (mPendingReceivePacketsMutex)
                             {
                                 while (mPendingReceivePackets.Count > 0)
                                 {
-                                    mPendingReceivePackets.Dequeue();
+                                    ReceiveHandler?.Invoke(mPendingReceivePackets.Dequeue().mData);
                                 }
                             }
                         }
@@ -821,6 +821,11 @@ namespace Fuzor_Civil3D
 
         public ConnectState mConnectState { get; private set; }
         public string mLastMessage { get; private set; }
+        /// <summary>
+        /// Takes the payload of each frame the viewer sends; null (frames dropped) unless the Revit
+        /// add-in sets it.
+        /// </summary>
+        public static Action<byte[]> ReceiveHandler;
 
         Socket mSocket;
         FileStream mFileStream;

@@ -31,8 +31,8 @@ namespace Fuzor_Civil3D
         {
             /// <summary>
             /// Meshes a boundary representation with the default mesh control and hands every
-            /// element's node points to the shared polygon builder, transformed by the given matrix
-            /// and never flipped.
+            /// element's node points to the shared polygon builder with the given matrix (the points
+            /// stay in the entity's space; the node sends the matrix as its offset), never flipped.
             /// </summary>
             public static void DecodeUsingBrep(Brep brp, Matrix3d transform, FragmentGeometry frag, Document activeDoc)
             {

@@ -1,8 +1,20 @@
 // Host example for the Revit add-in: does the host's part on the host stand-in and no more. It
 // opens the project described by the file named on the command line, runs the add-in's OnStartup,
-// clicks the launch button, lets the host idle for a second and shuts the add-in down.
+// does what the user does in the steps given (with none: clicks the launch button), letting the
+// host idle for a second after each, and shuts the add-in down. Given an
+// edits file, it has the stand-in viewer send those edits back after the sync (VIEWER_EDITS; see
+// stubs/Viewer/Program.cs) and prints the project's model after the session.
 //
-// Usage: RevitHost.exe <project file>
+// Usage: RevitHost.exe <project file> [<edits file>] [--educational] [step ...]
+// Steps:
+//   launch                     clicks "Launch Fuzor"
+//   links                      clicks "Link Files" (its dialog is answered by the user)
+//   qr [x y z ...]             clicks "QR Marker" and, asked for the markers' places, clicks the
+//                              points given, then ends the placement (with no point: cancels it)
+//   move <id> dx dy dz         moves the element with that id
+//   delete <id>                deletes the element with that id
+//   close                      closes the project
+// --educational runs the add-in as its educational edition, which has g_bIsEducational set.
 //
 // Project file (plain text, one statement a line, '#' starts a comment, "..." quotes a field,
 // lengths in feet). The first document is the project; the others are linked by 'link'.
@@ -17,6 +29,8 @@
 //   walltype <name>
 //   wall <wall type> <material> x0 y0 z0 x1 y1 z1      a wall on the last level: a box
 //   family <name> <category> <material> x0 y0 z0 x1 y1 z1   a family with one type of that name
+//   light <colour temperature K> <flux lm> <loss factor>      the last type's photometry
+//   instanceparam <name> ..                           parameters each new instance of the last type gets
 //   instance <type> x y z [<rotation in degrees>]
 //   element <category> <name> <material> x0 y0 z0 x1 y1 z1  another element with a box
 //   param <name> <text|integer|length|area|volume|number> <value> [<group>]  on the last element or type
@@ -46,8 +60,14 @@ namespace RevitHost
         {
             if (args.Length < 1)
             {
-                Console.WriteLine("usage: RevitHost.exe <project file>");
+                Console.WriteLine("usage: RevitHost.exe <project file> [<edits file>] [--educational] [step ...]");
                 return 2;
+            }
+            // The second argument is an edits file when it names a file; steps follow.
+            string edits = args.Length > 1 && File.Exists(args[1]) ? args[1] : null;
+            if (edits != null)
+            {
+                Environment.SetEnvironmentVariable("VIEWER_EDITS", Path.GetFullPath(args[1]));
             }
             UIApplication uiApp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
             Document project = Load(args[0]);
@@ -55,25 +75,97 @@ namespace RevitHost
             Console.WriteLine("host: opened " + project.Title + " (" + uiApp.Application.Documents.Size + " documents)");
 
             UIControlledApplication startup = new UIControlledApplication(uiApp);
-            IExternalApplication addIn = (IExternalApplication)Activator.CreateInstance(
-                Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fuzor.dll")).GetType("Fuzor.FuzorApplication", true));
+            Assembly fuzor = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fuzor.dll"));
+            IExternalApplication addIn = (IExternalApplication)Activator.CreateInstance(fuzor.GetType("Fuzor.FuzorApplication", true));
             addIn.OnStartup(startup);
             foreach (RibbonPanel panel in startup.Panels)
             {
                 Console.WriteLine("host: ribbon panel \"" + panel.Name + "\": " + string.Join(", ", panel.Items.Select(i => "\"" + i.ItemText + "\"")));
             }
 
-            PushButton launch = LaunchButton(startup);
-            Console.WriteLine("host: clicking \"" + launch.ItemText + "\"");
-            Console.WriteLine("host: " + launch.Click(uiApp));
-            for (int i = 0; i < 100; ++i)
+            List<string> steps = args.Skip(edits != null ? 2 : 1).ToList();
+            if (steps.Remove("--educational"))
             {
-                startup.RaiseIdling();
-                Thread.Sleep(10);
+                fuzor.GetType("Module1", true).GetField("g_bIsEducational", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+            }
+            if (steps.Count == 0)
+            {
+                steps.Add("launch");
+            }
+            for (int s = 0; s < steps.Count; ++s)
+            {
+                Func<int, double> num = i => double.Parse(steps[s + i], CultureInfo.InvariantCulture);
+                switch (steps[s])
+                {
+                    case "launch":
+                        Click(uiApp, LaunchButton(startup));
+                        break;
+                    case "links":
+                        Click(uiApp, Button(startup, "FuzorLinkFiles"));
+                        break;
+                    case "qr":
+                        for (; s + 3 < steps.Count && double.TryParse(steps[s + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out double x); s += 3)
+                        {
+                            UIDocument.PlacementPoints.Enqueue(new XYZ(x, num(2), num(3)));
+                        }
+                        Click(uiApp, Button(startup, "FuzorQR"));
+                        List<FamilyInstance> markers = new FilteredElementCollector(project).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(e => e.Name == "FuzorQR").ToList();
+                        Console.WriteLine("host: " + markers.Count + " FuzorQR instances");
+                        foreach (FamilyInstance marker in markers)
+                        {
+                            Console.WriteLine("host: FuzorQR " + marker.Id + " at " + Text(marker.GetTransform().Origin) + ": QR Label = \"" + marker.get_Parameter("QR Label").AsString() + "\"");
+                        }
+                        break;
+                    case "move":
+                        Element moved = project.GetElement(new ElementId(int.Parse(steps[++s])));
+                        XYZ offset = new XYZ(num(1), num(2), num(3));
+                        s += 3;
+                        ElementTransformUtils.MoveElement(project, moved.Id, offset);
+                        Console.WriteLine("host: moved " + moved.Id + " \"" + moved.Name + "\" by " + Text(offset));
+                        uiApp.Application.RaiseDocumentChanged(new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(project, new List<ElementId>(), new List<ElementId>(), new List<ElementId> { moved.Id }));
+                        break;
+                    case "delete":
+                        Element deleted = project.GetElement(new ElementId(int.Parse(steps[++s])));
+                        project.Delete(deleted.Id);
+                        Console.WriteLine("host: deleted " + deleted.Id + " \"" + deleted.Name + "\"");
+                        uiApp.Application.RaiseDocumentChanged(new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(project, new List<ElementId>(), new List<ElementId> { deleted.Id }, new List<ElementId>()));
+                        break;
+                    case "close":
+                        Console.WriteLine("host: closing " + project.Title + ": " + (uiApp.Application.CloseDocument(project) ? "closed" : "refused"));
+                        break;
+                    default:
+                        Console.WriteLine("host: unknown step " + steps[s]);
+                        return 2;
+                }
+                for (int i = 0; i < 100; ++i)
+                {
+                    startup.RaiseIdling();
+                    Thread.Sleep(10);
+                }
             }
             addIn.OnShutdown(startup);
+            if (edits != null)
+            {
+                PrintModel(project);
+            }
             Console.WriteLine("host: done");
             return 0;
+        }
+
+        private static void Click(UIApplication uiApp, PushButton button)
+        {
+            Console.WriteLine("host: clicking \"" + button.ItemText + "\"");
+            Console.WriteLine("host: " + button.Click(uiApp));
+        }
+
+        private static PushButton Button(UIControlledApplication startup, string name)
+        {
+            return (PushButton)startup.Panels.SelectMany(p => p.Items).First(i => i.Name == name);
+        }
+
+        private static string Text(XYZ p)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", p.X, p.Y, p.Z);
         }
 
         /// <summary>
@@ -153,6 +245,13 @@ namespace RevitHost
                         last = doc.Add(new FamilySymbol(family, f[1]));
                         last.Geometry.Add(Solid.Box(xyz(f, 4), xyz(f, 7), ByName<Material>(doc, f[3]).Id));
                         break;
+                    case "light":
+                        Autodesk.Revit.DB.Lighting.LightType.SetLight((FamilySymbol)last, new Autodesk.Revit.DB.Lighting.LightType(
+                            new Autodesk.Revit.DB.Lighting.CustomInitialColor(num(f[1])), new Autodesk.Revit.DB.Lighting.InitialFluxIntensity(num(f[2])), new Autodesk.Revit.DB.Lighting.BasicLossFactor(num(f[3]))));
+                        break;
+                    case "instanceparam":
+                        ((FamilySymbol)last).InstanceParameters.AddRange(f.Skip(1));
+                        break;
                     case "instance":
                         double angle = f.Length > 5 ? num(f[5]) * Math.PI / 180 : 0;
                         Transform placement = new Transform { BasisX = new XYZ(Math.Cos(angle), Math.Sin(angle), 0), BasisY = new XYZ(-Math.Sin(angle), Math.Cos(angle), 0), Origin = xyz(f, 2) };
@@ -221,6 +320,41 @@ namespace RevitHost
                 }
             }
             return project;
+        }
+
+        /// <summary>
+        /// One line per element of the project that is not a type, family or view: id, class and name;
+        /// for a family instance its position, forward axis and parameters, and a light's photometry.
+        /// </summary>
+        private static void PrintModel(Document project)
+        {
+            Console.WriteLine("host: the model of " + project.Title + " after the session:");
+            foreach (Element e in new FilteredElementCollector(project).WherePasses(new ElementIsElementTypeFilter(true)))
+            {
+                if (e.Category == null || e is View || e is Family)
+                {
+                    continue;
+                }
+                string line = "host:   " + e.Id + " " + e.GetType().Name + " \"" + e.Name + "\"";
+                FamilyInstance instance = e as FamilyInstance;
+                if (instance != null)
+                {
+                    Transform t = instance.GetTransform();
+                    line += string.Format(CultureInfo.InvariantCulture, " at ({0:0.##}, {1:0.##}, {2:0.##}) facing ({3:0.##}, {4:0.##}, {5:0.##})",
+                        t.Origin.X, t.Origin.Y, t.Origin.Z, t.BasisY.X + 0, t.BasisY.Y + 0, t.BasisY.Z + 0);
+                    foreach (Parameter p in instance.Parameters)
+                    {
+                        line += " \"" + p.Definition.Name + "\"=" + (p.AsString() != null ? "\"" + p.AsString() + "\"" : p.AsDouble().ToString("0.###", CultureInfo.InvariantCulture));
+                    }
+                    if (e.Category.Id.IntegerValue == (int)BuiltInCategory.OST_LightingFixtures)
+                    {
+                        Autodesk.Revit.DB.Lighting.LightType light = Autodesk.Revit.DB.Lighting.LightType.GetLightType(project, instance.GetTypeId());
+                        line += string.Format(CultureInfo.InvariantCulture, " light {0:0.#} K {1:0.#} lm loss {2:0.###}", light.GetInitialColor().TemperatureValue,
+                            light.GetInitialIntensity().InitialIntensityValue, ((Autodesk.Revit.DB.Lighting.BasicLossFactor)light.GetLossFactor()).LossFactor);
+                    }
+                }
+                Console.WriteLine(line);
+            }
         }
 
         private static T ByName<T>(Document doc, string name) where T : Element

@@ -1,6 +1,7 @@
 // Stand-in for the host's drawing database (Autodesk.AutoCAD.DatabaseServices, .Colors, .Runtime
 // exceptions, .GraphicsInterface): a drawing held as data. A host example builds a Database, adds
-// layers to its layer table and entities to its model space; transactions open objects by id.
+// layers to its layer table, blocks to its block table and entities (block references among them) to
+// its model space and blocks; transactions open objects by id.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 // Stand-in for the Revit host API (Autodesk.Revit.ApplicationServices, .DB.Events, .UI, .UI.Events,
 // .Attributes): the application with its open documents and document events, the ribbon that an
-// add-in builds at start-up, external commands and the task dialog. The host example drives it:
-// it opens documents, runs an add-in's OnStartup, clicks ribbon buttons and raises Idling.
+// add-in builds at start-up, external commands and events and the task dialog. The host example
+// drives it: it opens documents, runs an add-in's OnStartup, clicks ribbon buttons and raises Idling.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,6 +48,31 @@ namespace Autodesk.Revit.ApplicationServices
                 }
             }
             Raise(DocumentOpened, new DocumentOpenedEventArgs(document));
+        }
+
+        /// <summary>
+        /// Closes a project as the host does, between the closing and closed events: the document and
+        /// the linked documents no other open project shows. A handler may cancel the close.
+        /// </summary>
+        public bool CloseDocument(Document document)
+        {
+            DocumentClosingEventArgs closing = new DocumentClosingEventArgs { Document = document };
+            Raise(DocumentClosing, closing);
+            if (closing.IsCancelled)
+            {
+                return false;
+            }
+            Documents.m_Documents.Remove(document);
+            Func<Document, IEnumerable<Document>> links = d => new FilteredElementCollector(d).OfClass(typeof(RevitLinkInstance)).Select(l => ((RevitLinkInstance)l).GetLinkDocument());
+            foreach (Document link in links(document).ToList())
+            {
+                if (!Documents.Where(d => !d.IsLinked).SelectMany(links).Contains(link))
+                {
+                    Documents.m_Documents.Remove(link);
+                }
+            }
+            Raise(DocumentClosed, new DocumentClosedEventArgs());
+            return true;
         }
 
         public void RaiseDocumentChanged(DocumentChangedEventArgs args)
@@ -164,7 +189,53 @@ namespace Autodesk.Revit.UI
         Result OnShutdown(UIControlledApplication application);
     }
 
-    public class ExternalEvent { }
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+
+    /// <summary>
+    /// A call back into the add-in in the host's API context: Raise marks the event, and the host runs
+    /// the handler of each raised event the next time it idles, after the Idling handlers.
+    /// </summary>
+    public class ExternalEvent
+    {
+        private static readonly List<ExternalEvent> m_Raised = new List<ExternalEvent>();
+        private readonly IExternalEventHandler m_pHandler;
+        private ExternalEvent(IExternalEventHandler handler) { m_pHandler = handler; }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+        public ExternalEventRequest Raise()
+        {
+            if (m_Raised.Contains(this))
+            {
+                return ExternalEventRequest.Pending;
+            }
+            m_Raised.Add(this);
+            return ExternalEventRequest.Accepted;
+        }
+        /// <summary>
+        /// An exception in a handler is reported and does not stop the host, as the host does.
+        /// </summary>
+        internal static void RunRaised(UIApplication application)
+        {
+            List<ExternalEvent> raised = new List<ExternalEvent>(m_Raised);
+            m_Raised.Clear();
+            foreach (ExternalEvent e in raised)
+            {
+                try
+                {
+                    e.m_pHandler.Execute(application);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("host: the add-in's external event \"" + e.m_pHandler.GetName() + "\" failed: " + ex.Message);
+                }
+            }
+        }
+    }
 
     public class ExternalCommandData
     {
@@ -230,11 +301,13 @@ namespace Autodesk.Revit.UI
             return panel;
         }
         /// <summary>
-        /// For the host: raises Idling once; a handler sees the running application as its sender.
+        /// For the host: raises Idling once, then runs the external events raised so far; a handler
+        /// sees the running application as its sender.
         /// </summary>
         public void RaiseIdling()
         {
             Idling?.Invoke(m_pUIApp, new IdlingEventArgs());
+            ExternalEvent.RunRaised(m_pUIApp);
         }
     }
 

@@ -307,13 +307,37 @@ namespace Autodesk.Revit.DB
     public class ElementSet { }
     public class CategorySet { }
 
+    /// <summary>
+    /// One transaction at a time may be open on a document, as the host allows; rolling back takes
+    /// out the elements added and puts back the ones deleted since the start.
+    /// </summary>
     public class Transaction
     {
         private readonly Document m_pDocument;
+        private List<Element> m_Before;
         public Transaction(Document document, string name) { m_pDocument = document; }
-        public TransactionStatus Start() => TransactionStatus.Started;
-        public TransactionStatus Commit() => TransactionStatus.Committed;
-        public TransactionStatus RollBack() => TransactionStatus.RolledBack;
+        public TransactionStatus Start()
+        {
+            if (m_pDocument.m_pOpenTransaction != null)
+            {
+                throw new InvalidOperationException("Starting a new transaction is not permitted: another transaction is open in the document");
+            }
+            m_pDocument.m_pOpenTransaction = this;
+            m_Before = new List<Element>(m_pDocument.m_Elements);
+            return TransactionStatus.Started;
+        }
+        public TransactionStatus Commit()
+        {
+            m_pDocument.m_pOpenTransaction = null;
+            return TransactionStatus.Committed;
+        }
+        public TransactionStatus RollBack()
+        {
+            m_pDocument.m_pOpenTransaction = null;
+            m_pDocument.m_Elements.Clear();
+            m_pDocument.m_Elements.AddRange(m_Before);
+            return TransactionStatus.RolledBack;
+        }
     }
 
     public class DocumentSet : IEnumerable<Document>
@@ -330,6 +354,7 @@ namespace Autodesk.Revit.DB
     public class Document
     {
         internal readonly List<Element> m_Elements = new List<Element>();
+        internal Transaction m_pOpenTransaction;
         private int m_dwNextId = 100;
 
         public Document(string title, string pathName)
@@ -474,6 +499,22 @@ namespace Autodesk.Revit.DB
 
     public static class ElementTransformUtils
     {
+        /// <summary>
+        /// A family instance moves its placement; any other element its own geometry.
+        /// </summary>
+        public static void MoveElement(Document document, ElementId id, XYZ translation)
+        {
+            Element element = document.GetElement(id);
+            if (!(element is FamilyInstance && element.Location.Move(translation)))
+            {
+                Transform transform = Transform.Identity;
+                transform.Origin = translation;
+                for (int i = 0; i < element.Geometry.Count; ++i)
+                {
+                    element.Geometry[i] = element.Geometry[i].Transformed(transform);
+                }
+            }
+        }
         public static ICollection<ElementId> CopyElement(Document document, ElementId id, XYZ translation)
         {
             FamilyInstance source = (FamilyInstance)document.GetElement(id);

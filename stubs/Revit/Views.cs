@@ -105,7 +105,11 @@ namespace Autodesk.Revit.DB.Lighting
 {
     public class InitialColor { public double TemperatureValue { get; protected set; } }
     public class CustomInitialColor : InitialColor { public CustomInitialColor(double temperature) { TemperatureValue = temperature; } }
-    public class InitialIntensity { public double InitialIntensityValue { get; protected set; } }
+    public class InitialIntensity
+    {
+        public double InitialIntensityValue { get; protected set; }
+        internal InitialIntensity Copy() => (InitialIntensity)MemberwiseClone();
+    }
     public class InitialIlluminanceIntensity : InitialIntensity
     {
         public InitialIlluminanceIntensity(double distance, double illuminance) { Distance = distance; Illuminance = illuminance; }
@@ -169,7 +173,10 @@ namespace Autodesk.Revit.DB.Lighting
         public static void SetLight(FamilySymbol symbol, LightType light) { symbol.Light = light; }
         public InitialColor GetInitialColor() => m_pColor;
         public void SetInitialColor(InitialColor color) { m_pColor = color; }
-        public InitialIntensity GetInitialIntensity() => m_pIntensity;
+        /// <summary>
+        /// A copy, as the host gives: changing it changes the type only through SetInitialIntensity.
+        /// </summary>
+        public InitialIntensity GetInitialIntensity() => m_pIntensity.Copy();
         public void SetInitialIntensity(InitialIntensity intensity) { m_pIntensity = intensity; }
         public LossFactor GetLossFactor() => m_pLoss;
         public void SetLossFactor(LossFactor loss) { m_pLoss = loss; }

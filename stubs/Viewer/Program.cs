@@ -1,7 +1,8 @@
 // Stand-in for the viewer that the plug-ins launch as Fuzor.exe. It listens on 127.0.0.1:8010 (the
 // environment variable VIEWER_PORT may give another port, for tests), accepts one connection, reads
 // the length-prefixed frames, decodes the envelope and the parts of each body that tests look at,
-// and prints one line per message. It never writes to the socket. When the plug-in closes the
+// and prints one line per message. It writes to the socket only when given a file of edits (see
+// SendEdits): it sends them back once, after the first STOPBUSY. When the plug-in closes the
 // connection it prints a closing line, writes the session's lines to the path of the last
 // SAVECLOSE (if one came) and exits with code 0. Under Mono it runs itself as a child process of a
 // copy of the runtime named "fuzor", because the plug-ins look for a process of that name.
@@ -15,6 +16,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Viewer
 {
@@ -23,6 +25,10 @@ namespace Viewer
         // Lines of the session, written to the SAVECLOSE path when the connection ends.
         private static List<string> mLines = new List<string>();
         private static string mSavePath = null;
+        // The edits to send back (--edits <file> or the environment variable VIEWER_EDITS), and the
+        // id of the first document the plug-in described, which the edits name.
+        private static string mEditsPath = Environment.GetEnvironmentVariable("VIEWER_EDITS");
+        private static uint? mDocumentId = null;
         // BIM parameter strings of the session by their hash.
         private static Dictionary<uint, string> mStrings = new Dictionary<uint, string>();
 
@@ -44,6 +50,11 @@ namespace Viewer
                 prctl(1, (IntPtr)9, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             }
 
+            int edits = Array.IndexOf(args, "--edits");
+            if (edits >= 0 && edits + 1 < args.Length)
+            {
+                mEditsPath = args[edits + 1];
+            }
             int port = 8010;
             string portText = Environment.GetEnvironmentVariable("VIEWER_PORT");
             if (!string.IsNullOrEmpty(portText))
@@ -73,7 +84,11 @@ namespace Viewer
                         Print("viewer: frame cut short (" + length + " bytes expected)", true);
                         break;
                     }
-                    Decode(payload);
+                    if (Decode(payload) == "STOPBUSY" && !string.IsNullOrEmpty(mEditsPath))
+                    {
+                        SendEdits(stream, mEditsPath);
+                        mEditsPath = null;
+                    }
                     ++messages;
                 }
             }
@@ -133,8 +148,8 @@ namespace Viewer
             return true;
         }
 
-        // Envelope: Str8 header name, int32 version, uint64 object id, then the body.
-        private static void Decode(byte[] payload)
+        // Envelope: Str8 header name, int32 version, uint64 object id, then the body. Returns the header.
+        private static string Decode(byte[] payload)
         {
             BinaryReader reader = new BinaryReader(new MemoryStream(payload));
             string header = ReadString(reader, Encoding.UTF8);
@@ -151,6 +166,7 @@ namespace Viewer
                 line += " (cannot decode body: " + ex.Message + ")";
             }
             Print(line, true);
+            return header;
         }
 
         private static string DecodeBody(string header, BinaryReader reader)
@@ -235,7 +251,9 @@ namespace Viewer
                     List<string> names = new List<string>();
                     for (int i = 0; i < count; ++i)
                     {
-                        Skip(reader, 12);           // document, parent and link instance ids
+                        uint document = reader.ReadUInt32();
+                        mDocumentId = mDocumentId ?? document;
+                        Skip(reader, 8);            // parent and link instance ids
                         string title = ReadString(reader, Encoding.UTF8);
                         ReadString(reader, Encoding.UTF8);  // path
                         Skip(reader, 8 + 1 + 16 + 128);     // time, location, transform
@@ -247,10 +265,22 @@ namespace Viewer
                     }
                     return " documents=" + string.Join(",", names);
                 }
-                case "DOCUMENTCLOSE":
                 case "PARAMETERS":
-                case "MESHDELETE":
                     return " count=" + reader.ReadInt32();
+                case "DOCUMENTCLOSE":
+                case "MESHDELETE":
+                {
+                    // Document ids (uint32) or object ids (uint64).
+                    int count = reader.ReadInt32();
+                    List<string> ids = new List<string>();
+                    for (int i = 0; i < count; ++i)
+                    {
+                        ids.Add(header == "MESHDELETE" ? reader.ReadUInt64().ToString() : reader.ReadUInt32().ToString());
+                    }
+                    return " count=" + count + " ids=" + string.Join(",", ids);
+                }
+                case "DOCUMENTCLEAN":
+                    return " document=" + reader.ReadUInt32();
                 case "GRIDLINES":
                 case "SAVEDVIEWS3D":
                 {
@@ -350,9 +380,114 @@ namespace Viewer
                     return " count=" + reader.ReadInt32();
                 case "SAVEREADY":
                     return " final=" + (reader.ReadBoolean() ? "true" : "false");
+                // The Revit plug-in's replies to the edits sent back.
+                case "DELETECCTV":
+                    return " camera=" + reader.ReadUInt32();
+                case "BACKSYNCASSOCIATE":
+                    return " element=" + reader.ReadUInt32();
+                case "ANNOTATION":
+                    return " title=\"" + ReadString(reader, Encoding.UTF8) + "\" text=\"" + ReadString(reader, Encoding.UTF8) + "\"";
                 default:
                     return "";
             }
+        }
+
+        // Sends the edits of the file (one a line, '#' starts a comment, "..." quotes a field, lengths
+        // in feet, ids as the plug-in sent them), each in its own frame, then InvokeBacksync:
+        //   delete <element id>
+        //   cctv <family type id> <x> <y> <z> <focal length> <pitch> <pan> <camera index> <name> [<camera type>]
+        //   light <element id> <colour temperature K> <intensity lm> <loss factor>
+        //   place <family type id> <host element id> <x> <y> <z> <facing x y z> <host normal x y z> <token>
+        // A payload is int32 kind (the plug-in's FuzorToRevit value) and the body its sync-back
+        // manager reads (001_Fuzor/src/Managers.cs); the document is the first one described.
+        private static void SendEdits(Stream stream, string path)
+        {
+            uint document = mDocumentId ?? 0;
+            List<string[]> edits = new List<string[]>();
+            foreach (string raw in File.ReadAllLines(path))
+            {
+                string text = raw.Split('#')[0].Trim();
+                if (text.Length > 0)
+                {
+                    List<string> fields = new List<string>();
+                    foreach (Match m in Regex.Matches(text, "\"([^\"]*)\"|(\\S+)"))
+                    {
+                        fields.Add(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
+                    }
+                    edits.Add(fields.ToArray());
+                }
+            }
+            edits.Add(new[] { "InvokeBacksync" });
+            foreach (string[] f in edits)
+            {
+                MemoryStream payload = new MemoryStream();
+                BinaryWriter w = new BinaryWriter(payload);
+                Func<int, double> num = i => double.Parse(f[i], CultureInfo.InvariantCulture);
+                Action<int> vector = i => { w.Write(num(i)); w.Write(num(i + 1)); w.Write(num(i + 2)); w.Write(0.0); };
+                switch (f[0])
+                {
+                    case "delete":
+                        w.Write(10);                // DeletionData
+                        w.Write(document);
+                        w.Write(uint.Parse(f[1]));
+                        break;
+                    case "cctv":
+                        w.Write(8);                 // CctvData
+                        w.Write(f.Length > 10 ? uint.Parse(f[10]) : 0u);
+                        w.Write(document);
+                        w.Write(0ul);               // a new camera
+                        vector(2);
+                        w.Write((float)num(5));
+                        w.Write((float)num(6));
+                        w.Write((float)num(7));
+                        w.Write(int.Parse(f[1]));
+                        w.Write(uint.Parse(f[8]));
+                        WriteString(w, f[9]);
+                        break;
+                    case "light":
+                        w.Write(6);                 // LightData
+                        w.Write(document);
+                        w.Write(uint.Parse(f[1]));
+                        w.Write((float)num(2));
+                        w.Write((float)num(3));
+                        w.Write((float)num(4));
+                        for (int i = 0; i < 7; ++i)
+                        {
+                            w.Write(1f);            // the advanced loss factors
+                        }
+                        break;
+                    case "place":
+                        w.Write(5);                 // FamilyPlacementData
+                        w.Write(int.Parse(f[1]));
+                        w.Write(document);
+                        w.Write(uint.Parse(f[2]));
+                        vector(3);
+                        vector(6);
+                        vector(9);
+                        w.Write(ulong.Parse(f[12]));
+                        w.Write(false);             // the type is the plug-in's
+                        WriteString(w, "");
+                        WriteString(w, "");
+                        w.Write(false);
+                        break;
+                    case "InvokeBacksync":
+                        w.Write(13);                // InvokeBacksync
+                        break;
+                    default:
+                        throw new FormatException("unknown edit: " + string.Join(" ", f));
+                }
+                byte[] bytes = payload.ToArray();
+                stream.Write(BitConverter.GetBytes(bytes.Length + 4), 0, 4);
+                stream.Write(bytes, 0, bytes.Length);
+                Print("viewer: sent " + string.Join(" ", f) + (f[0] == "InvokeBacksync" ? "" : " (document " + document + ")"), false);
+            }
+        }
+
+        private static void WriteString(BinaryWriter writer, string s)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(s);
+            writer.Write(bytes.Length);
+            writer.Write(bytes);
         }
 
         // Int32 byte count, then the bytes.

@@ -20,13 +20,16 @@ namespace Fuzor
     {
         private const int c_dwRoughPointCount = 100000;
         private View m_pSyncView;
+        private bool m_bIsSubscribed;
 
         /// <summary>
-        /// Saved views are synced and geometry is fine unless the link-file dialog says otherwise.
+        /// Saved views and grid lines are synced and geometry is fine unless the link-file dialog
+        /// says otherwise.
         /// </summary>
         static Command()
         {
             m_bSyncOverSavedViews = true;
+            m_bSyncOverLines = true;
             m_eDetailLevel = ViewDetailLevel.Fine;
         }
 
@@ -79,7 +82,19 @@ namespace Fuzor
                 return;
             }
             InitCollections();
+            // The document handlers report to the session, so they start with it.
+            if (m_bIsSubscribed == false)
+            {
+                SubscribeDocumentEvents(m_uiapp.Application, true);
+                m_bIsSubscribed = true;
+            }
             SyncBackManager.Get().m_pUIApp = m_uiapp;
+            if (m_pAutoBackSyncEvent == null)
+            {
+                m_pAutoBackSyncEvent = ExternalEvent.Create(new SyncBackEventHandler());
+            }
+            SyncBackManager.Get().m_pAutoBackSyncEvent = m_pAutoBackSyncEvent;
+            Fuzor_Civil3D.FuzorCommunicator.ReceiveHandler = SyncBackManager.Get().Receive;
             LinkFileManager.StaticInit(m_uiapp);
             Module1.g_bAllowSync = true;
             if (ButtonManager.Get().m_pStartButton != null)
@@ -176,6 +191,56 @@ namespace Fuzor
         }
 
         /// <summary>
+        /// Syncs what the document handlers recorded since the last pass, when the host idles: the
+        /// changed elements are exported again, with the changed materials they use, new elements
+        /// are collected and deleted ones removed. A section box or view change, a material change
+        /// (from then on), the full-export option and the link-file dialog export every element again.
+        /// </summary>
+        public void SyncChanges()
+        {
+            FuzorTaskManager pTaskManager = FuzorTaskManager.Get();
+            if (pTaskManager == null || Module1.g_bAllowSync == false || m_CollectionList == null)
+            {
+                return;
+            }
+            m_DocumentChangeLock.WaitOne();
+            bool bIsDocumentChange = m_bIsDocumentChange;
+            m_bIsDocumentChange = false;
+            m_DocumentChangeLock.ReleaseMutex();
+            if (bIsDocumentChange == false && pTaskManager.m_bForceFullSync == false)
+            {
+                return;
+            }
+            foreach (RawMaterialData pData in new ArrayList(pTaskManager.m_RawMaterials))
+            {
+                if (m_ChangedMaterialIdHash.ContainsKey(int.Parse(pData.m_sID)))
+                {
+                    pTaskManager.m_RawMaterials.Remove(pData);
+                }
+            }
+            if (m_bForceUpdate || m_bAlwaysDoFastCheck || m_bExportFullGeometry || pTaskManager.m_bForceFullSync)
+            {
+                m_SlowCheckHash.Clear();
+            }
+            foreach (ElementInfoTuple pTuple in m_CollectionList)
+            {
+                if (m_ChangedElementsHash.ContainsKey((int)(uint)pTuple.m_ullFinalElementId))
+                {
+                    m_SlowCheckHash.Remove(pTuple.m_ullFinalElementId);
+                }
+            }
+            m_ChangedElementsHash.Clear();
+            m_ChangedMaterialIdHash.Clear();
+            pTaskManager.m_ElementPendingExportSet.Clear();
+            pTaskManager.m_MaterialPendingExportSet.Clear();
+            pTaskManager.m_MaterialExportDocs.Clear();
+            pTaskManager.m_bNeedExport = false;
+            pTaskManager.m_bForceFullSync = false;
+            m_bForceUpdate = false;
+            RunSync();
+        }
+
+        /// <summary>
         /// Runs the current stage, or one element of the slow check, and moves on.
         /// </summary>
         private void ResumeSync()
@@ -204,6 +269,17 @@ namespace Fuzor
                         }
                     }
                     CheckDuplication(m_CollectionList);
+                    if (pDeletedObjectQueue.Count > 0)
+                    {
+                        FuzorMeshDeleteTask pDeleteTask = new FuzorMeshDeleteTask();
+                        pDeleteTask.m_pDeletedMeshQueue = pDeletedObjectQueue;
+                        FuzorTaskManager.Get().AddTask(pDeleteTask);
+                        foreach (ulong ullElementId in pDeletedObjectQueue)
+                        {
+                            m_CollectionList.Remove(GetTupleById(m_CollectionList, ullElementId));
+                            m_SlowCheckHash.Remove(ullElementId);
+                        }
+                    }
                     m_dwTotalNumSyncEntries = (uint)m_CollectionList.Count;
                     m_dwNumEntriesProcessed = 0;
                     m_dwFastCheckProgress = 0;
@@ -228,7 +304,10 @@ namespace Fuzor
                     m_pProgressForm.UpdateProgress("Sending the scene", 92);
                     CheckNorth(pActiveDoc);
                     CheckSectionBox(m_pSyncView);
-                    CheckGridLines();
+                    if (m_bSyncOverLines)
+                    {
+                        CheckGridLines();
+                    }
                     if (m_bSyncOverSavedViews)
                     {
                         CheckSavedViews();

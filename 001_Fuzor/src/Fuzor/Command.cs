@@ -493,7 +493,7 @@ namespace Fuzor
         FuzorTaskManager.Get().AddTask(new FuzorStopBusyTask());
         if (!e.Document.IsFamilyDocument)
         {
-          if (e.Document.ProjectInformation != null)
+          if (e.Document.ProjectInformation != null && LinkFileManager.Get() != null)
           {
             Queue<DocumentInfo> pDocumentInfoList = new Queue<DocumentInfo>();
             LinkFileManager.AddNewDocument(e.Document, pDocumentInfoList);
@@ -527,7 +527,7 @@ namespace Fuzor
           Element pAddedElement = e.GetDocument().GetElement(pAddedId);
           RevitLinkInstance pLinkInstance = pAddedElement as RevitLinkInstance;
           View pView = pAddedElement as View;
-          if (pLinkInstance != null)
+          if (pLinkInstance != null && LinkFileManager.Get() != null)
           {
             LinkFileManager.AddLink(pLinkInstance, e.GetDocument(),
                                     ElementInfoTuple.GetHashCodeFromDocument(e.GetDocument()), pDocumentInfoList);
@@ -579,14 +579,17 @@ namespace Fuzor
           }
         }
 
+        // A deleted element can no longer be looked up, so the link records tell whether it was a
+        // link instance. A link whose last instance is deleted is closed in the viewer.
         foreach (ElementId pDeletedId in pDeletedIdList)
         {
-          RevitLinkInstance pLinkInstance = e.GetDocument().GetElement(pDeletedId) as RevitLinkInstance;
-          if (pLinkInstance != null)
+          uint dwLinkDocumentId = (LinkFileManager.Get() != null) ? LinkFileManager.Get().RemoveLink(dwHashCode, pDeletedId.IntegerValue) : 0;
+          if (dwLinkDocumentId != 0)
           {
-            LinkFileManager.AddLink(pLinkInstance, e.GetDocument(),
-                                    ElementInfoTuple.GetHashCodeFromDocument(e.GetDocument()), pDocumentInfoList);
-            bHasLinkedFileChanges = true;
+            RemoveDocumentFromCollection(dwLinkDocumentId);
+            FuzorDocumentCloseTask pDocumentCloseTask = new FuzorDocumentCloseTask();
+            pDocumentCloseTask.m_pClosedDocumentQueue.Enqueue(dwLinkDocumentId);
+            FuzorTaskManager.Get().AddTask(pDocumentCloseTask);
           }
         }
 
@@ -636,7 +639,7 @@ namespace Fuzor
               {
                 foreach (UInt32 dwSymbolGeometryId in FuzorTaskManager.Get().m_SymbolIdSymbolGeometryIdMap[(uint)pFamilySymbol.Id.IntegerValue])
                 {
-                  m_ChangedElementsHash.Add(dwSymbolGeometryId, 1);
+                  m_ChangedElementsHash[(int)dwSymbolGeometryId] = 1;
                 }
               }
             }
@@ -701,11 +704,11 @@ namespace Fuzor
                   {
                     foreach (UInt32 dwSymbolGeometryId in FuzorTaskManager.Get().m_SymbolIdSymbolGeometryIdMap[(uint)pFamilySymbol.Id.IntegerValue])
                     {
-                      m_ChangedElementsHash.Add(dwSymbolGeometryId, 1);
+                      m_ChangedElementsHash[(int)dwSymbolGeometryId] = 1;
                     }
                   }
                 }
-                else if (pLinkInstance != null)
+                else if (pLinkInstance != null && LinkFileManager.Get() != null)
                 {
                   // Edits to a link instance refresh the link record instead of marking geometry.
                   LinkFileManager.UpdateLink(pLinkInstance, e.GetDocument(), pDocumentInfoList);
@@ -1001,6 +1004,15 @@ namespace Fuzor
             FuzorTaskManager.Get().AddTask(new FuzorDocumentCleanTask(ElementInfoTuple.GetHashCodeFromDocument(pDoc)));
           }
           return;
+        }
+
+        // Elements synced from this document that it no longer holds were deleted since.
+        foreach (ElementInfoTuple pTuple in m_CollectionList)
+        {
+          if ((uint)(pTuple.m_ullFinalElementId >> 32) == ElementInfoTuple.GetHashCodeFromDocument(pDoc) && pDoc.GetElement(new ElementId((int)(uint)pTuple.m_ullFinalElementId)) == null)
+          {
+            pDeletedObjectQueue.Enqueue(pTuple.m_ullFinalElementId);
+          }
         }
 
         // Mirrors the ids already in pTempCollection, including entries from earlier documents, so
@@ -1836,7 +1848,7 @@ namespace Fuzor
           {
             m_lastNorthAngle = dwNorthAngle;
             FuzorTaskManager.Get().m_fNorthAngle = Convert.ToSingle(dwNorthAngle);
-            if (m_eProjectCoordinates ==ProjectCoordinates.SURVEY)
+            if (m_eProjectCoordinates ==ProjectCoordinates.Shared)
             {
               FuzorTaskManager.Get().AddTask(new FuzorSunAngleTask(Convert.ToSingle(m_lastNorthAngle)));
             }

@@ -9,9 +9,10 @@ using Microsoft.Win32;
 namespace Fuzor
 {
     /// <summary>
-    /// The add-in's start: builds the ribbon and keeps the one Command of the session, whose
-    /// document handlers it subscribes. The host makes a new object per click, so the buttons reach
-    /// this Command through m_pCommand.
+    /// The add-in's start: builds the ribbon and keeps the one Command of the session, which
+    /// subscribes its document handlers at the launch and syncs what they record when the host
+    /// idles. The host makes a new object per click, so the buttons reach this Command through
+    /// m_pCommand.
     /// </summary>
     public class FuzorApplication : IExternalApplication
     {
@@ -20,7 +21,6 @@ namespace Fuzor
         public Result OnStartup(UIControlledApplication application)
         {
             m_pCommand = new Command();
-            m_pCommand.SubscribeDocumentEvents(application.ControlledApplication, true);
             application.Idling += OnIdling;
             ButtonManager.Get().CreateRibbon(application);
             return Result.Succeeded;
@@ -42,6 +42,7 @@ namespace Fuzor
             if (FuzorTaskManager.Get() != null)
             {
                 FuzorTaskManager.Get().Update();
+                m_pCommand.SyncChanges();
             }
         }
     }

@@ -30,7 +30,7 @@ namespace Fuzor
                 Document doc = uidoc.Document;
                 Transaction transLoadFamily = new Transaction(doc, "Load QR Family");
                 transLoadFamily.Start();
-                string strAppDataLocalDirectory = "C:\\ProgramData\\Autodesk\\Revit\\Addins\\" + 2014 + "\\Resources\\FuzorQR.rfa"; 
+                string strAppDataLocalDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(HoloLensQRCommand).Assembly.Location), "FuzorQR.rfa");
                 FamilySymbol qrSymbol = null;
                 if (doc.LoadFamilySymbol(strAppDataLocalDirectory, "FuzorQR", out qrSymbol))
                 {

@@ -218,14 +218,13 @@ namespace Fuzor
                 }
                 if (LinkFileManager.Get().GetVGOverride(lc.m_pSyncCheckBox.m_sDocName) != lc.m_pByHostViewCheckBox.Checked)
                 {
-                    LinkFileManager.Get().SetVGOverride(lc.m_pByHostViewCheckBox.m_sDocName, lc.m_pByHostViewCheckBox.Checked);
+                    LinkFileManager.Get().SetVGOverride(lc.m_pSyncCheckBox.m_sDocName, lc.m_pByHostViewCheckBox.Checked);
                     bSetStatus = true;
                 }
                 if (LinkFileManager.Get().GetSyncViewName(lc.m_pSyncCheckBox.m_sDocName) != lc.m_pViewListBox.Text)
                 {
-                    // The view name is stored under the document path when the row has one,
-                    // otherwise under the document name.
-                    string key = (lc.m_pDocPath != null ? lc.m_pDocPath : lc.m_pByHostViewCheckBox.m_sDocName);
+                    // The view name is stored under the document name, which the sync reads it by.
+                    string key = lc.m_pSyncCheckBox.m_sDocName;
                     LinkFileManager.Get().SetSyncViewName(key, lc.m_pViewListBox.Text);
                     bSetStatus = true;
                 }
