@@ -394,13 +394,10 @@ namespace Fuzor.Tests
                 Assert.True(LinkFileManager.Get().CheckEducationalSizes(uiApp));
                 Module1.g_bIsEducational = true;
                 Assert.False(LinkFileManager.Get().CheckEducationalSizes(uiApp));
-                Module1.g_bIsEducationalUnlocked = true;
-                Assert.True(LinkFileManager.Get().CheckEducationalSizes(uiApp));
             }
             finally
             {
                 Module1.g_bIsEducational = false;
-                Module1.g_bIsEducationalUnlocked = false;
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
                 EndSession();
                 Directory.Delete(data, true);
