@@ -359,83 +359,21 @@ public class FuzorMeshUpdateTask : FuzorCommand
 }
 
 /// <summary>
-/// "FuzorMaterial" in the layout of the other plug-ins: the name, the colour (linear), the base,
-/// bump, cutout and transparency textures with their offsets, scales and rotations, and neutral
-/// values for what a Revit asset does not give.
+/// "FuzorMaterial", written by the Navisworks plug-in's material command: the name, the colour
+/// (linear), the base, bump, cutout and transparency textures with their offsets, scales and
+/// rotations; what a Revit asset does not give keeps that record's defaults. Revit's names are
+/// sent as they are.
 /// </summary>
-public class FuzorRawMaterialTask : FuzorCommand
+class FuzorRawMaterialTask : Fuzor_Navisworks.FuzorMaterialCommand
 {
-    private RawMaterialData m_pData;
-    private uint m_dwColor;
-
-    public FuzorRawMaterialTask(RawMaterialData pData, uint dwColor) : base("FuzorMaterial", 0)
+    public FuzorRawMaterialTask(RawMaterialData pData, uint dwColor)
+        : base(pData.m_dwDocName, uint.Parse(pData.m_sID), pData.m_sName, new Fuzor_Civil3D.Color(Module1.SrgbToLinear((dwColor & 0xFF) / 255f), Module1.SrgbToLinear(((dwColor >> 8) & 0xFF) / 255f), Module1.SrgbToLinear(((dwColor >> 16) & 0xFF) / 255f), 1), false, false)
     {
-        m_pData = pData;
-        m_dwColor = dwColor;
-    }
-
-    private static void WriteSlot(BinaryWriter writer, double fOffsetU, double fOffsetV, double fScaleU, double fScaleV, double fRotation)
-    {
-        writer.Write((float)fOffsetU);
-        writer.Write((float)fOffsetV);
-        writer.Write((float)fScaleU);
-        writer.Write((float)fScaleV);
-        writer.Write((float)fRotation);
-        writer.Write(false);
-    }
-
-    protected override void SerializeTo(BinaryWriter writer)
-    {
-        RawMaterialData d = m_pData;
-        Fuzor_Civil3D.Color color = new Fuzor_Civil3D.Color(Module1.SrgbToLinear((m_dwColor & 0xFF) / 255f), Module1.SrgbToLinear(((m_dwColor >> 8) & 0xFF) / 255f), Module1.SrgbToLinear(((m_dwColor >> 16) & 0xFF) / 255f), 1);
-        Fuzor_Civil3D.Color white = new Fuzor_Civil3D.Color(1, 1, 1, 1);
-        writer.Write(d.m_dwDocName);
-        writer.Write(uint.Parse(d.m_sID));
-        SerializeString(d.m_sName, Encoding.UTF8, writer);
-        color.SerializeTo(writer);
-        writer.Write(0f);
-        writer.Write(0.64f);
-        writer.Write(0f);
-        SerializeString("", Encoding.UTF8, writer);
-        SerializeString(d.m_sBaseName ?? "", Encoding.UTF8, writer);
-        SerializeString(d.m_sBumpName ?? "", Encoding.UTF8, writer);
-        SerializeString(d.m_sCutoutName ?? "", Encoding.UTF8, writer);
-        writer.Write(0f);
-        writer.Write(0u);
-        writer.Write(1f);
-        writer.Write(0u);
-        writer.Write(0u);
-        writer.Write(1f);
-        color.SerializeTo(writer);
-        writer.Write(false);
-        writer.Write(false);
-        writer.Write(false);
-        SerializeString("", Encoding.UTF8, writer);
-        white.SerializeTo(writer);
-        SerializeString("", Encoding.UTF8, writer);
-        SerializeString("", Encoding.UTF8, writer);
-        WriteSlot(writer, d.m_fBaseOffsetU, d.m_fBaseOffsetV, d.m_fBaseScaleU, d.m_fBaseScaleV, d.m_fBaseRotation);
-        WriteSlot(writer, d.m_fBumpOffsetU, d.m_fBumpOffsetV, d.m_fBumpScaleU, d.m_fBumpScaleV, d.m_fBumpRotation);
-        WriteSlot(writer, d.m_fCutoutOffsetU, d.m_fCutoutOffsetV, d.m_fCutoutScaleU, d.m_fCutoutScaleV, d.m_fCutoutRotation);
-        writer.Write(0u);
-        writer.Write(0f);
-        writer.Write(1f);
-        writer.Write(0f);
-        white.SerializeTo(writer);
-        writer.Write(0f);
-        writer.Write(0f);
-        SerializeString(d.m_sTransparencyName ?? "", Encoding.UTF8, writer);
-        WriteSlot(writer, d.m_fTransparencyOffsetU, d.m_fTransparencyOffsetV, d.m_fTransparencyScaleU, d.m_fTransparencyScaleV, d.m_fTransparencyRotation);
-        writer.Write(0u);
-        writer.Write(0f);
-        writer.Write(0);
-        writer.Write(1f);
-        writer.Write(false);
-        writer.Write(false);
-        writer.Write(false);
-        writer.Write(false);
-        writer.Write(0);
-        writer.Write(false);
+        RawMaterialData d = pData;
+        SetTextureSlot(0, d.m_sBaseName, d.m_fBaseOffsetU, d.m_fBaseOffsetV, d.m_fBaseScaleU, d.m_fBaseScaleV, d.m_fBaseRotation);
+        SetTextureSlot(1, d.m_sBumpName, d.m_fBumpOffsetU, d.m_fBumpOffsetV, d.m_fBumpScaleU, d.m_fBumpScaleV, d.m_fBumpRotation);
+        SetTextureSlot(2, d.m_sCutoutName, d.m_fCutoutOffsetU, d.m_fCutoutOffsetV, d.m_fCutoutScaleU, d.m_fCutoutScaleV, d.m_fCutoutRotation);
+        SetTextureSlot(3, d.m_sTransparencyName, d.m_fTransparencyOffsetU, d.m_fTransparencyOffsetV, d.m_fTransparencyScaleU, d.m_fTransparencyScaleV, d.m_fTransparencyRotation);
     }
 }
 

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
 using System.Text;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -8,70 +6,83 @@ using VelneTo;
 namespace Fuzor_Civil3D
 {
     /// <summary>
-    /// The material of one fragment, in the record layout of the Navisworks plug-in's material
-    /// command ("FuzorMaterial"): the fragment's colour (a ByLayer colour through the layer table),
-    /// its opacity from its transparency, and a name from its material, else its style, else its
-    /// colour. Everything the drawing does not give keeps that record's plain defaults.
+    /// The material of one fragment, sent as the Navisworks plug-in's material record: the
+    /// fragment's colour (a ByLayer colour through the layer table), its opacity from its
+    /// transparency, and a name from its material, else its style, else its colour. Everything the
+    /// drawing does not give keeps that record's defaults.
     /// </summary>
-    class FuzorMaterialCommand : FuzorCommand
+    class FuzorMaterialCommand : Fuzor_Navisworks.FuzorMaterialCommand
     {
-        private static Dictionary<string, uint> seenMaterialNames = new Dictionary<string, uint>();
-
-        public uint mMaterialId { get; private set; }
-
-        private uint mDocumentId;
-        private string mNameForUser;
-        private Color mRenderColor = new Color(1, 1, 1, 1);
-        private bool mIsLine;
-
         public FuzorMaterialCommand(GeometryNode node, MaterialState frag)
-            : base("FuzorMaterial", 0)
+            : this(frag, GetColor(node, frag))
         {
-            mDocumentId = FuzorPlugin.mDocumentId;
-            mIsLine = frag.m_bHasLines && !frag.m_bHasTriangles && !frag.m_bHasPoints;
+        }
 
+        private FuzorMaterialCommand(MaterialState frag, Color color)
+            : this(GetName(frag, color), color, frag.m_bHasLines && !frag.m_bHasTriangles && !frag.m_bHasPoints)
+        {
+        }
+
+        private FuzorMaterialCommand(string name, Color color, bool isLine)
+            : base(FuzorPlugin.mDocumentId, GetId(name, color, isLine), name, color, isLine, true)
+        {
+        }
+
+        private static Color GetColor(GeometryNode node, MaterialState frag)
+        {
+            Color renderColor;
             Autodesk.AutoCAD.Colors.Color color = frag.Color;
             ObjectId layerId = node.LayerId;
             if (color.IsByLayer && FuzorPlugin.mLayerTableLookup.ContainsKey(layerId) && FuzorPlugin.mLayerTableLookup[layerId].HasLayerColor)
             {
                 Vector layerColor = FuzorPlugin.mLayerTableLookup[layerId].LayerColorNorm;
-                mRenderColor = new Color(layerColor.x, layerColor.y, layerColor.z, 1);
+                renderColor = new Color(layerColor.x, layerColor.y, layerColor.z, 1);
             }
             else
             {
-                mRenderColor = new Color(color.Red / 255.0, color.Green / 255.0, color.Blue / 255.0, 1);
+                renderColor = new Color(color.Red / 255.0, color.Green / 255.0, color.Blue / 255.0, 1);
             }
 
             Transparency transparency = new Transparency();
             if (frag.GetTransparency(ref transparency) && transparency.IsByAlpha)
             {
-                mRenderColor.a = transparency.Alpha / 255.0;
+                renderColor.a = transparency.Alpha / 255.0;
             }
+            return renderColor;
+        }
 
-            // "ByLayer", "ByBlock" and "Global" name no material of the fragment's own.
-            mNameForUser = frag.MaterialName;
-            if (mNameForUser == "ByLayer" || mNameForUser == "ByBlock" || mNameForUser == "Global")
+        /// <summary>
+        /// "ByLayer", "ByBlock" and "Global" name no material of the fragment's own.
+        /// </summary>
+        private static string GetName(MaterialState frag, Color color)
+        {
+            string name = frag.MaterialName;
+            if (name == "ByLayer" || name == "ByBlock" || name == "Global")
             {
-                mNameForUser = "";
+                name = "";
             }
-            if (mNameForUser == "")
+            if (name == "")
             {
-                mNameForUser = frag.StyleName;
+                name = frag.StyleName;
             }
-            if (mNameForUser == "")
+            if (name == "")
             {
-                mNameForUser = string.Format("Color ({0}, {1}, {2})", (int)(mRenderColor.r * 255), (int)(mRenderColor.g * 255), (int)(mRenderColor.b * 255));
+                name = string.Format("Color ({0}, {1}, {2})", (int)(color.r * 255), (int)(color.g * 255), (int)(color.b * 255));
             }
+            return name;
+        }
 
+        private static uint GetId(string name, Color color, bool isLine)
+        {
             uint hash = FuzorMath.StartByteHash32();
-            hash = FuzorMath.ContinueByteHash32(mDocumentId, hash);
-            hash = FuzorMath.ContinueByteHash32(Encoding.UTF8.GetBytes(mNameForUser), hash);
-            hash = FuzorMath.ContinueByteHash32((uint)(mRenderColor.r * 255), hash);
-            hash = FuzorMath.ContinueByteHash32((uint)(mRenderColor.g * 255), hash);
-            hash = FuzorMath.ContinueByteHash32((uint)(mRenderColor.b * 255), hash);
-            hash = FuzorMath.ContinueByteHash32((uint)(mRenderColor.a * 255), hash);
-            hash = FuzorMath.ContinueByteHash32((uint)(mIsLine ? 1 : 0), hash);
-            mMaterialId = hash & 0x7fffffff;
+            hash = FuzorMath.ContinueByteHash32(FuzorPlugin.mDocumentId, hash);
+            hash = FuzorMath.ContinueByteHash32(Encoding.UTF8.GetBytes(name), hash);
+            hash = FuzorMath.ContinueByteHash32((uint)(color.r * 255), hash);
+            hash = FuzorMath.ContinueByteHash32((uint)(color.g * 255), hash);
+            hash = FuzorMath.ContinueByteHash32((uint)(color.b * 255), hash);
+            hash = FuzorMath.ContinueByteHash32((uint)(color.a * 255), hash);
+            hash = FuzorMath.ContinueByteHash32((uint)(isLine ? 1 : 0), hash);
+            return hash & 0x7fffffff;
         }
 
         /// <summary>
@@ -89,99 +100,6 @@ namespace Fuzor_Civil3D
             {
                 props.m_sStyleName = ((Autodesk.Civil.DatabaseServices.Styles.StyleBase)style).Name;
             }
-        }
-
-        /// <summary>
-        /// Forgets the names sent, so the next export numbers repeated names from the start again.
-        /// </summary>
-        public static void Reset()
-        {
-            seenMaterialNames = new Dictionary<string, uint>();
-        }
-
-        /// <summary>
-        /// The record: ids, name, colours, the flags, then every texture slot (offset U, offset V,
-        /// scale U, scale V, rotation, inverted) at its plain default. A repeated name gets a count,
-        /// "Brick", then "Brick (1)".
-        /// </summary>
-        protected override void SerializeTo(BinaryWriter writer)
-        {
-            lock (seenMaterialNames)
-            {
-                uint count;
-                if (!seenMaterialNames.TryGetValue(mNameForUser, out count))
-                {
-                    seenMaterialNames[mNameForUser] = 0;
-                }
-                else
-                {
-                    ++count;
-                    seenMaterialNames[mNameForUser] = count;
-                    mNameForUser = string.Format("{0} ({1})", mNameForUser, count);
-                }
-            }
-
-            Color white = new Color(1, 1, 1, 1);
-            writer.Write(mDocumentId);
-            writer.Write(mMaterialId);
-            SerializeString(mNameForUser, Encoding.UTF8, writer);
-            mRenderColor.SerializeTo(writer);
-            writer.Write(0f); // shininess
-            writer.Write(0.64f);
-            writer.Write(0f); // smoothness
-            SerializeString("", Encoding.UTF8, writer); // thumbnail
-            SerializeString("", Encoding.UTF8, writer); // base texture
-            SerializeString("", Encoding.UTF8, writer); // bump texture
-            SerializeString("", Encoding.UTF8, writer); // cutout texture
-            writer.Write(0f); // second shininess
-            writer.Write(0u); // options
-            writer.Write(0f); // diffuse usage
-            writer.Write(2u); // type: generic
-            writer.Write(0u); // shared asset
-            writer.Write(0f); // bump scale
-            mRenderColor.SerializeTo(writer); // the source colour
-            writer.Write(false);
-            writer.Write(false); // light source
-            writer.Write(mIsLine);
-            SerializeString("", Encoding.UTF8, writer); // backup thumbnail
-            white.SerializeTo(writer); // tint
-            SerializeString("", Encoding.UTF8, writer);
-            SerializeString("", Encoding.UTF8, writer);
-            WriteDefaultSlot(writer); // base
-            WriteDefaultSlot(writer); // bump
-            WriteDefaultSlot(writer); // cutout
-            writer.Write(0u); // metal cutout type
-            writer.Write(0f);
-            writer.Write(1f);
-            writer.Write(0.2f);
-            white.SerializeTo(writer); // self-illumination
-            writer.Write(0f);
-            writer.Write(0f);
-            SerializeString("", Encoding.UTF8, writer); // transparency texture
-            WriteDefaultSlot(writer);
-            writer.Write(0u); // water type
-            writer.Write(1f); // wave height
-            writer.Write(0); // water tint
-            writer.Write(0.1f); // bump scale modifier
-            writer.Write(false);
-            writer.Write(false);
-            writer.Write(false);
-            writer.Write(false);
-            writer.Write(0);
-            writer.Write(false);
-        }
-
-        /// <summary>
-        /// A texture slot with no texture at real-world scale: V offset 1 (the flipped 0), scale 1.
-        /// </summary>
-        private static void WriteDefaultSlot(BinaryWriter writer)
-        {
-            writer.Write(0f);
-            writer.Write(1f);
-            writer.Write(1f);
-            writer.Write(1f);
-            writer.Write(0f);
-            writer.Write(false);
         }
     }
 }

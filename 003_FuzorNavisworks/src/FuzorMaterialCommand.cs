@@ -478,6 +478,37 @@ namespace Fuzor_Navisworks
 			mMaterialId = (uint)( ( CalculateHash() ) & 0x7fffffff );
 		}
 
+		/// <summary>
+		/// A material that a host gives plainly: its ids, its name, its colour (alpha is the
+		/// opacity; the source colour is the same) and whether it is drawn as lines. SetTextureSlot
+		/// adds its textures; all else keeps the defaults below. A host whose names need no count
+		/// passes numberRepeatedNames false.
+		/// </summary>
+		protected FuzorMaterialCommand( uint documentId, uint materialId, string name, Color color, bool isLine, bool numberRepeatedNames )
+			: base( "FuzorMaterial", 0 )
+		{
+			mDocumentId = documentId;
+			mMaterialId = materialId;
+			mNameForUser = name;
+			mRenderColor = mRevitColor = color;
+			mIsLine = isLine;
+			mNumberRepeatedNames = numberRepeatedNames;
+		}
+
+		/// <summary>
+		/// One texture slot (0 base, 1 bump, 2 cutout, 3 transparency) as the host gives it; a null
+		/// name is no texture.
+		/// </summary>
+		protected void SetTextureSlot( int index, string textureName, double offsetU, double offsetV, double scaleU, double scaleV, double rotation )
+		{
+			SetTextureName( index, textureName ?? "" );
+			SetOffsetU( index, offsetU );
+			SetOffsetV( index, offsetV );
+			SetScaleU( index, scaleU );
+			SetScaleV( index, scaleV );
+			SetRotation( index, rotation );
+		}
+
 		private bool GetStringProperty( ref string result, VelneTo.CategoryInfo category, string name )
 		{
 			if( category == null )
@@ -1390,7 +1421,7 @@ namespace Fuzor_Navisworks
 			lock( seenMaterialNames )
 			{
 				uint count;
-				if( !seenMaterialNames.TryGetValue( mNameForUser, out count ) )
+				if( !mNumberRepeatedNames || !seenMaterialNames.TryGetValue( mNameForUser, out count ) )
 				{
 					seenMaterialNames[mNameForUser] = 0;
 				}
@@ -2171,5 +2202,6 @@ namespace Fuzor_Navisworks
 		private int mWaterTintEnable;
 
 		private uint mDocumentId;
+		private bool mNumberRepeatedNames = true;
 	}
 }
