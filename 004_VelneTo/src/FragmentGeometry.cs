@@ -17,10 +17,10 @@ namespace VelneTo
         {
             PrimitiveCollector collector = new PrimitiveCollector(bDoubleSided);
             List<FragmentInfo> fragments = node.GetFragments();
-            double[] firstWorldToLocal = fragments.Count > 0 ? Invert(fragments[0].mLocalToWorld) : null;
+            Matrix firstWorldToLocal = fragments.Count > 0 ? ToMatrix(fragments[0].mLocalToWorld).Inverse : Matrix.Identity;
             for (int i = 0; i < fragments.Count; i++)
             {
-                collector.SetTransform(i == 0 ? null : Multiply(fragments[i].mLocalToWorld, firstWorldToLocal));
+                collector.SetTransform(i == 0 ? (Matrix?)null : ToMatrix(fragments[i].mLocalToWorld).Multiply(firstWorldToLocal));
                 fragments[i].GetFragment().GenerateSimplePrimitives(vertexProperties, collector);
             }
             this.m_Triangles = collector.m_Triangles.ToArray();
@@ -28,65 +28,12 @@ namespace VelneTo
             this.m_Points = bSyncPoints ? collector.m_Points.ToArray() : null;
         }
 
-        private static double[] Multiply(double[] a, double[] b)
-        {
-            double[] r = new double[16];
-            for (int row = 0; row < 4; row++)
-            {
-                for (int col = 0; col < 4; col++)
-                {
-                    for (int k = 0; k < 4; k++)
-                    {
-                        r[row * 4 + col] += a[row * 4 + k] * b[k * 4 + col];
-                    }
-                }
-            }
-            return r;
-        }
-
         /// <summary>
-        /// General 4x4 inverse by Gauss-Jordan elimination with partial pivoting.
+        /// The host's 16 values in row order.
         /// </summary>
-        private static double[] Invert(double[] m)
+        private static Matrix ToMatrix(double[] m)
         {
-            double[] a = (double[])m.Clone();
-            double[] r = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-            for (int col = 0; col < 4; col++)
-            {
-                int pivot = col;
-                for (int row = col + 1; row < 4; row++)
-                {
-                    if (Math.Abs(a[row * 4 + col]) > Math.Abs(a[pivot * 4 + col]))
-                    {
-                        pivot = row;
-                    }
-                }
-                for (int k = 0; k < 4; k++)
-                {
-                    double t = a[col * 4 + k]; a[col * 4 + k] = a[pivot * 4 + k]; a[pivot * 4 + k] = t;
-                    t = r[col * 4 + k]; r[col * 4 + k] = r[pivot * 4 + k]; r[pivot * 4 + k] = t;
-                }
-                double scale = 1.0 / a[col * 4 + col];
-                for (int k = 0; k < 4; k++)
-                {
-                    a[col * 4 + k] *= scale;
-                    r[col * 4 + k] *= scale;
-                }
-                for (int row = 0; row < 4; row++)
-                {
-                    double factor = a[row * 4 + col];
-                    if (row == col || factor == 0)
-                    {
-                        continue;
-                    }
-                    for (int k = 0; k < 4; k++)
-                    {
-                        a[row * 4 + k] -= factor * a[col * 4 + k];
-                        r[row * 4 + k] -= factor * r[col * 4 + k];
-                    }
-                }
-            }
-            return r;
+            return new Matrix(m[0], m[1], m[2], m[3], m[4], m[5], m[6], m[7], m[8], m[9], m[10], m[11], m[12], m[13], m[14], m[15]);
         }
 
         private class PrimitiveCollector : InwSimplePrimitivesCB
@@ -95,8 +42,8 @@ namespace VelneTo
             public List<double> m_Lines = new List<double>();
             public List<double> m_Points = new List<double>();
             private readonly bool m_bDoubleSided;
-            private double[] m_Transform = null;
-            private double[] m_NormalTransform = null;
+            private Matrix? m_Transform = null;
+            private Matrix m_NormalTransform;
 
             public PrimitiveCollector(bool bDoubleSided)
             {
@@ -106,10 +53,10 @@ namespace VelneTo
             /// <summary>
             /// Null for none. Normals use the inverse transpose of the upper 3x3.
             /// </summary>
-            public void SetTransform(double[] transform)
+            public void SetTransform(Matrix? transform)
             {
                 this.m_Transform = transform;
-                this.m_NormalTransform = transform == null ? null : Invert(transform);
+                this.m_NormalTransform = transform == null ? Matrix.Identity : transform.Value.Inverse;
             }
 
             public void Triangle(InwSimpleVertex v1, InwSimpleVertex v2, InwSimpleVertex v3)
@@ -147,17 +94,11 @@ namespace VelneTo
             private double[] ReadPosition(InwSimpleVertex vertex)
             {
                 double[] p = ReadArray(vertex.coord, 3);
-                double[] m = this.m_Transform;
-                if (m == null)
+                if (this.m_Transform != null)
                 {
-                    return p;
+                    this.m_Transform.Value.MultiplyPosition(ref p[0], ref p[1], ref p[2]);
                 }
-                return new double[]
-                {
-                    p[0] * m[0] + p[1] * m[4] + p[2] * m[8] + m[12],
-                    p[0] * m[1] + p[1] * m[5] + p[2] * m[9] + m[13],
-                    p[0] * m[2] + p[1] * m[6] + p[2] * m[10] + m[14]
-                };
+                return p;
             }
 
             /// <summary>
@@ -168,14 +109,15 @@ namespace VelneTo
                 double[] p = this.ReadPosition(vertex);
                 double[] n = ReadArray(vertex.normal, 3);
                 double[] uv = ReadArray(vertex.tex_coord, 2);
-                double[] inv = this.m_NormalTransform;
-                if (inv != null)
+                if (this.m_Transform != null)
                 {
-                    double[] t = new double[3];
-                    for (int j = 0; j < 3; j++)
+                    Matrix inv = this.m_NormalTransform;
+                    double[] t =
                     {
-                        t[j] = n[0] * inv[j * 4] + n[1] * inv[j * 4 + 1] + n[2] * inv[j * 4 + 2];
-                    }
+                        n[0] * inv.m00 + n[1] * inv.m01 + n[2] * inv.m02,
+                        n[0] * inv.m10 + n[1] * inv.m11 + n[2] * inv.m12,
+                        n[0] * inv.m20 + n[1] * inv.m21 + n[2] * inv.m22
+                    };
                     double length = Math.Sqrt(t[0] * t[0] + t[1] * t[1] + t[2] * t[2]);
                     n = length > 0 ? new double[] { t[0] / length, t[1] / length, t[2] / length } : t;
                 }
