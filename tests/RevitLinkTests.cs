@@ -156,6 +156,60 @@ namespace Fuzor.Tests
         }
 
         [Fact]
+        public void ALaunchAfterTheViewerEndsOrTheProjectsCloseSendsTheProjectAgain()
+        {
+            Document house = RevitHost.Program.Load(House);
+            Document garage = First<RevitLinkInstance>(house, l => true).GetLinkDocument();
+            List<ulong> meshes = new FilteredElementCollector(house).Where(e => e is Wall || e is FamilyInstance).Select(Key).ToList();
+            Func<int, string> mesh = i => "SHADOWCACHEMESH id=" + meshes[i] + " vertices=24 triangles=12 params=0";
+            string[] sync =
+            {
+                "DOCUMENTINFO id=0 documents=\"House.rvt\",\"Garage.rvt\"(link, off)", "SETBUSY id=0", "FuzorMaterial id=0 material=102 name=\"Brick\"", mesh(0), mesh(1),
+                "FuzorMaterial id=0 material=103 name=\"Oak\"", mesh(2), "SAVEDVIEWS3D id=0 names=\"{3D}\"",
+                "PARAMETERS id=" + meshes[0] + " count=1", "PARAMETERS id=" + meshes[1] + " count=1", "PARAMETERS id=" + meshes[2] + " count=1", "STOPBUSY id=0",
+            };
+            UIApplication uiApp = new UIApplication(new RevitApplication());
+            uiApp.Application.OpenDocument(house);
+            UIControlledApplication startup = new UIControlledApplication(uiApp);
+            FuzorApplication addIn = new FuzorApplication();
+            addIn.OnStartup(startup);
+            PushButton launch = RevitHost.Program.LaunchButton(startup);
+            LinkFileManager.Cleanup();
+            try
+            {
+                using (ViewerProcess viewer = new ViewerProcess())
+                {
+                    Assert.Equal(Result.Succeeded, launch.Click(uiApp));
+                    viewer.End();
+                }
+                for (int i = 0; i < 500 && !launch.Enabled; ++i)
+                {
+                    startup.RaiseIdling();
+                    System.Threading.Thread.Sleep(10);
+                }
+                List<string> lines;
+                using (ViewerProcess viewer = new ViewerProcess())
+                {
+                    Assert.Equal(Result.Succeeded, launch.Click(uiApp));
+                    // All documents close, and with none open the command is unavailable; the
+                    // project opens again and is launched.
+                    Assert.True(uiApp.Application.CloseDocument(house));
+                    Assert.Equal(Result.Cancelled, launch.Click(uiApp));
+                    uiApp.Application.OpenDocument(RevitHost.Program.Load(House));
+                    Assert.Equal(Result.Succeeded, launch.Click(uiApp));
+                    addIn.OnShutdown(startup);
+                    lines = viewer.WaitForExit().Where(l => !l.StartsWith("viewer:")).ToList();
+                }
+                Assert.Equal(sync.Concat(new[] { "SETBUSY id=0", "DOCUMENTCLOSE id=0 count=2 ids=" + Hash(house) + "," + Hash(garage), "STOPBUSY id=0", "NEWSCENE id=0",
+                    "SETBUSY id=0", "STOPBUSY id=0" }).Concat(sync), lines);
+            }
+            finally
+            {
+                LinkFileManager.Cleanup();
+            }
+        }
+
+        [Fact]
         public void LinkFileDialogListsTheDocumentsAndTurnsTheLinkOnAndOff()
         {
             Document house = RevitHost.Program.Load(House);
@@ -373,7 +427,7 @@ namespace Fuzor.Tests
         }
 
         [Fact]
-        public void CloudHostSizeComesFromTheCollaborationCacheAndTheUnlockLiftsTheGate()
+        public void EducationalGateReadsACloudHostsSizeFromTheCollaborationCache()
         {
             string data = Path.Combine(Path.GetTempPath(), "fuzor-cloud");
             Guid central = Guid.NewGuid();

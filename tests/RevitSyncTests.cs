@@ -130,6 +130,39 @@ namespace Fuzor.Tests
         }
 
         [Fact]
+        public void CurvedMeshVerticesGetTheSurfacesUnitNormalsAndPlanarFacesTheirOne()
+        {
+            // A quarter of a cylinder of radius 2 about z, in three strips, and a box.
+            List<XYZ> arc = new List<XYZ>();
+            List<uint> strips = new List<uint>();
+            for (uint i = 0; i <= 3; ++i)
+            {
+                double angle = i * Math.PI / 6;
+                arc.Add(new XYZ(2 * Math.Cos(angle), 2 * Math.Sin(angle), 0));
+                arc.Add(new XYZ(2 * Math.Cos(angle), 2 * Math.Sin(angle), 5));
+                if (i > 0)
+                {
+                    strips.AddRange(new[] { 2 * i - 2, 2 * i, 2 * i + 1, 2 * i - 2, 2 * i + 1, 2 * i - 1 });
+                }
+            }
+            Element column = new Element("Column");
+            column.Geometry.Add(new Mesh(arc, strips, ElementId.InvalidElementId));
+            column.Geometry.Add(Solid.Box(XYZ.Zero, new XYZ(1, 1, 1), ElementId.InvalidElementId));
+            MeshTuple mesh = new MeshTuple(1);
+            MeshData.AddGeometry(column.get_Geometry(new Options()), mesh);
+
+            // Each vertex inside gets the normal halfway between its two strips' normals, which is
+            // the radius there; at the edges it gets the one strip's normal.
+            Func<double, double, double, string> text = (x, y, z) => Math.Round(x, 3) + 0.0 + "," + (Math.Round(y, 3) + 0.0) + "," + (Math.Round(z, 3) + 0.0);
+            Assert.Equal(new[] { 1, 1, 2, 2, 4, 4, 5, 5 }.Select(k => text(Math.Cos(k * Math.PI / 12), Math.Sin(k * Math.PI / 12), 0)),
+                mesh.m_Normals.Take(8).Select(n => text(n.X, n.Y, n.Z)));
+            Assert.All(mesh.m_Normals, n => Assert.Equal(1, n.GetLength(), 5));
+            // Each face of the box keeps its one normal at its four corners.
+            Assert.Equal(((Solid)column.Geometry[1]).Faces.SelectMany(f => Enumerable.Repeat(text(f.ComputeNormal(null).X, f.ComputeNormal(null).Y, f.ComputeNormal(null).Z), 4)),
+                mesh.m_Normals.Skip(8).Select(n => text(n.X, n.Y, n.Z)));
+        }
+
+        [Fact]
         public void SplitIntoOctantsCoversTheBoxWithEightEqualBoxes()
         {
             List<BoundingBoxXYZ> octants = new List<BoundingBoxXYZ> { null };

@@ -63,6 +63,22 @@ namespace Fuzor.Tests
             }
         }
 
+        /// <summary>
+        /// Ends the viewer mid-session, as a user closing it would, and returns its lines: its
+        /// process named "fuzor", the child of the one started here, which then exits as well.
+        /// </summary>
+        public List<string> End()
+        {
+            foreach (Process viewer in Process.GetProcessesByName("fuzor"))
+            {
+                if (File.ReadAllText("/proc/" + viewer.Id + "/stat").Split(' ')[3] == mProcess.Id.ToString())
+                {
+                    viewer.Kill();
+                }
+            }
+            return WaitForExit();
+        }
+
         public void Dispose()
         {
             if (!mProcess.HasExited)

@@ -167,9 +167,13 @@ public class FuzorTaskManager
         m_DeferredDetailPointClouds.Clear();
     }
 
+    /// <summary>
+    /// Clears the viewer's scene and the materials recorded as sent.
+    /// </summary>
     public void NewScene(bool bFlag)
     {
         AddTask(new FuzorNewSceneTask(bFlag));
+        m_RawMaterials.Clear();
     }
 
     /// <summary>

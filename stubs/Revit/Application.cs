@@ -358,12 +358,13 @@ namespace Autodesk.Revit.UI
 
         /// <summary>
         /// For the host: a click. It loads the command's assembly, asks the availability class if
-        /// there is one, makes a new command object and runs it, as the host does per click.
+        /// there is one (without one the command is unavailable while no document is open), makes
+        /// a new command object and runs it, as the host does per click.
         /// </summary>
         public Result Click(UIApplication application)
         {
             Assembly assembly = Assembly.LoadFrom(m_pData.AssemblyName);
-            if (!Enabled)
+            if (!Enabled || (m_pData.AvailabilityClassName == null && application.ActiveUIDocument == null))
             {
                 return Result.Cancelled;
             }

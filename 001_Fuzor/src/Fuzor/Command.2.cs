@@ -97,20 +97,30 @@ namespace Fuzor
             Fuzor_Civil3D.FuzorCommunicator.ReceiveHandler = SyncBackManager.Get().Receive;
             LinkFileManager.StaticInit(m_uiapp);
             Module1.g_bAllowSync = true;
-            if (ButtonManager.Get().m_pStartButton != null)
-            {
-                ButtonManager.Get().m_pStartButton.Enabled = false;
-            }
-            if (ButtonManager.Get().m_pStartButtonPullDown != null)
-            {
-                ButtonManager.Get().m_pStartButtonPullDown.Enabled = false;
-            }
+            ButtonManager.Get().EnableStartButtons(false);
             RunSync();
         }
 
         /// <summary>
-        /// Makes the collections once per Command; a later launch keeps what the earlier one
-        /// recorded, so elements already sent are not sent again.
+        /// The link has ended, so the session ends: the task manager goes, the document handlers
+        /// with it, and the launch buttons are enabled again. What was sent is forgotten, so the
+        /// next launch sends the documents and every element again.
+        /// </summary>
+        public void EndSession()
+        {
+            FuzorTaskManager.Get().DisConnect();
+            SubscribeDocumentEvents(m_uiapp.Application, false);
+            m_bIsSubscribed = false;
+            m_CollectionList = null;
+            Module1.g_bAllowSync = false;
+            LinkFileManager.Cleanup();
+            ButtonManager.Get().EnableStartButtons(true);
+        }
+
+        /// <summary>
+        /// Makes the collections at the first launch of a session or after the scene was cleared
+        /// (both drop m_CollectionList); a later launch keeps what the earlier one recorded, so
+        /// elements already sent are not sent again.
         /// </summary>
         private void InitCollections()
         {

@@ -385,11 +385,12 @@ namespace Fuzor
       void OnDocumentClosed(Object sender, DocumentClosedEventArgs e)
       {
         FuzorTaskManager.Get().AddTask(new FuzorStopBusyTask());
-        // Once no document is open, the scene is cleared, sync is disabled and the ribbon returns
-        // to its idle labels.
+        // Once no document is open, the scene is cleared, with what was sent (the next launch
+        // sends it all again), sync is disabled and the ribbon returns to its idle labels.
         if (m_uiapp.Application.Documents.Size == 0)
         {
           FuzorTaskManager.Get().NewScene(false);
+          m_CollectionList = null;
           Module1.g_bAllowSync = false;
           LinkFileManager.Cleanup();
           if (ButtonManager.Get().m_pStartButton != null)

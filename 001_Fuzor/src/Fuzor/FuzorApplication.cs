@@ -11,8 +11,8 @@ namespace Fuzor
     /// <summary>
     /// The add-in's start: builds the ribbon and keeps the one Command of the session, which
     /// subscribes its document handlers at the launch and syncs what they record when the host
-    /// idles. The host makes a new object per click, so the buttons reach this Command through
-    /// m_pCommand.
+    /// idles, or ends the session once the link has ended. The host makes a new object per click,
+    /// so the buttons reach this Command through m_pCommand.
     /// </summary>
     public class FuzorApplication : IExternalApplication
     {
@@ -42,6 +42,11 @@ namespace Fuzor
             if (FuzorTaskManager.Get() != null)
             {
                 FuzorTaskManager.Get().Update();
+                if (FuzorTaskManager.Get().m_bIsConnected == false)
+                {
+                    m_pCommand.EndSession();
+                    return;
+                }
                 m_pCommand.SyncChanges();
             }
         }
@@ -123,6 +128,21 @@ public class ButtonManager
         }
         m_pLinkFileButton = pPanel.AddItem(new PushButtonData("FuzorLinkFiles", "Link Files", szAssembly, "Fuzor.LinkFileCommand") { AvailabilityClassName = "Fuzor.LinkFileCommandEnabler", ToolTip = "Chooses the linked files to synchronize." });
         m_pQRButton = pPanel.AddItem(new PushButtonData("FuzorQR", "QR Marker", szAssembly, "Fuzor.HoloLensQRCommand") { AvailabilityClassName = "Fuzor.HoloLensQRCommandEnabler", ToolTip = "Places QR markers." });
+    }
+
+    /// <summary>
+    /// The launch button, or the pull-down of them, is enabled while no session runs.
+    /// </summary>
+    public void EnableStartButtons(bool bEnable)
+    {
+        if (m_pStartButton != null)
+        {
+            m_pStartButton.Enabled = bEnable;
+        }
+        if (m_pStartButtonPullDown != null)
+        {
+            m_pStartButtonPullDown.Enabled = bEnable;
+        }
     }
 
     /// <summary>

@@ -54,8 +54,11 @@ namespace Fuzor
         }
 
         /// <summary>
-        /// Adds the triangles of one face or mesh with the normal of its first triangle and texture
-        /// coordinates projected on the plane the normal is most nearly square to (real-world feet).
+        /// Adds the triangles of one face or mesh. Each vertex gets the unit normal of the surface
+        /// there: the normalised sum of the normals of the triangles that share it, each weighted by
+        /// its angle at the vertex so that how the surface is split into triangles does not tilt it;
+        /// a planar face keeps its one normal. Texture coordinates are projected on the plane the
+        /// first triangle's normal is most nearly square to (real-world feet).
         /// </summary>
         private static void AddMesh(Mesh pRevitMesh, MeshTuple pMesh)
         {
@@ -69,33 +72,40 @@ namespace Fuzor
             faceInfo.m_TexCoords = new List<UVv>();
             faceInfo.m_dwMaterialId = pRevitMesh.MaterialElementId.IntegerValue;
 
-            MeshTriangle pFirst = pRevitMesh.get_Triangle(0);
-            Vector4fv v0 = new Vector4fv(pRevitMesh.Vertices[(int)pFirst.get_Index(0)]);
-            Vector4fv v1 = new Vector4fv(pRevitMesh.Vertices[(int)pFirst.get_Index(1)]);
-            Vector4fv v2 = new Vector4fv(pRevitMesh.Vertices[(int)pFirst.get_Index(2)]);
-            faceInfo.Normal = (v1 - v0) & (v2 - v0);
-            foreach (XYZ pVertex in pRevitMesh.Vertices)
-            {
-                Vector4fv p = new Vector4fv(pVertex, 1.0f);
-                faceInfo.m_Positions.Add(p);
-                faceInfo.m_Normals.Add(faceInfo.Normal);
-                float nx = Math.Abs(faceInfo.Normal.X), ny = Math.Abs(faceInfo.Normal.Y), nz = Math.Abs(faceInfo.Normal.Z);
-                faceInfo.m_TexCoords.Add(nz >= nx && nz >= ny ? new UVv(p.X, p.Y) : (nx >= ny ? new UVv(p.Y, p.Z) : new UVv(p.X, p.Z)));
-            }
-
             uint dwBase = (uint)pMesh.m_Positions.Count;
-            pMesh.m_Positions.AddRange(faceInfo.m_Positions);
-            pMesh.m_Normals.AddRange(faceInfo.m_Normals);
-            pMesh.m_TexCoords.AddRange(faceInfo.m_TexCoords);
+            Vector4fv[] normals = new Vector4fv[pRevitMesh.Vertices.Count];
             for (int i = 0; i < pRevitMesh.NumTriangles; ++i)
             {
                 MeshTriangle pTriangle = pRevitMesh.get_Triangle(i);
+                Vector4fv[] v = new Vector4fv[3];
                 for (int dwCorner = 0; dwCorner < 3; ++dwCorner)
                 {
+                    v[dwCorner] = new Vector4fv(pRevitMesh.Vertices[(int)pTriangle.get_Index(dwCorner)]);
+                }
+                Vector4fv n = (v[1] - v[0]) & (v[2] - v[0]);
+                if (i == 0)
+                {
+                    faceInfo.Normal = n;
+                }
+                for (int dwCorner = 0; dwCorner < 3; ++dwCorner)
+                {
+                    Vector4fv a = v[(dwCorner + 1) % 3] - v[dwCorner], b = v[(dwCorner + 2) % 3] - v[dwCorner];
                     pMesh.m_Indices.Add(dwBase + pTriangle.get_Index(dwCorner));
+                    normals[pTriangle.get_Index(dwCorner)] += Vector4fv.GetAngleOf2Vectors(ref a, ref b, false) * n;
                 }
                 pMesh.m_TriangleMaterialIds.Add((uint)faceInfo.m_dwMaterialId);
             }
+            for (int i = 0; i < normals.Length; ++i)
+            {
+                Vector4fv p = new Vector4fv(pRevitMesh.Vertices[i], 1.0f);
+                faceInfo.m_Positions.Add(p);
+                faceInfo.m_Normals.Add(normals[i].GetNormal());
+                float nx = Math.Abs(faceInfo.Normal.X), ny = Math.Abs(faceInfo.Normal.Y), nz = Math.Abs(faceInfo.Normal.Z);
+                faceInfo.m_TexCoords.Add(nz >= nx && nz >= ny ? new UVv(p.X, p.Y) : (nx >= ny ? new UVv(p.Y, p.Z) : new UVv(p.X, p.Z)));
+            }
+            pMesh.m_Positions.AddRange(faceInfo.m_Positions);
+            pMesh.m_Normals.AddRange(faceInfo.m_Normals);
+            pMesh.m_TexCoords.AddRange(faceInfo.m_TexCoords);
             foreach (Vector4fv p in faceInfo.m_Positions)
             {
                 Vector4fv pos = p;
