@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
+using System.Linq;
 using Autodesk.Navisworks.Api;
+using Autodesk.Navisworks.Api.ComApi;
+using Autodesk.Navisworks.Api.Interop.ComApi;
 
 namespace VelneTo
 {
@@ -210,52 +212,65 @@ namespace VelneTo
         }
 
         /// <summary>
-        /// Makes the node a geometry node when its fragments hold triangles, points, or lines with
-        /// lines included. An item whose fragments use the same geometries as an earlier item is an
-        /// instance of that item's node.
+        /// Makes the node a geometry node when its own fragments, read through the COM bridge, hold
+        /// triangles, points, or lines with lines included, and gives it the item's geometry colour.
+        /// An item whose fragments hold the same primitives in fragment space as an earlier item's is
+        /// an instance of that item's node.
         /// </summary>
         private void AddFragments(DocumentNode node, ModelItem item, Dictionary<GeometryKey, DocumentNode> firstInstances)
         {
-            List<PrimitiveGeometry> geometries = new List<PrimitiveGeometry>();
-            foreach (ModelFragment fragment in item.Fragments)
+            if (!item.HasGeometry)
             {
-                PrimitiveGeometry geometry = fragment.Geometry;
-                int lineCount = this.m_bIncludeLines ? geometry.LineCount : 0;
-                int count = geometry.TriangleCount + lineCount + geometry.PointCount;
-                if (count == 0)
+                return;
+            }
+            InwOaPath path = ComApiBridge.ToInwOaPath(item);
+            int[] itemPath = ToArray<int>(path.ArrayData);
+            PrimitiveReader reader = new PrimitiveReader(this.m_bIncludeLines);
+            foreach (InwOaFragment3 fragment in path.Fragments())
+            {
+                // The path's fragments include those of the items below it; only the item's own count.
+                if (!ToArray<int>(fragment.path.ArrayData).SequenceEqual(itemPath))
                 {
                     continue;
                 }
                 FragmentInfo info = new FragmentInfo(fragment);
-                info.mLocalToWorld = (double[])fragment.LocalToWorld.Clone();
-                info.m_dwPrimitiveCount = count;
-                info.vMinPos = new double[] { double.MaxValue, double.MaxValue, double.MaxValue };
-                info.vMaxPos = new double[] { double.MinValue, double.MinValue, double.MinValue };
-                ExtendLocalBox(info, geometry.Triangles);
-                ExtendLocalBox(info, geometry.Points);
-                if (lineCount > 0)
+                info.mLocalToWorld = ToArray<double>(fragment.GetLocalToWorldMatrix().Matrix);
+                reader.Begin(info);
+                fragment.GenerateSimplePrimitives(nwEVertexProperty.eNONE, reader);
+                info.m_dwPrimitiveCount = reader.m_dwTriangles + reader.m_dwLines + reader.m_dwPoints;
+                if (info.m_dwPrimitiveCount == 0)
                 {
-                    ExtendLocalBox(info, geometry.Lines);
+                    continue;
                 }
+                reader.m_Key.Add(0);
                 node.GetFragments().Add(info);
                 node.ExtendBoundingBox(WorldBox(info));
-                node.m_bHasTriangles |= geometry.TriangleCount > 0;
-                node.m_bHasLines |= lineCount > 0;
-                node.m_bHasPoints |= geometry.PointCount > 0;
-                geometries.Add(geometry);
+                node.m_bHasTriangles |= reader.m_dwTriangles > 0;
+                node.m_bHasLines |= reader.m_dwLines > 0;
+                node.m_bHasPoints |= reader.m_dwPoints > 0;
             }
-            if (geometries.Count == 0)
+            if (!node.HasFragments())
             {
                 return;
             }
             node.m_eType = DocumentNodeType.Geometry;
+            ModelGeometry geometry = item.Geometry;
+            if (geometry.ActiveColor != null)
+            {
+                node.m_bHaveAppearance = true;
+                node.Appearance = new Appearance();
+                node.Appearance.DiffuseColorR = geometry.ActiveColor.R;
+                node.Appearance.DiffuseColorG = geometry.ActiveColor.G;
+                node.Appearance.DiffuseColorB = geometry.ActiveColor.B;
+                node.Appearance.Transparency = geometry.ActiveTransparency;
+            }
             node.UpdateAncestorPrimitiveTypes();
             for (DocumentNode ancestor = node.m_Parent; ancestor != null; ancestor = ancestor.m_Parent)
             {
                 ancestor.m_dwNumGeometryDescendents++;
             }
 
-            GeometryKey key = new GeometryKey(geometries);
+            GeometryKey key = new GeometryKey(reader.m_Key);
             DocumentNode first;
             if (firstInstances.TryGetValue(key, out first))
             {
@@ -275,16 +290,15 @@ namespace VelneTo
             }
         }
 
-        private static void ExtendLocalBox(FragmentInfo info, List<PrimitiveVertex> vertices)
+        /// <summary>
+        /// A zero-based copy of a host array (those are one-based).
+        /// </summary>
+        private static T[] ToArray<T>(object value)
         {
-            foreach (PrimitiveVertex vertex in vertices)
-            {
-                for (int i = 0; i < 3; i++)
-                {
-                    info.vMinPos[i] = Math.Min(info.vMinPos[i], vertex.Coord[i]);
-                    info.vMaxPos[i] = Math.Max(info.vMaxPos[i], vertex.Coord[i]);
-                }
-            }
+            Array array = (Array)value;
+            T[] result = new T[array.Length];
+            Array.Copy(array, result, array.Length);
+            return result;
         }
 
         /// <summary>
@@ -311,19 +325,89 @@ namespace VelneTo
         }
 
         /// <summary>
-        /// The geometries of an item's fragments in order, compared by reference.
+        /// Counts the triangles, points and (when included) lines of one fragment at a time and grows
+        /// its local box. The key holds all fragments' primitives in order: each primitive's vertex
+        /// count, then its vertices' coordinates; a 0 ends each fragment that holds any.
+        /// </summary>
+        private class PrimitiveReader : InwSimplePrimitivesCB
+        {
+            public readonly List<double> m_Key = new List<double>();
+            public int m_dwTriangles, m_dwLines, m_dwPoints;
+            private readonly bool m_bIncludeLines;
+            private FragmentInfo m_Info;
+
+            public PrimitiveReader(bool includeLines)
+            {
+                this.m_bIncludeLines = includeLines;
+            }
+
+            public void Begin(FragmentInfo info)
+            {
+                this.m_Info = info;
+                info.vMinPos = new double[] { double.MaxValue, double.MaxValue, double.MaxValue };
+                info.vMaxPos = new double[] { double.MinValue, double.MinValue, double.MinValue };
+                this.m_dwTriangles = this.m_dwLines = this.m_dwPoints = 0;
+            }
+
+            public void Triangle(InwSimpleVertex v1, InwSimpleVertex v2, InwSimpleVertex v3)
+            {
+                this.m_dwTriangles++;
+                this.Add(v1, v2, v3);
+            }
+
+            public void Line(InwSimpleVertex v1, InwSimpleVertex v2)
+            {
+                if (this.m_bIncludeLines)
+                {
+                    this.m_dwLines++;
+                    this.Add(v1, v2);
+                }
+            }
+
+            public void Point(InwSimpleVertex v1)
+            {
+                this.m_dwPoints++;
+                this.Add(v1);
+            }
+
+            public void SnapPoint(InwSimpleVertex v1)
+            {
+            }
+
+            /// <summary>
+            /// Coordinates come as a one-based array of floats.
+            /// </summary>
+            private void Add(params InwSimpleVertex[] vertices)
+            {
+                this.m_Key.Add(vertices.Length);
+                foreach (InwSimpleVertex vertex in vertices)
+                {
+                    Array coord = (Array)vertex.coord;
+                    for (int i = 0; i < 3; i++)
+                    {
+                        double value = (float)coord.GetValue(i + 1);
+                        this.m_Key.Add(value);
+                        this.m_Info.vMinPos[i] = Math.Min(this.m_Info.vMinPos[i], value);
+                        this.m_Info.vMaxPos[i] = Math.Max(this.m_Info.vMaxPos[i], value);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// An item's primitives as PrimitiveReader records them, compared by value.
         /// </summary>
         private class GeometryKey
         {
-            private readonly List<PrimitiveGeometry> m_Geometries;
+            private readonly List<double> m_Values;
             private readonly int m_Hash = 17;
 
-            public GeometryKey(List<PrimitiveGeometry> geometries)
+            public GeometryKey(List<double> values)
             {
-                this.m_Geometries = geometries;
-                foreach (PrimitiveGeometry geometry in geometries)
+                this.m_Values = values;
+                foreach (double value in values)
                 {
-                    this.m_Hash = this.m_Hash * 31 + RuntimeHelpers.GetHashCode(geometry);
+                    this.m_Hash = this.m_Hash * 31 + value.GetHashCode();
                 }
             }
 
@@ -335,18 +419,7 @@ namespace VelneTo
             public override bool Equals(object obj)
             {
                 GeometryKey other = obj as GeometryKey;
-                if (other == null || other.m_Geometries.Count != this.m_Geometries.Count)
-                {
-                    return false;
-                }
-                for (int i = 0; i < this.m_Geometries.Count; i++)
-                {
-                    if (!object.ReferenceEquals(other.m_Geometries[i], this.m_Geometries[i]))
-                    {
-                        return false;
-                    }
-                }
-                return true;
+                return other != null && other.m_Values.SequenceEqual(this.m_Values);
             }
         }
     }

@@ -18,6 +18,7 @@
 //   frag <geometry> [tx ty tz]                    a fragment of the last item, moved by (tx, ty, tz)
 //   prop <category> <category display> <name> <display> <string|int|bool|double|length|area|volume|angle> <value>
 //   guid <guid>                                   the last item's instance GUID
+//   color r g b [transparency]                    the last item's geometry colour (0..1 each) and transparency (0..1, default 0)
 //   hidden                                        the last item is hidden
 // Items on a line below another item with a greater depth are its children.
 using System;
@@ -199,6 +200,10 @@ namespace NavisworksHost
                         break;
                     case "guid":
                         item.InstanceGuid = new Guid(f[1]);
+                        break;
+                    case "color":
+                        item.GeometryColor = new Color(Number(f[1]), Number(f[2]), Number(f[3]));
+                        item.GeometryTransparency = f.Count > 4 ? Number(f[4]) : 0;
                         break;
                     case "hidden":
                         item.IsHidden = true;

@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Autodesk.Navisworks.Api document model). The model is plain data that a
 // host example fills: a Document holds Models, each Model a tree of ModelItems; an item has property
-// categories and geometry fragments (a local-to-world matrix plus a PrimitiveGeometry of triangles,
-// lines and points). Two items may share one PrimitiveGeometry; that is how instances show.
+// categories, geometry fragments (a local-to-world matrix plus a PrimitiveGeometry of triangles,
+// lines and points; two items may share one PrimitiveGeometry) and its geometry's colour.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -202,6 +202,13 @@ namespace Autodesk.Navisworks.Api
             get { return m_Fragments.AsReadOnly(); }
         }
 
+        /// <summary>
+        /// Stand-in data: the colour (R, G and B from 0 to 1) and transparency (0 to 1) the item's
+        /// geometry shows; no colour is null.
+        /// </summary>
+        public Color GeometryColor { get; set; }
+        public double GeometryTransparency { get; set; }
+
         public bool HasGeometry
         {
             get { return m_Fragments.Count > 0; }
@@ -289,6 +296,8 @@ namespace Autodesk.Navisworks.Api
     {
         internal ModelGeometry(ModelItem item)
         {
+            ActiveColor = item.GeometryColor;
+            ActiveTransparency = item.GeometryTransparency;
             foreach (ModelFragment fragment in item.Fragments)
             {
                 if (fragment.Geometry.TriangleCount > 0)
@@ -307,6 +316,12 @@ namespace Autodesk.Navisworks.Api
         }
 
         public PrimitiveTypes PrimitiveTypes { get; private set; }
+
+        /// <summary>
+        /// The item's GeometryColor: null when its model gives none (the host always has one).
+        /// </summary>
+        public Color ActiveColor { get; private set; }
+        public double ActiveTransparency { get; private set; }
     }
 
     /// <summary>
