@@ -30,7 +30,8 @@ namespace Fuzor.Tests
             // The tree's root, Site.nwc, Level 1 and the three triangle items; the line item is out while lines are off.
             Assert.Contains("SELECTIONTREE id=0 nodes=6", lines);
             Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Concrete\""));
-            Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Oak\""));
+            // The floor has no material tab: its material is its geometry's colour (0.55, 0.35, 0.2).
+            Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Color (140, 89, 51)\""));
             // The box welds to 24 vertices (4 a face, as the face normals differ) and 12 triangles.
             Assert.Contains(lines, l => l.StartsWith("SHADOWCACHEMESH") && l.EndsWith("vertices=24 triangles=12 params=3"));
             // The floor's parameters hold its user tab: file, item, class and the tab's property, and more.

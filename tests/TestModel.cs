@@ -57,7 +57,8 @@ namespace Fuzor.Tests
 
         /// <summary>
         /// Site.nwc: Level 1 with Column A and Column B (one box geometry, two places), Floor (a slab
-        /// with a user tab) and Grid A (a line); the main document is set to it.
+        /// with a user tab and, instead of a material tab, a geometry colour) and Grid A (a line); the
+        /// main document is set to it.
         /// </summary>
         public static Document Site()
         {
@@ -66,7 +67,9 @@ namespace Fuzor.Tests
             PrimitiveGeometry box = Box();
             Item(level, "Column A", box, 0, "Concrete", 0.6, 0.6, 0.55);
             Item(level, "Column B", box, 2, "Concrete", 0.6, 0.6, 0.55);
-            ModelItem floor = Item(level, "Floor", Slab(), 0, "Oak", 0.55, 0.35, 0.2);
+            ModelItem floor = level.AddChild(new ModelItem("Floor", "LcOaSceneBaseClass", "Geometry"));
+            floor.AddFragment(Slab(), null);
+            floor.GeometryColor = new Color(0.55, 0.35, 0.2);
             PropertyCategory tab = new PropertyCategory("LcOaPropOverrideCat", "Site Data");
             tab.Properties.Add(new DataProperty("Phase", "Phase", VariantData.FromDisplayString("Phase 1")));
             floor.PropertyCategories.Add(tab);
