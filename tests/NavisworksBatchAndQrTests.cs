@@ -30,6 +30,8 @@ namespace Fuzor.Tests
             Assert.Equal(Tool.Select, document.Tool.Value);
             string label = document.Models[1].RootItem.PropertyCategories.Single(c => c.DisplayName == "Fuzor QR")
                 .Properties.Single(p => p.Name == "FuzorQR_Label").Value.ToDisplayString();
+            // A second marker of the same geometry is a marker too, not an instance of the first.
+            Click(StartPlaceQr(document), document, -1200, 50);
 
             List<string> lines;
             using (ViewerProcess viewer = new ViewerProcess())
@@ -39,9 +41,12 @@ namespace Fuzor.Tests
                 ViewerProcess.PumpIdle();
                 lines = viewer.WaitForExit();
             }
-            // The picked point (1200, 50, 3000) mm as (x, z, -y) in metres.
-            string qr = lines.Single(l => l.StartsWith("FUZORQR"));
-            Assert.Equal(" position=(1.2, 3, -0.05) label=\"" + label + "\"", qr.Substring(qr.IndexOf(" position=")));
+            // The picked points (1200, 50, 3000) and (-1200, 50, 3000) mm as (x, z, -y) in metres.
+            List<string> qr = lines.Where(l => l.StartsWith("FUZOR")).ToList();
+            Assert.Equal(2, qr.Count);
+            Assert.Equal(" position=(1.2, 3, -0.05) label=\"" + label + "\"", qr[0].Substring(qr[0].IndexOf(" position=")));
+            Assert.StartsWith("FUZORQR id=", qr[1]);
+            Assert.Contains(" position=(-1.2, 3, -0.05) label=\"QR ", qr[1]);
         }
 
         [Fact]

@@ -1240,8 +1240,9 @@ namespace Fuzor_Navisworks
             bIsShape = true;
           }
 
-          // Identical geometry seen earlier turns this command into an instance of it.
-          if (!bIsShape && mGeometryHashToInstanceHash.Contains(hashCode))
+          // Identical geometry seen earlier turns this command into an instance of it; a QR
+          // marker is always sent as a marker.
+          if (!bIsShape && !m_bIsQR && mGeometryHashToInstanceHash.Contains(hashCode))
           {
             mIsInstance = true;
             mHeaderName = "FUZORINSTANCE";
