@@ -93,6 +93,12 @@ namespace Fuzor.Tests
             Registry.SetValue(key, "InstallLocation", ViewerProcess.Folder);
             string folder = Path.Combine(Path.GetTempPath(), "fuzor-batch-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
+            // The plug-in connects as soon as it has started the viewer, and gives up at once if that
+            // is refused while no "fuzor" process shows. Under Mono the stand-in shows by that name
+            // only once its child process runs, so the viewers it starts listen on 8011 and the test
+            // takes each connection on 8010 and hands it on.
+            Environment.SetEnvironmentVariable("VIEWER_PORT", "8011");
+            PortForward forward = new PortForward(8010, 8011);
             try
             {
                 Application.ModelLoader = file =>
@@ -125,6 +131,8 @@ namespace Fuzor.Tests
             }
             finally
             {
+                forward.Dispose();
+                Environment.SetEnvironmentVariable("VIEWER_PORT", null);
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\FuzorTests", false);
                 Directory.Delete(folder, true);
             }

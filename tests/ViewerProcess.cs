@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Autodesk.Navisworks.Api;
 
@@ -109,6 +111,67 @@ namespace Fuzor.Tests
                     }
                 }
             }
+        }
+    }
+    /// <summary>
+    /// Listens on one loopback port and hands each connection on to another, where a viewer listens,
+    /// as soon as that one accepts; both directions are copied until a side closes.
+    /// </summary>
+    sealed class PortForward : IDisposable
+    {
+        private readonly TcpListener mListener;
+
+        public PortForward(int from, int to)
+        {
+            mListener = new TcpListener(IPAddress.Loopback, from);
+            mListener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = mListener.AcceptTcpClient();
+                        TcpClient viewer = null;
+                        for (Stopwatch watch = Stopwatch.StartNew(); viewer == null; Thread.Sleep(50))
+                        {
+                            try
+                            {
+                                viewer = new TcpClient("127.0.0.1", to);
+                            }
+                            catch (SocketException) when (watch.ElapsedMilliseconds < 60000)
+                            {
+                            }
+                        }
+                        Copy(client, viewer);
+                        Copy(viewer, client);
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener was stopped.
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private static void Copy(TcpClient from, TcpClient to)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    from.GetStream().CopyTo(to.GetStream());
+                    to.Client.Shutdown(SocketShutdown.Send);
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            mListener.Stop();
         }
     }
 }
