@@ -113,6 +113,7 @@ namespace Fuzor.Tests
             }
         }
     }
+
     /// <summary>
     /// Listens on one loopback port and hands each connection on to another, where a viewer listens,
     /// as soon as that one accepts; both directions are copied until a side closes.
