@@ -11,7 +11,8 @@ namespace Fuzor.Tests
         [Fact]
         public void SyncSendsTheWholeModelToTheViewer()
         {
-            TestModel.Site();
+            // Column C has the columns' shape but another material, so it is no instance of them.
+            TestModel.Item(TestModel.Site().Models[0].RootItem.Children.First(), "Column C", TestModel.Box(), 4, "Brick", 0.7, 0.2, 0.1);
             List<string> lines;
             using (ViewerProcess viewer = new ViewerProcess())
             {
@@ -24,12 +25,13 @@ namespace Fuzor.Tests
             }
             List<string> messages = lines.Where(l => !l.StartsWith("viewer:")).Select(l => l.Substring(0, l.IndexOf(" id="))).ToList();
             Assert.Equal(new[] { "VERSION", "PREPROCESSING", "DOCUMENTOPEN", "BOOKMARK", "NORTHANGLE", "STARTSYNC", "SELECTIONTREE",
-                "FuzorMaterial", "SHADOWCACHEMESH", "FUZORINSTANCE", "FuzorMaterial", "SHADOWCACHEMESH", "STOPSYNC", "SAVEREADY", "STOPSYNC", "SAVEREADY" }, messages);
+                "FuzorMaterial", "SHADOWCACHEMESH", "FUZORINSTANCE", "FuzorMaterial", "SHADOWCACHEMESH", "FuzorMaterial", "SHADOWCACHEMESH", "STOPSYNC", "SAVEREADY", "STOPSYNC", "SAVEREADY" }, messages);
             Assert.Contains("DOCUMENTOPEN id=0 documents=\"Site.nwc\"", lines);
-            Assert.Contains("STARTSYNC id=0 count=3", lines);
-            // The tree's root, Site.nwc, Level 1 and the three triangle items; the line item is out while lines are off.
-            Assert.Contains("SELECTIONTREE id=0 nodes=6", lines);
+            Assert.Contains("STARTSYNC id=0 count=4", lines);
+            // The tree's root, Site.nwc, Level 1 and the four triangle items; the line item is out while lines are off.
+            Assert.Contains("SELECTIONTREE id=0 nodes=7", lines);
             Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Concrete\""));
+            Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Brick\""));
             // The floor has no material tab: its material is its geometry's colour (0.55, 0.35, 0.2).
             Assert.Contains(lines, l => l.StartsWith("FuzorMaterial") && l.EndsWith("name=\"Color (140, 89, 51)\""));
             // The box welds to 24 vertices (4 a face, as the face normals differ) and 12 triangles.

@@ -214,8 +214,8 @@ namespace VelneTo
         /// <summary>
         /// Makes the node a geometry node when its own fragments, read through the COM bridge, hold
         /// triangles, points, or lines with lines included, and gives it the item's geometry colour.
-        /// An item whose fragments hold the same primitives in fragment space as an earlier item's is
-        /// an instance of that item's node.
+        /// An item whose fragments hold the same primitives in fragment space as an earlier item's,
+        /// and whose material is the same, is an instance of that item's node.
         /// </summary>
         private void AddFragments(DocumentNode node, ModelItem item, Dictionary<GeometryKey, DocumentNode> firstInstances)
         {
@@ -270,6 +270,8 @@ namespace VelneTo
                 ancestor.m_dwNumGeometryDescendents++;
             }
 
+            // An instance message carries no material, so only items of one material are instances.
+            reader.m_Key.Add(new Fuzor_Navisworks.FuzorMaterialCommand(node).mMaterialId);
             GeometryKey key = new GeometryKey(reader.m_Key);
             DocumentNode first;
             if (firstInstances.TryGetValue(key, out first))
@@ -395,7 +397,7 @@ namespace VelneTo
         }
 
         /// <summary>
-        /// An item's primitives as PrimitiveReader records them, compared by value.
+        /// An item's primitives as PrimitiveReader records them, then its material id, compared by value.
         /// </summary>
         private class GeometryKey
         {
