@@ -147,13 +147,7 @@ public class FuzorTaskManager
         pMesh.m_Positions.Clear();
         pMesh.m_VertexColors.Clear();
         pMesh.m_MaterialBBoxes.Clear();
-        FaceInfo faceInfo = new FaceInfo();
-        faceInfo.Reset();
-        faceInfo.m_bHasColor = pMesh.m_pPointCloud.HasColor();
-        MaterialBasedBBox curBBox = new MaterialBasedBBox(Fuzor_Navisworks.MaterialId.c_dwPointCloudMaterial);
-        Autodesk.Revit.DB.PointClouds.PointCollection pPts = pMesh.m_pPointCloud.GetPoints(MeshData.CreateBoxFilter(pMesh.m_pPointCloudBounds), 0.001, 999999);
-        Module1.ExtractPointCloudPoints(pMesh.m_pPointCloudBounds, pMesh.m_pPointCloud, pPts.Count, 0, ref faceInfo, ref curBBox, pPts, ref pMesh.m_mTransform, null, pMesh);
-        pMesh.m_MaterialBBoxes.Add(curBBox);
+        MeshData.ReadPointCloud(pMesh, 0.001, 999999);
         AddTask(new FuzorMeshUpdateTask(pMesh));
     }
 

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Xml;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using View = Autodesk.Revit.DB.View;
@@ -270,14 +269,17 @@ namespace Fuzor
                             AddLinkedElementsToTempCollection(pDoc, m_pSyncView, m_TempCollectionList, pDeletedObjectQueue);
                         }
                     }
+                    // GetTupleById searches the sorted list, so the new tuples join it, and it is sorted, once they are all found.
+                    ArrayList pNewTuples = new ArrayList();
                     foreach (ElementInfoTuple pTuple in m_TempCollectionList)
                     {
                         if (GetTupleById(m_CollectionList, pTuple.m_ullFinalElementId) == null)
                         {
-                            m_CollectionList.Add(pTuple);
-                            SortCollection(m_CollectionList, 0);
+                            pNewTuples.Add(pTuple);
                         }
                     }
+                    m_CollectionList.AddRange(pNewTuples);
+                    SortCollection(m_CollectionList, 0);
                     CheckDuplication(m_CollectionList);
                     if (pDeletedObjectQueue.Count > 0)
                     {
@@ -359,13 +361,7 @@ namespace Fuzor
                 pMesh.m_pPointCloud = pPointCloud;
                 pMesh.m_pPointCloudBounds = pPointCloud.get_BoundingBox(null);
                 pMesh.m_mTransform = TransformToMatrix(pPointCloud.GetTransform());
-                FaceInfo faceInfo = new FaceInfo();
-                faceInfo.Reset();
-                faceInfo.m_bHasColor = pPointCloud.HasColor();
-                MaterialBasedBBox curBBox = new MaterialBasedBBox(Fuzor_Navisworks.MaterialId.c_dwPointCloudMaterial);
-                PointCollection pPts = pPointCloud.GetPoints(MeshData.CreateBoxFilter(pMesh.m_pPointCloudBounds), 0.1, c_dwRoughPointCount);
-                Module1.ExtractPointCloudPoints(pMesh.m_pPointCloudBounds, pPointCloud, pPts.Count, 0, ref faceInfo, ref curBBox, pPts, ref pMesh.m_mTransform, null, pMesh);
-                pMesh.m_MaterialBBoxes.Add(curBBox);
+                MeshData.ReadPointCloud(pMesh, 0.1, c_dwRoughPointCount);
                 m_DeferredRoughPointCloudMesh.Add(new FuzorMeshUpdateTask(pMesh));
             }
             else

@@ -95,30 +95,33 @@ namespace Fuzor
                 }
                 pMesh.m_TriangleMaterialIds.Add((uint)faceInfo.m_dwMaterialId);
             }
+            float nx = Math.Abs(faceInfo.Normal.X), ny = Math.Abs(faceInfo.Normal.Y), nz = Math.Abs(faceInfo.Normal.Z);
             for (int i = 0; i < normals.Length; ++i)
             {
                 Vector4fv p = new Vector4fv(pRevitMesh.Vertices[i], 1.0f);
                 faceInfo.m_Positions.Add(p);
                 faceInfo.m_Normals.Add(normals[i].GetNormal());
-                float nx = Math.Abs(faceInfo.Normal.X), ny = Math.Abs(faceInfo.Normal.Y), nz = Math.Abs(faceInfo.Normal.Z);
                 faceInfo.m_TexCoords.Add(nz >= nx && nz >= ny ? new UVv(p.X, p.Y) : (nx >= ny ? new UVv(p.Y, p.Z) : new UVv(p.X, p.Z)));
             }
             pMesh.m_Positions.AddRange(faceInfo.m_Positions);
             pMesh.m_Normals.AddRange(faceInfo.m_Normals);
             pMesh.m_TexCoords.AddRange(faceInfo.m_TexCoords);
-            foreach (Vector4fv p in faceInfo.m_Positions)
-            {
-                Vector4fv pos = p;
-                Grow(pMesh, (uint)faceInfo.m_dwMaterialId, ref pos);
-            }
+            Grow(pMesh, (uint)faceInfo.m_dwMaterialId, faceInfo.m_Positions);
         }
 
-        private static void Grow(MeshTuple pMesh, uint dwMaterialId, ref Vector4fv p)
+        /// <summary>
+        /// Grows the bounds of the material by the points.
+        /// </summary>
+        private static void Grow(MeshTuple pMesh, uint dwMaterialId, List<Vector4fv> points)
         {
             int idx = pMesh.m_MaterialBBoxes.FindIndex(b => b.m_dwMaterialId == dwMaterialId);
             MaterialBasedBBox box = idx >= 0 ? pMesh.m_MaterialBBoxes[idx] : new MaterialBasedBBox(dwMaterialId);
-            box.m_vMin = box.m_vMin.Min(ref p);
-            box.m_vMax = box.m_vMax.Max(ref p);
+            foreach (Vector4fv point in points)
+            {
+                Vector4fv p = point;
+                box.m_vMin = box.m_vMin.Min(ref p);
+                box.m_vMax = box.m_vMax.Max(ref p);
+            }
             if (idx >= 0)
             {
                 pMesh.m_MaterialBBoxes[idx] = box;
@@ -127,6 +130,21 @@ namespace Fuzor
             {
                 pMesh.m_MaterialBBoxes.Add(box);
             }
+        }
+
+        /// <summary>
+        /// Reads the points of pMesh's cloud within its bounds, at most dwMaxPoints a read at the
+        /// spacing given (a full read splits the box), into pMesh under the point-cloud material.
+        /// </summary>
+        public static void ReadPointCloud(MeshTuple pMesh, double dSpacing, int dwMaxPoints)
+        {
+            FaceInfo faceInfo = new FaceInfo();
+            faceInfo.Reset();
+            faceInfo.m_bHasColor = pMesh.m_pPointCloud.HasColor();
+            MaterialBasedBBox curBBox = new MaterialBasedBBox(Fuzor_Navisworks.MaterialId.c_dwPointCloudMaterial);
+            PointCollection pPts = pMesh.m_pPointCloud.GetPoints(CreateBoxFilter(pMesh.m_pPointCloudBounds), dSpacing, dwMaxPoints);
+            Module1.ExtractPointCloudPoints(pMesh.m_pPointCloudBounds, pMesh.m_pPointCloud, pPts.Count, 0, ref faceInfo, ref curBBox, pPts, ref pMesh.m_mTransform, null, pMesh);
+            pMesh.m_MaterialBBoxes.Add(curBBox);
         }
 
         /// <summary>
