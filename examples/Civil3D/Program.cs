@@ -35,7 +35,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -153,12 +152,11 @@ namespace Civil3DHost
 
                 foreach (string raw in File.ReadAllLines(path))
                 {
-                    string text = raw.Split('#')[0].Trim();
-                    if (text.Length == 0)
+                    string[] f = Fields.Split(raw);
+                    if (f.Length == 0)
                     {
                         continue;
                     }
-                    string[] f = Regex.Matches(text, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
                     switch (f[0])
                     {
                         case "units":

@@ -142,8 +142,8 @@ namespace NavisworksHost
             ModelItem item = null;
             foreach (string line in File.ReadAllLines(fileName))
             {
-                List<string> f = Split(line);
-                if (f.Count == 0)
+                string[] f = Fields.Split(line);
+                if (f.Length == 0)
                 {
                     continue;
                 }
@@ -178,12 +178,12 @@ namespace NavisworksHost
                     case "item":
                         int depth = int.Parse(f[1]);
                         path.RemoveRange(depth, path.Count - depth);
-                        item = path[depth - 1].AddChild(new ModelItem(f[2], f[3], f.Count > 4 ? f[4] : f[3]));
+                        item = path[depth - 1].AddChild(new ModelItem(f[2], f[3], f.Length > 4 ? f[4] : f[3]));
                         path.Add(item);
                         break;
                     case "frag":
                         double[] localToWorld = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-                        for (int i = 0; i < 3 && f.Count > 2 + i; ++i)
+                        for (int i = 0; i < 3 && f.Length > 2 + i; ++i)
                         {
                             localToWorld[12 + i] = Number(f[2 + i]);
                         }
@@ -203,7 +203,7 @@ namespace NavisworksHost
                         break;
                     case "color":
                         item.GeometryColor = new Color(Number(f[1]), Number(f[2]), Number(f[3]));
-                        item.GeometryTransparency = f.Count > 4 ? Number(f[4]) : 0;
+                        item.GeometryTransparency = f.Length > 4 ? Number(f[4]) : 0;
                         break;
                     case "hidden":
                         item.IsHidden = true;
@@ -231,7 +231,7 @@ namespace NavisworksHost
             throw new InvalidDataException("unknown property type '" + type + "'");
         }
 
-        private static PrimitiveVertex Vertex(List<string> f, int start)
+        private static PrimitiveVertex Vertex(string[] f, int start)
         {
             return new PrimitiveVertex(Number(f[start]), Number(f[start + 1]), Number(f[start + 2]));
         }
@@ -239,42 +239,6 @@ namespace NavisworksHost
         private static double Number(string text)
         {
             return double.Parse(text, CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>
-        /// Splits a line into whitespace-separated fields; "..." keeps spaces, '#' ends the line.
-        /// </summary>
-        private static List<string> Split(string line)
-        {
-            List<string> fields = new List<string>();
-            int i = 0;
-            while (i < line.Length)
-            {
-                if (char.IsWhiteSpace(line[i]))
-                {
-                    ++i;
-                }
-                else if (line[i] == '#')
-                {
-                    break;
-                }
-                else if (line[i] == '"')
-                {
-                    int end = line.IndexOf('"', i + 1);
-                    fields.Add(line.Substring(i + 1, end - i - 1));
-                    i = end + 1;
-                }
-                else
-                {
-                    int start = i;
-                    while (i < line.Length && !char.IsWhiteSpace(line[i]))
-                    {
-                        ++i;
-                    }
-                    fields.Add(line.Substring(start, i - start));
-                }
-            }
-            return fields;
         }
     }
 }

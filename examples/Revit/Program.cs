@@ -46,7 +46,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
@@ -201,12 +200,11 @@ namespace RevitHost
 
             foreach (string raw in File.ReadAllLines(path))
             {
-                string line = raw.Split('#')[0].Trim();
-                if (line.Length == 0)
+                string[] f = Fields.Split(raw);
+                if (f.Length == 0)
                 {
                     continue;
                 }
-                string[] f = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
                 switch (f[0])
                 {
                     case "document":
@@ -308,7 +306,7 @@ namespace RevitHost
                         links.Add(() => host.Add(new RevitLinkInstance(documents[fields[1]], new Transform { Origin = xyz(fields, 2) })));
                         break;
                     default:
-                        throw new FormatException("unknown statement: " + line);
+                        throw new FormatException("unknown statement: " + raw);
                 }
             }
             links.ForEach(a => a());

@@ -16,7 +16,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace Viewer
 {
@@ -406,15 +405,10 @@ namespace Viewer
             List<string[]> edits = new List<string[]>();
             foreach (string raw in File.ReadAllLines(path))
             {
-                string text = raw.Split('#')[0].Trim();
-                if (text.Length > 0)
+                string[] f = Fields.Split(raw);
+                if (f.Length > 0)
                 {
-                    List<string> fields = new List<string>();
-                    foreach (Match m in Regex.Matches(text, "\"([^\"]*)\"|(\\S+)"))
-                    {
-                        fields.Add(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
-                    }
-                    edits.Add(fields.ToArray());
+                    edits.Add(f);
                 }
             }
             edits.Add(new[] { "InvokeBacksync" });
