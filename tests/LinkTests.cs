@@ -88,6 +88,20 @@ namespace Fuzor.Tests
         }
 
         [Fact]
+        public void CloseSendsACommandWhoseTaskFinishesWhileItWaits()
+        {
+            using (ViewerSocket viewer = new ViewerSocket())
+            {
+                FuzorCommunicator link = Connect();
+                // No frame is queued while the task runs: Close must not send an empty batch, whose
+                // zero-byte send would read as a closed link and drop the command.
+                new TestCommand("LATE", 0, w => { }) { mAsyncTask = Task.Delay(300) }.Send();
+                Disconnect(link, viewer);
+                Assert.Equal(new[] { "LATE" }, Enumerable.Range(0, viewer.Count).Select(i => Header(viewer.Frame(i))));
+            }
+        }
+
+        [Fact]
         public void SelectionTreeAndMeshesCarryTheSameDocumentScopedObjectIds()
         {
             TestModel.Site();

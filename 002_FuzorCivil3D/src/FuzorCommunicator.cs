@@ -510,15 +510,19 @@ namespace Fuzor_Civil3D
                             using (BinaryWriter dataWriter = new BinaryWriter(dataStream))
                             {
                                 // Same 10 MiB batching as Update. A batch may be empty when only
-                                // commands are still pending.
+                                // commands are still pending; it is not sent, as SendCallback takes
+                                // a send of 0 bytes for a closed link.
                                 while (mPendingSendingPackets.Count > 0 && dataStream.Length < 10 * 1024 * 1024)
                                 {
                                     var packet = mPendingSendingPackets.Dequeue();
                                     dataWriter.Write(packet.mData);
                                 }
                                 SendingPacket packet2 = new SendingPacket(mSocket, dataStream.ToArray(), false);
-                                mSendingState = SendingState.WaitingForSend;
-                                mSocket.BeginSend(packet2.mData, 0, packet2.mData.Length, SocketFlags.None, new AsyncCallback(SendCallback), packet2);
+                                if (packet2.mData.Length > 0)
+                                {
+                                    mSendingState = SendingState.WaitingForSend;
+                                    mSocket.BeginSend(packet2.mData, 0, packet2.mData.Length, SocketFlags.None, new AsyncCallback(SendCallback), packet2);
+                                }
                             }
                             // Finishes only when no commands are waiting and this batch took the
                             // last frame. That batch is still in flight and is awaited below.
