@@ -102,6 +102,31 @@ namespace Fuzor.Tests
         }
 
         [Fact]
+        public void AnEmptyMessageFromTheViewerIsDeliveredAndTheLinkStays()
+        {
+            using (ViewerSocket viewer = new ViewerSocket())
+            {
+                FuzorCommunicator link = Connect();
+                List<byte[]> received = new List<byte[]>();
+                Action<byte[]> handler = FuzorCommunicator.ReceiveHandler;
+                FuzorCommunicator.ReceiveHandler = received.Add;
+                try
+                {
+                    // A frame whose prefix is 4 (no body), then one with a body of one byte.
+                    viewer.Write(new byte[] { 4, 0, 0, 0, 5, 0, 0, 0, 7 });
+                    Pump(() => received.Count == 2 || link.mConnectState != ConnectState.Connected);
+                    Assert.Equal(ConnectState.Connected, link.mConnectState);
+                    Assert.Equal(new[] { 0, 1 }, received.Select(p => p.Length));
+                }
+                finally
+                {
+                    FuzorCommunicator.ReceiveHandler = handler;
+                }
+                Disconnect(link, viewer);
+            }
+        }
+
+        [Fact]
         public void SelectionTreeAndMeshesCarryTheSameDocumentScopedObjectIds()
         {
             TestModel.Site();
@@ -307,6 +332,15 @@ namespace Fuzor.Tests
             {
                 return mFrames[index];
             }
+        }
+
+        /// <summary>
+        /// Sends bytes to the plug-in once it has connected.
+        /// </summary>
+        public void Write(byte[] bytes)
+        {
+            SpinWait.SpinUntil(() => mClient != null, 20000);
+            mClient.GetStream().Write(bytes, 0, bytes.Length);
         }
 
         /// <summary>

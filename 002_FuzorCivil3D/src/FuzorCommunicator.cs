@@ -705,6 +705,17 @@ namespace Fuzor_Civil3D
                         }
                         mReceiveState = ReceiveState.WaitingForData;
                         packet.AllocData(dataSize);
+                        // An empty body is complete now: a read of 0 bytes would end with 0, which
+                        // ReceiveDataCallback takes for the peer closing.
+                        if (dataSize == 0)
+                        {
+                            lock (mPendingReceivePacketsMutex)
+                            {
+                                mPendingReceivePackets.Enqueue(packet);
+                                mReceiveState = ReceiveState.None;
+                            }
+                            return;
+                        }
                         // Reads at most the current buffer; ReceiveDataCallback grows it as
                         // needed.
                         packet.mSocket.BeginReceive(packet.mData, 0, packet.mData.Length, SocketFlags.None, new AsyncCallback(ReceiveDataCallback), packet);
