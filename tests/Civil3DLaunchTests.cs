@@ -194,6 +194,17 @@ namespace Fuzor.Tests
         }
 
         [Fact]
+        public void ALightGoesOutWithItsIntensityScaledByItsMethod()
+        {
+            Fuzor_Civil3D.LightManager lights = new Fuzor_Civil3D.LightManager();
+            lights.AddEntry(new Light { PhysicalIntensity = 100, PhysicalIntensityMethod = PhysicalIntensityMethod.PeakIntensity }, Matrix3d.Identity);
+            lights.AddEntry(new Light { PhysicalIntensity = 100, PhysicalIntensityMethod = PhysicalIntensityMethod.Illuminance, IlluminanceDistance = 2 }, Matrix3d.Identity);
+            lights.AddEntry(new Light { PhysicalIntensity = 100, PhysicalIntensityMethod = PhysicalIntensityMethod.Flux }, Matrix3d.Identity);
+            IDictionary collected = (IDictionary)typeof(Fuzor_Civil3D.LightManager).GetField("m_LightData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lights);
+            Assert.Equal(new[] { (float)(100 * Math.PI), (float)(400 * Math.PI), 100f }, collected.Values.Cast<ExportLightData>().Select(l => l.m_fIntensity));
+        }
+
+        [Fact]
         public void SurveyUnitsAndMicronsHaveTheirFactors()
         {
             try

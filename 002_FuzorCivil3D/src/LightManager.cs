@@ -65,8 +65,8 @@ namespace Fuzor_Civil3D
             objItem.m_cFilterRed = a_Light.LightColor.Red;
             objItem.m_cFilterGreen = a_Light.LightColor.Green;
             objItem.m_cFilterBlue = a_Light.LightColor.Blue;
-            // num1 is scaled by method, for example Illuminance at 2 m gives a factor of 4π, but
-            // the value sent below comes from PhysicalIntensity.
+            // num1 is scaled by method, for example Illuminance at 2 m gives a factor of 4π, and is
+            // the intensity sent.
             double num1 = a_Light.PhysicalIntensity;
 
             switch (a_Light.PhysicalIntensityMethod)
@@ -85,7 +85,7 @@ namespace Fuzor_Civil3D
 
             }
 
-            objItem.m_fIntensity = (float)a_Light.PhysicalIntensity;
+            objItem.m_fIntensity = (float)num1;
             objItem.m_fColor = (float)a_Light.LampColorTemp;
 
             if(a_Light.WebFile != null)
