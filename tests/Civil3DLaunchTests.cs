@@ -67,6 +67,11 @@ namespace Fuzor.Tests
             Assert.Equal(new[] { "FuzorAddInRibbon" }, TypeCommand("FuzorAddInRibbon"));
             Assert.Equal(new[] { "Fuzor Plugin" }, ComponentManager.Ribbon.Tabs.Select(t => t.Id));
             Assert.Equal(new[] { "Unknown command \"FUZOR\"" }, TypeCommand("FUZOR"));
+
+            // Loaded by hand once the ribbon is there, the add-in builds its tab at once.
+            ComponentManager.CreateRibbon();
+            new FuzorPluginFromToolbox().Initialize();
+            Assert.Equal(new[] { "Fuzor Plugin" }, ComponentManager.Ribbon.Tabs.Select(t => t.Id));
         }
 
         [Fact]

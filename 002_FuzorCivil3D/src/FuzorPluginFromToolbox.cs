@@ -21,10 +21,14 @@ namespace Fuzor_Civil3D
         public void Initialize()
         {
             // If the ribbon is not ready yet, building waits for the first ItemInitialized event
-            // that sees a ribbon.
+            // that sees a ribbon; if it is, the tab is built now.
             if (ComponentManager.Ribbon == null)
             {
                 ComponentManager.ItemInitialized += new EventHandler<Autodesk.Windows.RibbonItemEventArgs>(ComponentManager_ItemInitialized);
+            }
+            else
+            {
+                cr();
             }
             // A workspace switch can rebuild the ribbon, so cr runs again whenever WSCURRENT
             // changes.
