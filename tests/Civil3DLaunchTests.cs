@@ -68,10 +68,13 @@ namespace Fuzor.Tests
             Assert.Equal(new[] { "Fuzor Plugin" }, ComponentManager.Ribbon.Tabs.Select(t => t.Id));
             Assert.Equal(new[] { "Unknown command \"FUZOR\"" }, TypeCommand("FUZOR"));
 
-            // Loaded by hand once the ribbon is there, the add-in builds its tab at once.
+            // Loaded by hand once the ribbon is there, the add-in builds its tab at once; a handler
+            // bound to a command queues it when the ribbon passes it the clicked button.
             ComponentManager.CreateRibbon();
             new FuzorPluginFromToolbox().Initialize();
             Assert.Equal(new[] { "Fuzor Plugin" }, ComponentManager.Ribbon.Tabs.Select(t => t.Id));
+            new CommandHandler("FuzorAddInRibbon").Execute(new RibbonButton());
+            Assert.Equal(new[] { "FuzorAddInRibbon" }, AcApplication.RunPendingCommands());
         }
 
         [Fact]

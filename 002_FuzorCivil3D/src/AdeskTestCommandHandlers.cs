@@ -6,8 +6,8 @@ using Autodesk.Windows;
 namespace Fuzor_Civil3D 
 {
     /// <summary>
-    /// Ribbon command bound to one fixed command name; it acts only when invoked with a
-    /// customization ribbon button as the parameter.
+    /// Ribbon command bound to one fixed command name; it acts only when invoked with the clicked
+    /// ribbon button as the parameter.
     /// </summary>
     public class CommandHandler : ICommand
     {
@@ -28,7 +28,7 @@ namespace Fuzor_Civil3D
         public void Execute(object parameter)
         {
             // Any other parameter, including null, makes Execute a no-op.
-            if (parameter is Autodesk.AutoCAD.Customization.RibbonButton)
+            if (parameter is RibbonButton)
             {
                 // Send the command to the AutoCAD command line.
                 var command = _commandName;
