@@ -234,6 +234,9 @@ namespace Fuzor.Tests
                     BinaryReader reader = new BinaryReader(new MemoryStream(stream.ToArray()));
                     Assert.Equal(new[] { 3.048f, 1.524f, -6.096f }, new[] { reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle() });
                 }
+                // An area takes the factor squared and a volume cubed: 100 ft² is 9.290 m², 1000 ft³
+                // is 28.317 m³.
+                Assert.Equal(new[] { "9.290m²", "28.317m³" }, new[] { FuzorMath.GetAreaString(100), FuzorMath.GetVolumeString(1000) });
             }
             finally
             {

@@ -438,7 +438,7 @@ namespace Fuzor_Civil3D
 
         public static string GetAreaString(double length) {
             string str;
-            double val = length * DOCUNIT2METER;
+            double val = length * DOCUNIT2METER * DOCUNIT2METER;
 
             switch (userPrefLinearUnits) {
                 case LinearUnits.Kilometers:
@@ -500,7 +500,7 @@ namespace Fuzor_Civil3D
 
         public static string GetVolumeString(double length) {
             string str;
-            double val = length * DOCUNIT2METER;
+            double val = length * DOCUNIT2METER * DOCUNIT2METER * DOCUNIT2METER;
 
             switch (userPrefLinearUnits) {
                 case LinearUnits.Kilometers:
