@@ -308,6 +308,7 @@ namespace Fuzor.Tests
             Assert.Equal(Result.Succeeded, qr.Click(uiApp));
             Assert.Empty(markers());
 
+            // The second run places with the family that the first loaded.
             UIDocument.PlacementPoints.Enqueue(new XYZ(5, 2, 0));
             UIDocument.PlacementPoints.Enqueue(new XYZ(15, 2, 0));
             Assert.Equal(Result.Succeeded, qr.Click(uiApp));

@@ -399,7 +399,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// A family file here is a text file: its first line names the family's category, each
-        /// further line an instance text parameter of the type.
+        /// further line an instance text parameter of the type. A type already in the document is
+        /// not loaded again: false, as the host gives.
         /// </summary>
         public bool LoadFamily(string path, out Family family)
         {
@@ -411,7 +412,7 @@ namespace Autodesk.Revit.DB
         public bool LoadFamilySymbol(string path, string symbolName, out FamilySymbol symbol)
         {
             symbol = null;
-            if (!File.Exists(path))
+            if (!File.Exists(path) || m_Elements.OfType<FamilySymbol>().Any(s => s.Family.Name == Path.GetFileNameWithoutExtension(path) && s.Name == symbolName))
             {
                 return false;
             }

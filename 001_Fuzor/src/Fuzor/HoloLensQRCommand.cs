@@ -8,6 +8,7 @@ using Autodesk.Revit.DB.Events;
 using System.Windows;
 using Fuzor.Properties;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Fuzor
 {
@@ -32,7 +33,10 @@ namespace Fuzor
                 transLoadFamily.Start();
                 string strAppDataLocalDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(HoloLensQRCommand).Assembly.Location), "FuzorQR.rfa");
                 FamilySymbol qrSymbol = null;
-                if (doc.LoadFamilySymbol(strAppDataLocalDirectory, "FuzorQR", out qrSymbol))
+                // The host does not load a family the project already has (an earlier run loaded
+                // it): its type is then found in the project.
+                if (doc.LoadFamilySymbol(strAppDataLocalDirectory, "FuzorQR", out qrSymbol) ||
+                    (qrSymbol = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().FirstOrDefault(s => s.Family.Name == "FuzorQR" && s.Name == "FuzorQR")) != null)
                 {
                     transLoadFamily.Commit();
 
@@ -72,8 +76,8 @@ namespace Fuzor
                 }   
                 else
                 {
-                    // Commits even when loading fails; nothing is placed and the command still
-                    // reports success.
+                    // Commits even when the family is neither loaded nor found; nothing is placed
+                    // and the command still reports success.
                     transLoadFamily.Commit();
                 }
                 return Result.Succeeded;
