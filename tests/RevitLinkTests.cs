@@ -369,6 +369,34 @@ namespace Fuzor.Tests
         }
 
         [Fact]
+        public void ACurtainWallIsSentWithEachOfItsPanelsOnceInEveryPass()
+        {
+            Document tower = new Document("Tower.rvt", "Tower.rvt");
+            Wall wall = tower.Add(new Wall(tower.Add(new WallType("Storefront", WallKind.Curtain))));
+            FamilySymbol glazed = tower.Add(new FamilySymbol(tower.Add(new Family("Glazed", new Category(BuiltInCategory.OST_CurtainWallPanels, "Curtain Panels"))), "Glazed"));
+            glazed.Geometry.Add(Solid.Box(XYZ.Zero, new XYZ(1, 1, 1), ElementId.InvalidElementId));
+            tower.Add(new FamilyInstance(glazed, Transform.Identity) { Host = wall });
+            tower.Add(new View3D("{3D}", new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY)));
+            UIApplication uiApp = new UIApplication(new RevitApplication());
+            uiApp.Application.OpenDocument(tower);
+            Command command = Session(uiApp);
+            try
+            {
+                Func<int> indices = () => Pending().OfType<FuzorMeshUpdateTask>().Single(t => t.mObjectId == Key(wall)).m_pMeshTuple.m_Indices.Count;
+                // The wall's mesh is its panel's box, 12 triangles, in the first pass and the next.
+                Call(command, "RunSync");
+                Assert.Equal(36, indices());
+                Call(command, "OnDocumentChange", null, Change(tower, null, null, wall));
+                command.SyncChanges();
+                Assert.Equal(36, indices());
+            }
+            finally
+            {
+                EndSession();
+            }
+        }
+
+        [Fact]
         public void LinkFileDialogWritesItsChoicesUnderTheDocumentNameAndTheSyncReadsThem()
         {
             Document house = RevitHost.Program.Load(House);

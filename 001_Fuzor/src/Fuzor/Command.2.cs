@@ -261,6 +261,7 @@ namespace Fuzor
                     m_pProgressForm.UpdateProgress("Collecting elements", 0);
                     m_pSyncView = Get3DView(pActiveDoc);
                     m_TempCollectionList.Clear();
+                    m_HostTypeMap.Clear();
                     Queue<UInt64> pDeletedObjectQueue = new Queue<UInt64>();
                     foreach (Document pDoc in m_uiapp.Application.Documents)
                     {

@@ -1289,8 +1289,8 @@ namespace Fuzor
             }
             else
             {
-              // Any other state is a host key. The element is queued under that host again, then
-              // falls through to the classification below.
+              // Any other state is a host key. The element is queued under that host again, in the
+              // queues each pass makes anew.
               ulong ullHostId = (ulong)m_CollectionHash[pElementInfo.m_ullFinalElementId];
               if (m_HostTypeMap.ContainsKey(ullHostId))
               {
@@ -1302,6 +1302,7 @@ namespace Fuzor
                 pHostTypeQueue.Enqueue(pElementInfo);
                 m_HostTypeMap.Add(ullHostId, pHostTypeQueue);
               }
+              continue;
             }
           }
           Category pElementCategory = modelElem.Category;
