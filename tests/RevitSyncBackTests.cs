@@ -199,6 +199,26 @@ namespace Fuzor.Tests
         }
 
         [Fact]
+        public void LightAdjustmentSetsEachAdvancedLossFactorAndReportsATypeItCannotSetUp()
+        {
+            FamilySymbol original = m_pLight.Symbol;
+            int types = new FilteredElementCollector(m_pDoc).OfClass(typeof(FamilySymbol)).Count();
+            // The host refuses the loss factor once the type is duplicated: nothing is kept.
+            Assert.Equal("Invalid Light Type, this lighting fixture does not have completed lighting information",
+                new LightingSyncBackEntry { m_dwElementId = (uint)m_pLight.Id.IntegerValue, m_fColorTemperature = 3000, m_fIntensity = 800, m_fLossFactor = 1.5f }.Execute());
+            Assert.Same(original, m_pLight.Symbol);
+            Assert.Equal(types, new FilteredElementCollector(m_pDoc).OfClass(typeof(FamilySymbol)).Count());
+
+            // Two adjustments that differ only in an advanced loss factor each get a type of their own.
+            LightType.SetLight(original, new LightType(new CustomInitialColor(3000), new InitialFluxIntensity(800), new AdvancedLossFactor(1, 1, 1, 1, 1, 1, 1)));
+            foreach (float ballast in new[] { 0.9f, 0.8f })
+            {
+                Assert.Null(new LightingSyncBackEntry { m_dwElementId = (uint)m_pLight.Id.IntegerValue, m_fColorTemperature = 3000, m_fIntensity = 800, m_fBallastLossFactor = ballast }.Execute());
+                Assert.Equal(ballast, ((AdvancedLossFactor)LightType.GetLightTypeFromInstance(m_pDoc, m_pLight.Id).GetLossFactor()).BallastLossFactor, 6);
+            }
+        }
+
+        [Fact]
         public void FamilyPlacementPutsTheInstanceOnTheWallAndAnnotatesOneItCannotPlace()
         {
             string output = SyncBack(Placement(m_pSign.Id.IntegerValue, 77), Placement(9999, 78));

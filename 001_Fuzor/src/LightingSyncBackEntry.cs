@@ -199,15 +199,20 @@ public class LightingSyncBackEntry : SyncBackEntry
                     }
 
                     // The casts truncate, so 3000.7 K gives "3000 K". Advanced loss factors are
-                    // not part of the name, so entries that differ only in those produce the same
-                    // name.
+                    // named too, in the order the duplicate gets them below, so entries that
+                    // differ only in those do not share a type.
                     newSymbolName = newSymbolName +" - Fuzor - " + ((int)m_fColorTemperature).ToString() + " K - " + ((int)m_fIntensity).ToString() + "lm" + " - " + m_fLossFactor;
+                    if (advancedloss != null)
+                    {
+                        newSymbolName = newSymbolName + " (" + string.Join(", ", m_fBallastLossFactor, m_fLumenLossFactor, m_fTiltLossFactor, m_fDirtLossFactor, m_fSurfaceLossFactor, m_fTemperatureLossFactor, m_fVoltageLossFactor) + ")";
+                    }
 
+                    Autodesk.Revit.DB.FamilySymbol pDupLightSymbol = null;
                     try
                     {
                         // The existing type is left as it is. Only the duplicate gets the new
                         // values, and the instance is moved to it last.
-                        Autodesk.Revit.DB.FamilySymbol pDupLightSymbol = ele.Symbol.Duplicate(newSymbolName) as Autodesk.Revit.DB.FamilySymbol;
+                        pDupLightSymbol = ele.Symbol.Duplicate(newSymbolName) as Autodesk.Revit.DB.FamilySymbol;
                         lt = LightType.GetLightType(Fuzor.SyncBackManager.Get().GetActiveDocument(), pDupLightSymbol.Id);
                         lt.SetInitialColor(new CustomInitialColor(m_fColorTemperature));
 
@@ -255,12 +260,12 @@ public class LightingSyncBackEntry : SyncBackEntry
                     {
                         // If duplication fails, for example because a type with this name already
                         // exists, the instance is moved to the type of that name in the same
-                        // family.
+                        // family. A duplicate that could not be set up is not taken.
                         bool bNewTypeFound = false;
 
                         foreach (var symbol in ele.Symbol.Family.Symbols)
                         {
-                            if (((Autodesk.Revit.DB.FamilySymbol)symbol).Name == newSymbolName)
+                            if (pDupLightSymbol == null && ((Autodesk.Revit.DB.FamilySymbol)symbol).Name == newSymbolName)
                             {
                                 ele.ChangeTypeId(((Autodesk.Revit.DB.FamilySymbol)symbol).Id);
                                 bNewTypeFound = true;

@@ -131,7 +131,17 @@ namespace Autodesk.Revit.DB.Lighting
     public class LossFactor { }
     public class BasicLossFactor : LossFactor
     {
-        public BasicLossFactor(double lossFactor) { LossFactor = lossFactor; }
+        /// <summary>
+        /// The host takes a loss factor from 0 to 1; it refuses another.
+        /// </summary>
+        public BasicLossFactor(double lossFactor)
+        {
+            if (lossFactor < 0 || lossFactor > 1)
+            {
+                throw new ArgumentOutOfRangeException(nameof(lossFactor), "The loss factor must be from 0 to 1");
+            }
+            LossFactor = lossFactor;
+        }
         public double LossFactor { get; }
     }
     public class AdvancedLossFactor : LossFactor
