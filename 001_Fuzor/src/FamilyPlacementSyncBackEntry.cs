@@ -276,6 +276,11 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
         {
         }
         pFamilyInstance = null;
+        // The deletion is committed on its own, so a copy that fails below cannot bring the
+        // rejected instance back.
+        pTrans.Commit();
+        pTrans = new Transaction(Fuzor.SyncBackManager.Get().GetActiveDocument(), "Place Family");
+        pTrans.Start();
 
         // The nearest instance of the same symbol is copied and offset so that its origin lands on
         // the target. The copy keeps the source's orientation, which is why rotation is skipped
@@ -338,7 +343,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
         }
         else
         {
-            // With nothing to copy, this commits only the deletion of the first attempt.
+            // With nothing to copy, this ends the copy's empty transaction.
             pTrans.Commit();
         }
 
@@ -354,6 +359,10 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
         {
         }
         pFamilyInstance = null;
+        // As above, the deletion is committed before the face placement, which may roll back.
+        pTrans.Commit();
+        pTrans = new Transaction(Fuzor.SyncBackManager.Get().GetActiveDocument(), "Place Family");
+        pTrans.Start();
 
 
         ///// FACE PLACEMENT ////
