@@ -229,7 +229,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             {
                 // The symbol's phase is preferred, otherwise the existing phase is used. A failure
                 // to set the phase does not stop the placement.
-                if(pSymb.CreatedPhaseId != null)
+                if(pSymb.CreatedPhaseId != null && pSymb.CreatedPhaseId != ElementId.InvalidElementId)
                 {
                     pFamilyInstance.CreatedPhaseId = pSymb.CreatedPhaseId;
                 }
@@ -417,7 +417,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             {
                 try
                 {
-                    if (pSymb.CreatedPhaseId != null)
+                    if (pSymb.CreatedPhaseId != null && pSymb.CreatedPhaseId != ElementId.InvalidElementId)
                     {
                         pFamilyInstance.CreatedPhaseId = pSymb.CreatedPhaseId;
                     }
@@ -468,7 +468,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
                 {
                     try
                     {
-                        if (pSymb.CreatedPhaseId != null)
+                        if (pSymb.CreatedPhaseId != null && pSymb.CreatedPhaseId != ElementId.InvalidElementId)
                         {
                             pFamilyInstance.CreatedPhaseId = pSymb.CreatedPhaseId;
                         }
