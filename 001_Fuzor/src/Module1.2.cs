@@ -41,10 +41,9 @@ internal partial class Module1
                     faceInfo.m_bHasColor = pPointCloudInstance.HasColor();
                     if (pointCount >= 989999)
                     {
-                        testPoints = null;
-                        // The nested call gets null points, so a box still this full once depth
-                        // passes 10 exports nothing.
-                        ExtractPointCloudPoints (testBounds, pPointCloudInstance, pointCount, depth + 1, ref faceInfo, ref curBBox, null, ref mTransform, a_pTreeNode, pMeshTuple);
+                        // The nested call gets the box's points, so a box still this full once
+                        // depth passes 10 exports those it read.
+                        ExtractPointCloudPoints (testBounds, pPointCloudInstance, pointCount, depth + 1, ref faceInfo, ref curBBox, testPoints, ref mTransform, a_pTreeNode, pMeshTuple);
                     }
                     else
                         Fuzor.MeshData.PointCloudExtractPointsHelper(ref faceInfo, ref curBBox, testPoints, ref mTransform, a_pTreeNode, pMeshTuple);

@@ -67,7 +67,10 @@ internal partial class Module1
       }
       else
       {
-        string szFileName = binaryReader.ReadString();
+        string szFileName;
+        // Closed once read, so a short or broken file, or a failure below, leaves it unlocked.
+        using (fileStream)
+          szFileName = binaryReader.ReadString();
         // A remembered file that no longer exists gives null and is not registered.
         if (!File.Exists(szFileName))
         {

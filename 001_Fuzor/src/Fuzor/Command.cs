@@ -2063,7 +2063,7 @@ namespace Fuzor
               {
                 pFuzorTask.m_szInitialPhaseFilterName = string.Copy(view.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER).AsValueString());
               }
-              if ((view.get_Parameter(BuiltInParameter.VIEW_PHASE) != null) && (view.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER).AsValueString() != null))
+              if ((view.get_Parameter(BuiltInParameter.VIEW_PHASE) != null) && (view.get_Parameter(BuiltInParameter.VIEW_PHASE).AsValueString() != null))
               {
                 pFuzorTask.m_szInitialPhaseName = string.Copy(view.get_Parameter(BuiltInParameter.VIEW_PHASE).AsValueString());
               }

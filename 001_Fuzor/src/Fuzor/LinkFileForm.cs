@@ -289,6 +289,7 @@ namespace Fuzor
                     // Opened with view-override changes disabled.
                     LinkFileForm lf = new LinkFileForm(uiApp, false);
                     lf.ShowDialog();
+                    lf.Dispose();
                 }
                 else
                 {
