@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using Autodesk.Navisworks.Api;
 using Fuzor_Navisworks;
+using VelneTo;
 using Xunit;
 
 namespace Fuzor.Tests
@@ -39,6 +42,28 @@ namespace Fuzor.Tests
             // The floor's parameters hold its user tab: file, item, class and the tab's property, and more.
             Assert.Contains(lines, l => l.StartsWith("SHADOWCACHEMESH") && l.Contains("vertices=4 triangles=2"));
             Assert.Equal("SAVEREADY id=0 final=true", lines.Last(l => l.StartsWith("SAVEREADY")));
+        }
+
+        [Fact]
+        public void MaterialTabPropertiesSetTheMaterial()
+        {
+            // A generic material: a bump amount, an image fade, then a glossiness that carries no fade.
+            ModelItem root = new ModelItem("Rough.nwc", "LcOaPartition", "File");
+            PropertyCategory tab = new PropertyCategory("LcOaProteinMaterialAttribute", "Autodesk Material");
+            tab.Properties.Add(new DataProperty("generic_bump_amount", "Bump", VariantData.FromDouble(0.5)));
+            tab.Properties.Add(new DataProperty("generic_diffuse_image_fade", "Fade", VariantData.FromDouble(0.3)));
+            tab.Properties.Add(new DataProperty("generic_glossiness", "Glossiness", VariantData.FromDouble(0.4)));
+            TestModel.Item(root, "Slab", TestModel.Slab(), 0, "Rough", 0.5, 0.4, 0.3).PropertyCategories.Add(tab);
+            Document document = new Document();
+            document.Models.Add(new Model("Rough.nwc", root));
+            Application.SetMainDocument(document);
+            using (DocumentTree tree = new DocumentTree(null, false))
+            {
+                FuzorMaterialCommand material = new FuzorMaterialCommand(tree.GetRoot().m_Children[0].m_Children[0]);
+                double Field(string name) => (double)typeof(FuzorMaterialCommand).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(material);
+                // The bump amount is scaled by 10.
+                Assert.Equal(5, Field("mBumpScale"), 6);
+            }
         }
     }
 }

@@ -775,7 +775,7 @@ namespace Fuzor_Navisworks
 					if( name.Contains( "generic_bump_amount" ) || name.Contains( "hardwood_imperfections_amount" ) )
 					{
 						info.mBumpScale = floatValue;
-						info.mBumpScale += 10;
+						info.mBumpScale *= 10;
 					}
 					else if( name.Contains( "solidglass_bump_amount" ) || name.Contains( "concrete_bump_amount" ) || name.Contains( "ceramic_pattern_amount" )
 						|| name.Contains( "masonrycmu_pattern_height" ) || name.Contains( "metal_pattern_height" ) || name.Contains( "plasticvinyl_pattern_amount" )
