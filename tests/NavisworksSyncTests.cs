@@ -61,8 +61,9 @@ namespace Fuzor.Tests
             {
                 FuzorMaterialCommand material = new FuzorMaterialCommand(tree.GetRoot().m_Children[0].m_Children[0]);
                 double Field(string name) => (double)typeof(FuzorMaterialCommand).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(material);
-                // The bump amount is scaled by 10.
+                // The bump amount is scaled by 10, and the fade holds after the later property.
                 Assert.Equal(5, Field("mBumpScale"), 6);
+                Assert.Equal(0.3, Field("mDiffuseUsagePercent"), 6);
             }
         }
     }

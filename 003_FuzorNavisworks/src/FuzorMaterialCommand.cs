@@ -191,6 +191,8 @@ namespace Fuzor_Navisworks
 				bool[] hasScaleUV = new bool[4];
 				double[] scaleUV = new double[4];
 
+				// Without a fade or tint property the whole diffuse is used.
+				mDiffuseUsagePercent = 1;
 				foreach( var revitProperty in protienCategory.Properties )
 				{
 					TotalPropertyInfo propertyInfo = ApplyProperty( revitProperty );
@@ -1297,12 +1299,9 @@ namespace Fuzor_Navisworks
 				mShininess2 = info.mShininess2;
 			if( info.mHasSmoothness )
 				mSmoothness = info.mSmoothness;
-			// Every property that carries no fade value resets this to 1. Only a fade property
-			// that comes last in the category survives.
+			// A fade or tint property sets this; a later property that carries none keeps it.
 			if( info.mHasDiffuseUsagePercent )
 				mDiffuseUsagePercent = info.mDiffuseUsagePercent;
-			else
-				mDiffuseUsagePercent = 1;
 			if( info.mHasBumpScale )
 				mBumpScale = info.mBumpScale;
 			if( info.mHasMetalCutoutType )
