@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Autodesk.Navisworks.Api;
 using Fuzor_Navisworks;
 using VelneTo;
@@ -67,6 +68,27 @@ namespace Fuzor.Tests
             Assert.Equal("0$9GJWJuaHqveC0mNeB3C1", IfcGuid.IfcGuid.ToIfcGuid(new Guid("3f2504e0-4f89-11d3-9a0c-0305e82c3301")));
             Assert.Equal("0000000000000000000001", IfcGuid.IfcGuid.ToIfcGuid(new Guid("00000000-0000-0000-0000-000000000001")));
             Assert.Equal("3$$$$$$$$$$$$$$$$$$$$$", IfcGuid.IfcGuid.ToIfcGuid(new Guid("ffffffff-ffff-ffff-ffff-ffffffffffff")));
+        }
+
+        [Fact]
+        public void TangentsSwapAxesWithinTheZeroToOneRange()
+        {
+            // Components mapped into 0..1, written as (x, z, -y, w): y = 0.4 stands for -0.2, so -y is 0.6.
+            byte[] expected = { 51, 204, 153, 255 };
+            Assert.Equal(expected, Bytes(new TangentU8(0.2, 0.4, 0.8, 1).SerializeTo));
+            Assert.Equal(expected, Bytes(new Fuzor_Civil3D.TangentU8(0.2, 0.4, 0.8, 1).SerializeTo));
+        }
+
+        private static byte[] Bytes(Action<BinaryWriter> write)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                using (BinaryWriter writer = new BinaryWriter(stream))
+                {
+                    write(writer);
+                }
+                return stream.ToArray();
+            }
         }
 
         private static int H(float f)

@@ -965,12 +965,13 @@ namespace Fuzor_Civil3D
 
         /// <summary>
         /// Uses the same axis swap as the vertex position, (x, z, -y), then w; each component goes
-        /// through CompressToU8 and is clamped to one byte.
+        /// through CompressToU8 and is clamped to one byte, so it is mapped into 0..1, where -y is
+        /// 1 - y.
         /// </summary>
         public void SerializeTo(BinaryWriter writer) {
             writer.Write(FuzorMath.CompressToU8(this.x));
             writer.Write(FuzorMath.CompressToU8(this.z));
-            writer.Write(FuzorMath.CompressToU8(-this.y));
+            writer.Write(FuzorMath.CompressToU8(1 - this.y));
             writer.Write(FuzorMath.CompressToU8(this.w));
         }
     }

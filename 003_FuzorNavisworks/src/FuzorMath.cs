@@ -917,13 +917,13 @@ namespace Fuzor_Navisworks
 
         /// <summary>
         /// Same axis swap as vertex normals. Each component is clamped into 0 to 1 by CompressToU8,
-        /// so inputs must already be mapped into that range.
+        /// so inputs must already be mapped into that range, where -y is 1 - y.
         /// </summary>
         public void SerializeTo(BinaryWriter writer)
         {
             writer.Write(FuzorMath.CompressToU8(x));
             writer.Write(FuzorMath.CompressToU8(z));
-            writer.Write(FuzorMath.CompressToU8(-y));
+            writer.Write(FuzorMath.CompressToU8(1 - y));
             writer.Write(FuzorMath.CompressToU8(w));
         }
     }
