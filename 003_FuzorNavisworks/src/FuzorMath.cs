@@ -122,16 +122,16 @@ namespace Fuzor_Navisworks
             //find the linear unit
             if (linearUnit != null)
             {
-                // The first match wins, and compound names come before the shorter names they end
-                // with. For example, "Feet and Inches" at index 10 is tested before "Inches" at
-                // index 12, so a stored "Feet and Inches" is not taken as Inches. Keep that order
-                // when adding names. If nothing matches, the previous preference stays.
+                // The longest name the value ends with wins, so a stored "Feet and Inches" or
+                // "MicroInches" is not taken as Inches. If nothing matches, the previous preference
+                // stays.
+                int matchLength = 0;
                 for (int i = 0; i < linearUnitNames.Length; i++)
                 {
-                    if ( linearUnit.EndsWith(linearUnitNames[i]))
+                    if ( linearUnit.EndsWith(linearUnitNames[i]) && linearUnitNames[i].Length > matchLength)
                     {
                         userPrefLinearUnits = (LinearUnits)i;
-                        break;
+                        matchLength = linearUnitNames[i].Length;
                     }
                 }
             }
