@@ -55,8 +55,12 @@ namespace Fuzor_Navisworks
 			{
 				m_FuzorSkuToLaunch = "";
 			}
+			finally
+			{
+				if (batchSyncDialog != null) batchSyncDialog.Dispose();
+			}
 
-			var fileDialog = new OpenFileDialog
+			using var fileDialog = new OpenFileDialog
             {
                 Filter = "Navis (*.nwc;*.nwf;*.nwd)|*.nwc;*.nwf;*.nwd",
                 Multiselect = true,
@@ -84,7 +88,7 @@ namespace Fuzor_Navisworks
             MessageBox.Show("Select the directory to save the cache files.",
                 caption, button);
 
-            var folder = new FolderBrowserDialog();
+            using var folder = new FolderBrowserDialog();
             if (folder.ShowDialog() == DialogResult.OK)
             {
                 SaveFileDirectory = folder.SelectedPath;
