@@ -1377,6 +1377,7 @@ namespace Fuzor_Navisworks
 			hash = FuzorMath.ContinueByteHash32( (uint)( mBaseScaleU * 255 ), hash );
 			hash = FuzorMath.ContinueByteHash32( (uint)( mBaseScaleV * 255 ), hash );
 			hash = FuzorMath.ContinueByteHash32( (uint)( mBaseRotation * 255 ), hash );
+			hash = FuzorMath.ContinueByteHash32( (uint)( mBaseInverted ? 1 : 0 ), hash );
 			hash = FuzorMath.ContinueByteHash32( (uint)( mBumpOffsetU * 255 ), hash );
 			hash = FuzorMath.ContinueByteHash32( (uint)( mBumpOffsetV * 255 ), hash );
 			hash = FuzorMath.ContinueByteHash32( (uint)( mBumpScaleU * 255 ), hash );
