@@ -74,7 +74,6 @@ internal partial class Module1
         // A remembered file that no longer exists gives null and is not registered.
         if (!File.Exists(szFileName))
         {
-          fileStream.Close();
           return null;
         }
         else
@@ -84,7 +83,6 @@ internal partial class Module1
           // "C:\Plants\".
           string str1 = szFileName.Substring(0, szFileName.LastIndexOf('\\'));
           string str2 = str1 + "\\";
-          fileStream.Close();
           return str2;
         }
       }
