@@ -128,9 +128,9 @@ namespace Fuzor_Navisworks
                     // match the plane normal (this avoids gimbal lock)
                     Rotation3D rotation;
                     // Near-vertical normals would make the cross product with Z nearly zero, so a
-                    // fixed 90 degree turn about X is used.
+                    // quarter turn about X, signed as the normal, points the Y axis out of the face.
                     if (Math.Abs(foundNormal.Z) > .99)
-                        rotation = new Rotation3D(UnitVector3D.UnitX, Math.PI / 2);
+                        rotation = new Rotation3D(UnitVector3D.UnitX, Math.Sign(foundNormal.Z) * Math.PI / 2);
                     else
                     {
                         // construct view matrix in same way a camera
