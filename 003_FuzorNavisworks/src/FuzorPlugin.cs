@@ -116,6 +116,7 @@ namespace Fuzor_Navisworks
             Document currentDocument = Application.MainDocument;
             if (currentDocument != null)
             {
+                Autodesk.Navisworks.Api.Application.Gui.Closed -= new EventHandler(Gui_Closed);
                 Autodesk.Navisworks.Api.Application.Gui.Closed += new EventHandler(Gui_Closed);
 
                 if (currentDocument.Models.Count > 0)
