@@ -62,9 +62,8 @@ namespace VelneTo
             DocumentNodeInternal* internalPtr = this.m_pInternal;
             if (internalPtr != null)
             {
-                DocumentNodeInternal* nodeInternal = internalPtr;
-                DocumentNodeInternal.DisposeCppObject(nodeInternal);
-                DocumentNodeInternal.delete((void*)nodeInternal);
+                DocumentNodeInternal.DisposeCppObject(internalPtr);
+                DocumentNodeInternal.delete((void*)internalPtr);
                 this.m_pInternal = null;
             }
             if (this.m_FragmentCache != null)
@@ -424,13 +423,11 @@ namespace VelneTo
                 DocumentNode mDN_FirstInstance = node.m_FirstInstance;
                 if (mDN_FirstInstance != null)
                 {
-                    DocumentNode mDocodeInstance = mDN_FirstInstance;
                     node.m_FirstInstance = null;
-                    DocumentNode mDN_FirstInstanceDispose = mDocodeInstance;
-                    mDN_FirstInstanceDispose.m_dwNumOtherInstances = mDN_FirstInstanceDispose.m_dwNumOtherInstances - 1;
+                    mDN_FirstInstance.m_dwNumOtherInstances = mDN_FirstInstance.m_dwNumOtherInstances - 1;
                     // This goes through the reference-counted overload, so the instance is
                     // released only if its own count reaches zero here.
-                    this.DisposeNode(mDocodeInstance);
+                    this.DisposeNode(mDN_FirstInstance);
                 }
 
                 int mChildCountIterator = 0;
@@ -462,9 +459,8 @@ namespace VelneTo
                 DocumentNodeInternal* mDn_pInternal = node.m_pInternal;
                 if (mDn_pInternal != null)
                 {
-                    DocumentNodeInternal* mDocodeInternal = mDn_pInternal;
-                    DocumentNodeInternal.DisposeCppObject(mDocodeInternal);
-                    DocumentNodeInternal.delete((void*)mDocodeInternal);
+                    DocumentNodeInternal.DisposeCppObject(mDn_pInternal);
+                    DocumentNodeInternal.delete((void*)mDn_pInternal);
                     node.m_pInternal = null;
                 }
                 List<FragmentInfo> mFragmentCache = node.m_FragmentCache;
@@ -579,9 +575,8 @@ namespace VelneTo
         internal int GetNextUniqueIdForHiddenNode()
         {
             int mTreeNodeId = this.m_NextUniqueId;
-            int mUnusedNodeID = mTreeNodeId;
             this.m_NextUniqueId = mTreeNodeId + 1;
-            return mUnusedNodeID;
+            return mTreeNodeId;
         }
 
         /// <summary>
@@ -592,9 +587,8 @@ namespace VelneTo
         {
             this.m_Nodes.Add(node);
             int mTreeNodeId = this.m_NextUniqueId;
-            int mUnusedNodeID = mTreeNodeId;
             this.m_NextUniqueId = mTreeNodeId + 1;
-            return mUnusedNodeID;
+            return mTreeNodeId;
         }
 
         protected virtual void Dispose(bool disposing)
