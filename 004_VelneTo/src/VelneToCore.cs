@@ -88,15 +88,15 @@ namespace VelneTo
         public List<DocumentNode> GetAncestorsAndSelf()
         {
             List<DocumentNode> documentNodes = new List<DocumentNode>();
-            DocumentNode mDocodeParent = this;
+            DocumentNode node = this;
             if (this != null)
             {
                 do
                 {
-                    documentNodes.Add(mDocodeParent);
-                    mDocodeParent = mDocodeParent.m_Parent;
+                    documentNodes.Add(node);
+                    node = node.m_Parent;
                 }
-                while (mDocodeParent != null);
+                while (node != null);
             }
             return documentNodes;
         }
@@ -155,26 +155,26 @@ namespace VelneTo
         /// </summary>
         public void UpdateAncestorPrimitiveTypes()
         {
-            DocumentNode mDocodeParent = this;
+            DocumentNode node = this;
             if (this != null)
             {
                 do
                 {
                     if (this.m_bHasTriangles)
                     {
-                        mDocodeParent.m_bHasTriangleDescendents = true;
+                        node.m_bHasTriangleDescendents = true;
                     }
                     if (this.m_bHasLines)
                     {
-                        mDocodeParent.m_bHasLineDescendents = true;
+                        node.m_bHasLineDescendents = true;
                     }
                     if (this.m_bHasPoints)
                     {
-                        mDocodeParent.m_bHasPointDescendents = true;
+                        node.m_bHasPointDescendents = true;
                     }
-                    mDocodeParent = mDocodeParent.m_Parent;
+                    node = node.m_Parent;
                 }
-                while (mDocodeParent != null);
+                while (node != null);
             }
         }
 
@@ -191,20 +191,20 @@ namespace VelneTo
             // Walks upward from this node and returns the first GUID found. The search stops at a
             // partition node, and stops before entering a partition when bIncludePartition is
             // false.
-            DocumentNode mDocodeParent = this;
+            DocumentNode node = this;
             while (true)
             {
-                mDocodeParent.FillGUID(pState);
-                if (mDocodeParent.m_GUID != null)
+                node.FillGUID(pState);
+                if (node.m_GUID != null)
                 {
-                    return mDocodeParent.m_GUID;
+                    return node.m_GUID;
                 }
-                if (mDocodeParent.m_bIsPartition)
+                if (node.m_bIsPartition)
                 {
                     return null;
                 }
-                mDocodeParent = mDocodeParent.m_Parent;
-                if (mDocodeParent == null || (!bIncludePartition && mDocodeParent.m_bIsPartition))
+                node = node.m_Parent;
+                if (node == null || (!bIncludePartition && node.m_bIsPartition))
                 {
                     return null;
                 }
@@ -213,15 +213,15 @@ namespace VelneTo
 
         internal void MarkAncestorsHaveInstancedChild()
         {
-            DocumentNode mDocodeParent = this.m_Parent;
-            if (mDocodeParent != null)
+            DocumentNode node = this.m_Parent;
+            if (node != null)
             {
                 do
                 {
-                    mDocodeParent.m_bHasInstancedChild = true;
-                    mDocodeParent = mDocodeParent.m_Parent;
+                    node.m_bHasInstancedChild = true;
+                    node = node.m_Parent;
                 }
-                while (mDocodeParent != null);
+                while (node != null);
             }
         }
 
@@ -361,15 +361,15 @@ namespace VelneTo
 
         public string GetFilename()
         {
-            string fileNameList = m_Filename;
-            if (fileNameList != null && fileNameList.Length > 0)
+            string filename = m_Filename;
+            if (filename != null && filename.Length > 0)
             {
                 return this.m_Filename;
             }
-            DocumentNode mDocodeRoot = this.m_Root;
-            if (mDocodeRoot != null)
+            DocumentNode root = this.m_Root;
+            if (root != null)
             {
-                List<DocumentNode> childrenList = mDocodeRoot.m_Children;
+                List<DocumentNode> childrenList = root.m_Children;
                 if (childrenList != null && childrenList.Count > 0)
                 {
                     this.m_Filename = "";
@@ -420,14 +420,14 @@ namespace VelneTo
             {
                 // The first-instance link is cut before the recursive call, so a cycle through
                 // instances cannot bring the disposal back to this node.
-                DocumentNode mDN_FirstInstance = node.m_FirstInstance;
-                if (mDN_FirstInstance != null)
+                DocumentNode firstInstance = node.m_FirstInstance;
+                if (firstInstance != null)
                 {
                     node.m_FirstInstance = null;
-                    mDN_FirstInstance.m_dwNumOtherInstances = mDN_FirstInstance.m_dwNumOtherInstances - 1;
+                    firstInstance.m_dwNumOtherInstances = firstInstance.m_dwNumOtherInstances - 1;
                     // This goes through the reference-counted overload, so the instance is
                     // released only if its own count reaches zero here.
-                    this.DisposeNode(mDN_FirstInstance);
+                    this.DisposeNode(firstInstance);
                 }
 
                 int mChildCountIterator = 0;
@@ -435,16 +435,16 @@ namespace VelneTo
                 {
                     do
                     {
-                        DocumentNode mDocodeChildModify = node.m_Children[mChildCountIterator];
+                        DocumentNode child = node.m_Children[mChildCountIterator];
                         // The slot is cleared before the child is disposed, so a walk that reaches
                         // this list again while the children are being released finds null instead
                         // of a half-disposed node.
                         node.m_Children[mChildCountIterator] = null;
-                        if (mDocodeChildModify != null)
+                        if (child != null)
                         {
                             // Children pass false so they do not reach back into this node's child
                             // list, which is cleared wholesale here instead of slot by slot.
-                            this.DisposeNode(mDocodeChildModify, false);
+                            this.DisposeNode(child, false);
                         }
                         mChildCountIterator++;
                     }
@@ -456,11 +456,11 @@ namespace VelneTo
                     mChildrenListDispose.Dispose();
                 }
                 node.m_Children = null;
-                DocumentNodeInternal* mDn_pInternal = node.m_pInternal;
-                if (mDn_pInternal != null)
+                DocumentNodeInternal* internalPtr = node.m_pInternal;
+                if (internalPtr != null)
                 {
-                    DocumentNodeInternal.DisposeCppObject(mDn_pInternal);
-                    DocumentNodeInternal.delete((void*)mDn_pInternal);
+                    DocumentNodeInternal.DisposeCppObject(internalPtr);
+                    DocumentNodeInternal.delete((void*)internalPtr);
                     node.m_pInternal = null;
                 }
                 List<FragmentInfo> mFragmentCache = node.m_FragmentCache;
@@ -509,25 +509,25 @@ namespace VelneTo
                 }
                 if (bDisposeParents)
                 {
-                    DocumentNode mDRD_Parent = node.m_Parent;
+                    DocumentNode parent = node.m_Parent;
                     node.m_Parent = null;
-                    if (mDRD_Parent != null)
+                    if (parent != null)
                     {
-                        List<DocumentNode> mParentChildList = mDRD_Parent.m_Children;
+                        List<DocumentNode> mParentChildList = parent.m_Children;
                         if (mParentChildList != null)
                         {
                             // m_dwChildPathIndex is treated as one-based here: a node at index 0
                             // of its parent's list has path index 1. A value of 0 or -1 would
                             // throw ArgumentOutOfRangeException.
                             mParentChildList[node.m_dwChildPathIndex - 1] = null;
-                            int mNonNullChildCount = mDRD_Parent.m_dwNumNonNullChildren - 1;
-                            mDRD_Parent.m_dwNumNonNullChildren = mNonNullChildCount;
+                            int mNonNullChildCount = parent.m_dwNumNonNullChildren - 1;
+                            parent.m_dwNumNonNullChildren = mNonNullChildCount;
                             // The parent is released only once it has no live children left and
                             // nothing holds a reference on it, so the release cascades upward
                             // until it reaches an ancestor that is still in use.
-                            if ((mNonNullChildCount == 0) && (mDRD_Parent.m_dwDisposeRefCount == 0))
+                            if ((mNonNullChildCount == 0) && (parent.m_dwDisposeRefCount == 0))
                             {
-                                this.DisposeNode(mDRD_Parent, true);
+                                this.DisposeNode(parent, true);
                             }
                         }
                     }
@@ -653,22 +653,22 @@ namespace VelneTo
             {
                 return userPrefDecimalPaceZeros;
             }
-            string str;
+            string format;
             if (!double.IsInfinity(value) && !double.IsNaN(value))
             {
-                str = userPrefDecimalPaceZeros;
-                // The cast truncates toward zero. For 0.0042, Log10 gives about -2.38, so num1 is
+                format = userPrefDecimalPaceZeros;
+                // The cast truncates toward zero. For 0.0042, Log10 gives about -2.38, so exponent is
                 // -2 and the format becomes "0.00000", which prints 0.00420. For any value of
                 // magnitude 1 or more, the base format is kept.
-                int num1 = (int)Math.Log10(Math.Abs(value));
-                if (num1 >= 0)
+                int exponent = (int)Math.Log10(Math.Abs(value));
+                if (exponent >= 0)
                 {
-                    return value.ToString(str);
+                    return value.ToString(format);
                 }
                 // Each decade below 1 adds one decimal place, so small values keep about the same
                 // number of significant digits as the base format gives to values near 1.
-                str = str + new string('0', -num1);
-                return value.ToString(str);
+                format = format + new string('0', -exponent);
+                return value.ToString(format);
             }
             // Infinity and NaN fall back to the default formatting, because the Log10 path is not
             // defined for them.
