@@ -63,7 +63,7 @@ namespace VelneTo
             if (internalPtr != null)
             {
                 DocumentNodeInternal.DisposeCppObject(internalPtr);
-                DocumentNodeInternal.delete((void*)internalPtr);
+                DocumentNodeInternal.delete(internalPtr);
                 this.m_pInternal = null;
             }
             if (this.m_FragmentCache != null)
@@ -379,7 +379,7 @@ namespace VelneTo
                         {
                             continue;
                         }
-                        if ((this.m_Filename.Length > 0))
+                        if (this.m_Filename.Length > 0)
                         {
                             this.m_Filename = this.m_Filename + "+";
                         }
@@ -460,7 +460,7 @@ namespace VelneTo
                 if (internalPtr != null)
                 {
                     DocumentNodeInternal.DisposeCppObject(internalPtr);
-                    DocumentNodeInternal.delete((void*)internalPtr);
+                    DocumentNodeInternal.delete(internalPtr);
                     node.m_pInternal = null;
                 }
                 List<FragmentInfo> mFragmentCache = node.m_FragmentCache;
