@@ -68,7 +68,7 @@ namespace Fuzor_Civil3D
         try
         {
             // The tab is only added in the civil edition. Other editions get nothing.
-            if (Utilities134.IsCivil3D)
+            if (Utilities.IsCivil3D)
             {
                 // cr runs on ribbon init and on every workspace switch, so this lookup stops a
                 // second Fuzor tab from being added when one already exists.
@@ -129,7 +129,7 @@ namespace Fuzor_Civil3D
         rb.Size = RibbonItemSize.Large;
         rb.Orientation = System.Windows.Controls.Orientation.Vertical;
         //image large
-        rb.LargeImage = Utilities134.LoadImage(pngFile);
+        rb.LargeImage = Utilities.LoadImage(pngFile);
         //attach the command handler
         rb.CommandHandler = new AdskCommandHandler();
         // Add to the panel

@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 
 namespace Fuzor_Civil3D
 {
-    static class Utilities134
+    static class Utilities
     {
         /// <summary>
         /// True when the host is the civil edition, that is when its civil object types load.
