@@ -28,10 +28,10 @@ namespace Fuzor_Civil3D
             }
             else
             {
-                cr();
+                AddFuzorTab();
             }
-            // A workspace switch can rebuild the ribbon, so cr runs again whenever WSCURRENT
-            // changes.
+            // A workspace switch can rebuild the ribbon, so AddFuzorTab runs again whenever
+            // WSCURRENT changes.
             Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanged += new SystemVariableChangedEventHandler(TrapWSCurrentChange);
         }
 
@@ -43,14 +43,14 @@ namespace Fuzor_Civil3D
         [CommandMethod("FuzorAddInRibbon")]
         public void EntryPoint()
         {
-            cr();
+            AddFuzorTab();
         }
 
         void ComponentManager_ItemInitialized(object sender, RibbonItemEventArgs e)
         {
             if (ComponentManager.Ribbon != null)
             {
-                cr();
+                AddFuzorTab();
                 // The handler is removed after the first build so that later item initializations
                 // do not rebuild the tab. It stays attached until the ribbon exists.
                 ComponentManager.ItemInitialized -= new EventHandler<Autodesk.Windows.RibbonItemEventArgs>(ComponentManager_ItemInitialized);
@@ -60,29 +60,29 @@ namespace Fuzor_Civil3D
         {
             if (e.Name.Equals("WSCURRENT"))
             {
-                cr();
+                AddFuzorTab();
             }
         }
-        public void  cr()
+        public void  AddFuzorTab()
     {
         try
         {
             // The tab is only added in the civil edition. Other editions get nothing.
             if (Utilities.IsCivil3D)
             {
-                // cr runs on ribbon init and on every workspace switch, so this lookup stops a
-                // second Fuzor tab from being added when one already exists.
+                // AddFuzorTab runs on ribbon init and on every workspace switch, so this lookup
+                // stops a second Fuzor tab from being added when one already exists.
                 if (ComponentManager.Ribbon.FindTab(s_FuzorPluginID) != null) return;
                 RibbonTab rtab = this.CreateRibbon(s_FuzorPluginID);
                 if (rtab == null) return;
-                RibbonPanelSource rps_ProvidedSourcesSource =
+                RibbonPanelSource panelSource =
                     this.CreateButtonPannel("Fuzor", rtab);
-                if (rps_ProvidedSourcesSource == null) return;
-                RibbonButton Btn5 =
-                          this.CreateButton("Launch Fuzor", "LaunchFuzor", "Fuzor_Civil3D.icons.FuzorLogo.png", rps_ProvidedSourcesSource);
+                if (panelSource == null) return;
+                RibbonButton launchButton =
+                          this.CreateButton("Launch Fuzor", "LaunchFuzor", "Fuzor_Civil3D.icons.FuzorLogo.png", panelSource);
             }
         }
-        catch (System.Exception _k)
+        catch (System.Exception)
         {
 
         }
@@ -108,9 +108,9 @@ namespace Fuzor_Civil3D
         //give the new panel source a title
         rps.Title = str;
         //Create a ribbon panel with a source; Add to panel collection
-        RibbonPanel pnl1 = new RibbonPanel();
-        pnl1.Source = rps;
-        rtab.Panels.Add(pnl1);
+        RibbonPanel panel = new RibbonPanel();
+        panel.Source = rps;
+        rtab.Panels.Add(panel);
         return rps;
     }
     private RibbonButton CreateButton(string str, string CommandParameter, string pngFile, RibbonPanelSource rps)
