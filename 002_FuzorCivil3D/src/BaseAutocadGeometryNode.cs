@@ -130,9 +130,9 @@ namespace Fuzor_Civil3D
       {
         UInt32 iHash = FuzorMath.StartByteHash32();
 
-        foreach (MaterialState d in m_Fragments)
+        foreach (MaterialState frag in m_Fragments)
         {
-          iHash = FuzorMath.ContinueByteHash32((UInt32)((GeometryData)d).m_Entity.GetHashCode(), iHash);
+          iHash = FuzorMath.ContinueByteHash32((UInt32)((GeometryData)frag).m_Entity.GetHashCode(), iHash);
         }
 
         return (Int32)iHash;

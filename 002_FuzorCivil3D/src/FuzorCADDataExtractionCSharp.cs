@@ -36,12 +36,12 @@ namespace Fuzor_Civil3D
         /// </summary>
         public virtual void GenerateStyleName()
         {
-            var matId = StyleId;
-            if (matId.IsNull)
-                matId = FaceStyleId;
-            if (!matId.IsNull)
+            var styleId = StyleId;
+            if (styleId.IsNull)
+                styleId = FaceStyleId;
+            if (!styleId.IsNull)
             {
-                FuzorMaterialCommand.GetStyle(matId, ref m_MatStyleProps);
+                FuzorMaterialCommand.GetStyle(styleId, ref m_MatStyleProps);
                 StyleName = m_MatStyleProps.m_sStyleName;
             }
         }

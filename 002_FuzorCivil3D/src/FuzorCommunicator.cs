@@ -517,11 +517,11 @@ namespace Fuzor_Civil3D
                                     var packet = mPendingSendingPackets.Dequeue();
                                     dataWriter.Write(packet.mData);
                                 }
-                                SendingPacket packet2 = new SendingPacket(mSocket, dataStream.ToArray(), false);
-                                if (packet2.mData.Length > 0)
+                                SendingPacket sendingPacket = new SendingPacket(mSocket, dataStream.ToArray(), false);
+                                if (sendingPacket.mData.Length > 0)
                                 {
                                     mSendingState = SendingState.WaitingForSend;
-                                    mSocket.BeginSend(packet2.mData, 0, packet2.mData.Length, SocketFlags.None, new AsyncCallback(SendCallback), packet2);
+                                    mSocket.BeginSend(sendingPacket.mData, 0, sendingPacket.mData.Length, SocketFlags.None, new AsyncCallback(SendCallback), sendingPacket);
                                 }
                             }
                             // Finishes only when no commands are waiting and this batch took the
@@ -583,9 +583,9 @@ namespace Fuzor_Civil3D
                                     var packet = mPendingSendingPackets.Dequeue();
                                     dataWriter.Write(packet.mData);
                                 }
-                                SendingPacket packet2 = new SendingPacket(mSocket, dataStream.ToArray(), false);
+                                SendingPacket sendingPacket = new SendingPacket(mSocket, dataStream.ToArray(), false);
                                 mSendingState = SendingState.WaitingForSend;
-                                mWriter.BeginWrite(packet2.mData, 0, packet2.mData.Length, new AsyncCallback(SendCallback), packet2);
+                                mWriter.BeginWrite(sendingPacket.mData, 0, sendingPacket.mData.Length, new AsyncCallback(SendCallback), sendingPacket);
                             }
                             if (pendingCount == 0 && mPendingSendingPackets.Count == 0)
                             {

@@ -812,9 +812,9 @@ namespace Fuzor_Civil3D
                 if (triangles == null) return;
                 // Each 8-double record is one vertex. FinalizePrimitives later groups consecutive
                 // vertices in threes.
-                int nNumTriangles = triangles.Length / 8; //px, py, pz, nx, ny, nz, tu, tv
-                ReserveVertices(nNumTriangles);
-                for (int i = 0; i < nNumTriangles; ++i)
+                int nNumVertices = triangles.Length / 8; //px, py, pz, nx, ny, nz, tu, tv
+                ReserveVertices(nNumVertices);
+                for (int i = 0; i < nNumVertices; ++i)
                 {
                     VertexUVF32 vert = new VertexUVF32(triangles[i * 8], triangles[i * 8 + 1], triangles[i * 8 + 2]
                                                       , triangles[i * 8 + 3], triangles[i * 8 + 4], triangles[i * 8 + 5]

@@ -65,67 +65,67 @@ namespace Fuzor_Civil3D
             objItem.m_cFilterRed = a_Light.LightColor.Red;
             objItem.m_cFilterGreen = a_Light.LightColor.Green;
             objItem.m_cFilterBlue = a_Light.LightColor.Blue;
-            // num1 is scaled by method, for example Illuminance at 2 m gives a factor of 4π, and is
-            // the intensity sent.
-            double num1 = a_Light.PhysicalIntensity;
+            // intensity is scaled by method, for example Illuminance at 2 m gives a factor of 4π,
+            // and is the intensity sent.
+            double intensity = a_Light.PhysicalIntensity;
 
             switch (a_Light.PhysicalIntensityMethod)
             {
                 case PhysicalIntensityMethod.PeakIntensity:
-                    num1 *= Math.PI;
+                    intensity *= Math.PI;
                     break;
                 case PhysicalIntensityMethod.Illuminance:
                     {
                         // The illuminance distance is in drawing units, so it is converted to
                         // metres before it is squared.
                         double dist = a_Light.IlluminanceDistance * FuzorMath.DOCUNIT2METER;
-                        num1 *= dist * dist * Math.PI;
+                        intensity *= dist * dist * Math.PI;
                         break;
                     }
 
             }
 
-            objItem.m_fIntensity = (float)num1;
+            objItem.m_fIntensity = (float)intensity;
             objItem.m_fColor = (float)a_Light.LampColorTemp;
 
             if(a_Light.WebFile != null)
             {
-                IESData iESData = null;
+                IESData iesData = null;
                 // The cache key is the path string exactly as stored on the light, so two
                 // different spellings of one file are read twice.
                 if (m_IESDataLookup.ContainsKey(a_Light.WebFile) == true)
                 {
-                    iESData = m_IESDataLookup[a_Light.WebFile];
+                    iesData = m_IESDataLookup[a_Light.WebFile];
                 }
                 else
                 {
                     try
                     {
-                        // A missing or unreadable file leaves iESData null and is not cached, so
+                        // A missing or unreadable file leaves iesData null and is not cached, so
                         // later lights will try to read it again.
                         if (File.Exists(a_Light.WebFile) == true)
                         {
-                            iESData = new IESData();
-                            iESData.m_sIESData = File.ReadAllText(a_Light.WebFile);
-                            iESData.IESPath = a_Light.WebFile;
-                            m_IESDataLookup.Add(a_Light.WebFile, iESData);
+                            iesData = new IESData();
+                            iesData.m_sIESData = File.ReadAllText(a_Light.WebFile);
+                            iesData.IESPath = a_Light.WebFile;
+                            m_IESDataLookup.Add(a_Light.WebFile, iesData);
                         }
                     }
                     catch (Exception) { }
                 }
 
-                if (iESData != null)
+                if (iesData != null)
                 {
-                    objItem.m_pIESData = iESData.m_sIESData;
-                    objItem.m_pIESFileName = iESData.IESFileName;
+                    objItem.m_pIESData = iesData.m_sIESData;
+                    objItem.m_pIESFileName = iesData.IESFileName;
                 }
            }
            
 
             // Only the position is transformed to the output space, with w = 1 to mark it as a
             // point.
-            var val = a_Light.Position.TransformBy(transform);
-            objItem.m_vLightSourceList.Add(new Vector(val.X, val.Y, val.Z, 1));
+            var position = a_Light.Position.TransformBy(transform);
+            objItem.m_vLightSourceList.Add(new Vector(position.X, position.Y, position.Z, 1));
             
             UInt64 objIndex = 0;
             // The id is built from the light's object id and the document id. A duplicate id
