@@ -104,7 +104,7 @@ namespace Fuzor_Civil3D
             {
                 if (mDataRead == mData.Length && mData.Length < mDataSize)
                 {
-                    byte[] grown = new byte[(int)Math.Min((long)mDataSize, (long)mData.Length * 2)];
+                    byte[] grown = new byte[(int)Math.Min(mDataSize, (long)mData.Length * 2)];
                     // Keeps the bytes already read, because the next receive continues at
                     // mDataRead.
                     Buffer.BlockCopy(mData, 0, grown, 0, mDataRead);
@@ -137,7 +137,7 @@ namespace Fuzor_Civil3D
                         // The length prefix counts itself. A 100-byte payload is written as 104
                         // followed by the 100 bytes, 104 bytes in all. ReceiveHeaderCallback
                         // subtracts the same 4.
-                        dataWriter.Write((Int32)(data.Length + sizeof(Int32)));
+                        dataWriter.Write(data.Length + sizeof(Int32));
                         dataWriter.Write(data);
                         mData = dataStream.ToArray();
                     }

@@ -695,7 +695,7 @@ namespace Fuzor_Civil3D
         public static UInt64 ContinueByteHash64(Int64 data, UInt64 uiValue) {
             for (int i = 0; i < 8; ++i) {
                 UInt64 mask = 0xfful << (i * 8);
-                UInt64 val = (((UInt64)data) & (UInt64)mask) >> (i * 8);
+                UInt64 val = (((UInt64)data) & mask) >> (i * 8);
                 uiValue = uiValue ^ val;
                 uiValue = uiValue * 1099511628211;
             }
@@ -880,8 +880,8 @@ namespace Fuzor_Civil3D
             writer.Write(new Half(-ny).value);
             writer.Write(new Half(0).value); //write tangent
 
-            writer.Write((float)tu);
-            writer.Write((float)tv);
+            writer.Write(tu);
+            writer.Write(tv);
         }
 
         public void TransformBy(Matrix m) {

@@ -292,14 +292,14 @@ namespace Fuzor_Civil3D
             {
                 if (!mIsInstance)
                 {
-                    writer.Write((ulong)mGeometrySymbolId);
-                    writer.Write((uint)mFamilySymbolId);
+                    writer.Write(mGeometrySymbolId);
+                    writer.Write(mFamilySymbolId);
                     mOffset.SerializeTo(writer);
 
-                    writer.Write((int)mMaterials.Count);
+                    writer.Write(mMaterials.Count);
                     foreach (uint mtlId in mMaterials)
                     {
-                        writer.Write((uint)mtlId);
+                        writer.Write(mtlId);
                     }
 
                     SerializeArray(mVertexData, writer, true, true);
@@ -308,8 +308,8 @@ namespace Fuzor_Civil3D
                     SerializeArray(mTangents, writer, true, true);
                     SerializeArray(mVertexColors, writer, true, true);
 
-                    writer.Write((bool)false);
-                    writer.Write((bool)false);
+                    writer.Write(false);
+                    writer.Write(false);
                     if (mIndices16.Count > 0)
                     {
                         SerializeArray(mIndices16, writer, true, true);
@@ -359,7 +359,7 @@ namespace Fuzor_Civil3D
             {
                 GenerateSerializeData();
             }
-            writer.Write((byte[])mSerializeData);
+            writer.Write(mSerializeData);
 
             mSerializeData = null;
         }
@@ -428,7 +428,7 @@ namespace Fuzor_Civil3D
             {
                 bool bAdded = false;
 
-                int dwKey = (int)verts[i].GetHashCode();
+                int dwKey = verts[i].GetHashCode();
 
                 List<int> dataList;
                 if (mVertMapping.TryGetValue(dwKey, out dataList))
@@ -451,7 +451,7 @@ namespace Fuzor_Civil3D
 
                     if (dataList != null)
                     {
-                        (dataList).Add(mVertexData.Count - 1);
+                        dataList.Add(mVertexData.Count - 1);
                     }
                     else
                     {

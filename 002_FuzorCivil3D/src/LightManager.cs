@@ -130,7 +130,7 @@ namespace Fuzor_Civil3D
             UInt64 objIndex = 0;
             // The id is built from the light's object id and the document id. A duplicate id
             // throws in Add, the catch swallows it, and the first entry is kept.
-            UInt64 ullFinalObjectId = FuzorModelCommand.GenerateObjectId(ref objIndex, ((DBObject)a_Light).ObjectId, FuzorPlugin.mDocumentId);
+            UInt64 ullFinalObjectId = FuzorModelCommand.GenerateObjectId(ref objIndex, a_Light.ObjectId, FuzorPlugin.mDocumentId);
             objItem.m_ullFixtureId = ullFinalObjectId;
             try
             {
