@@ -105,12 +105,10 @@ namespace Fuzor_Civil3D
             get
             {
                 double[] mx = m_mOffset.ToArray();
-                Matrix mx2 =
-                    new Matrix(mx[0], mx[4], mx[8], mx[12],
+                return new Matrix(mx[0], mx[4], mx[8], mx[12],
                     mx[1], mx[5], mx[9], mx[13],
                     mx[2], mx[6], mx[10], mx[14],
                     mx[3], mx[7], mx[11], mx[15]);
-                return mx2;
             }
         }
 

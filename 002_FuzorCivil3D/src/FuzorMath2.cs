@@ -913,9 +913,7 @@ namespace Fuzor_Civil3D
         /// adding tolerance-compared fields would give near-equal vertices different hashes.
         /// </summary>
         public override int GetHashCode() {
-            int hash = (x.GetHashCode() * 13 + y.GetHashCode()) * 13 + z.GetHashCode();
-
-            return (int)hash;
+            return (x.GetHashCode() * 13 + y.GetHashCode()) * 13 + z.GetHashCode();
         }
 
         public UInt64 ContinueHash64(UInt64 curHash) {

@@ -554,8 +554,7 @@ namespace Fuzor_Civil3D
                 }
                 else
                 {
-                    Vector dir = p1;
-                    double ptOffset = Vector.Dot(Vector.Subtract(vAnchorPt, dir), normal);
+                    double ptOffset = Vector.Dot(Vector.Subtract(vAnchorPt, p1), normal);
                     Vector.Set(ref anchor, Vector.Subtract(vAnchorPt, Vector.Scale(normal, ptOffset)));
                 }
 
