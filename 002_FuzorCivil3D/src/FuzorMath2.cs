@@ -30,13 +30,13 @@ namespace Fuzor_Civil3D
     /// Math Tools for Fuzor
     static class FuzorMath
     {
-        //  1:   Distance unit conversion constants
+        // Distance unit conversion constants
         public static double DOCUNIT2METER = 1.0; // this is always set based on the active doc
 
         /// The current document units
         public static Units documentUnits = Units.Feet;
 
-        //  3:   A list of available unit systems and their index positions
+        // A list of available unit systems and their index positions
         public static string[] linearUnitNames = new string[] {
             "Kilometers",
             "Meters",
@@ -98,7 +98,7 @@ namespace Fuzor_Civil3D
             "Radians"
         };
 
-        //  4:   The index value of the currently active unit
+        // The index value of the currently active unit
         public static AngularUnits userPrefAngularUnits = AngularUnits.Degrees;
         public static int userPrefDecimalPlaces = 3;
         public static string userPrefDecimalPaceZeros = "0.000";
