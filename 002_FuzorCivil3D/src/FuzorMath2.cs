@@ -288,27 +288,23 @@ namespace Fuzor_Civil3D
                     break;
 
                 case LinearUnits.MilesYardsFeetInchesFractions:
-                    // o - Inches
-                    // m - Feet
-                    // i - Yards
-                    // g - Miles
                     double fInches = val * 0.000621371;
-                    long g, i, m, o;
+                    long miles, yards, feet, inches;
 
-                    g = (long)fInches;
-                    fInches -= (double)g;
+                    miles = (long)fInches;
+                    fInches -= (double)miles;
                     fInches *= 1760.0;
 
-                    i = (long)fInches;
-                    fInches -= (double)i;
+                    yards = (long)fInches;
+                    fInches -= (double)yards;
                     fInches *= 3.0;
 
-                    m = (long)fInches;
-                    fInches -= (double)m;
+                    feet = (long)fInches;
+                    fInches -= (double)feet;
                     fInches *= 12.0;
 
-                    o = (long)fInches;
-                    fInches -= (double)o;
+                    inches = (long)fInches;
+                    fInches -= (double)inches;
                     fInches *= userPrefFractionalPrecision;
                     long numerator = (long)fInches;
                     long denominator = userPrefFractionalPrecision;
@@ -319,7 +315,7 @@ namespace Fuzor_Civil3D
                         denominator = denominator / 2;
                     }
 
-                    str = String.Format("{0}mi {1}yd {2}ft {3}in {4}/{5}", g, i, m, o, numerator, denominator);
+                    str = String.Format("{0}mi {1}yd {2}ft {3}in {4}/{5}", miles, yards, feet, inches, numerator, denominator);
 
 
                     break;
@@ -329,22 +325,19 @@ namespace Fuzor_Civil3D
                     str = GetPreciseString(val * 1.09361) + " yd";
                     break;
                 case LinearUnits.YardsFeetInchesFractions:
-                    // o - Inches
-                    // m - Feet
-                    // i - Yards
                     double fInches2 = val / 0.9144;
-                    long i2, m2, o2;
+                    long yards2, feet2, inches2;
 
-                    i2 = (long)fInches2;
-                    fInches2 -= (double)i2;
+                    yards2 = (long)fInches2;
+                    fInches2 -= (double)yards2;
                     fInches2 *= 3.0;
 
-                    m2 = (long)fInches2;
-                    fInches2 -= (double)m2;
+                    feet2 = (long)fInches2;
+                    fInches2 -= (double)feet2;
                     fInches2 *= 12.0;
 
-                    o2 = (long)fInches2;
-                    fInches2 -= (double)o2;
+                    inches2 = (long)fInches2;
+                    fInches2 -= (double)inches2;
                     fInches2 *= userPrefFractionalPrecision;
                     long numerator2 = (long)fInches2;
                     long denominator2 = userPrefFractionalPrecision;
@@ -355,7 +348,7 @@ namespace Fuzor_Civil3D
                         denominator2 = denominator2 / 2;
                     }
 
-                    str = String.Format("{0}yd {1}ft {2}in {3}/{4}", i2, m2, o2, numerator2, denominator2);
+                    str = String.Format("{0}yd {1}ft {2}in {3}/{4}", yards2, feet2, inches2, numerator2, denominator2);
 
                     break;
 
@@ -569,13 +562,13 @@ namespace Fuzor_Civil3D
 
                     // angle is taken as decimal degrees. Example: 30.5125 gives 30° 30' 45.000.
                     double r = angle;
-                    long d = (long)r;
-                    r -= (double)d;
+                    long degrees = (long)r;
+                    r -= (double)degrees;
                     r *= 60.0;
-                    long m = (long)r;
-                    r -= (double)m;
+                    long minutes = (long)r;
+                    r -= (double)minutes;
                     r *= 60.0;
-                    str = string.Format("{0}° {1}' {2}", d, m, GetPreciseString(r));
+                    str = string.Format("{0}° {1}' {2}", degrees, minutes, GetPreciseString(r));
 
                     break;
                 case AngularUnits.Radians:
