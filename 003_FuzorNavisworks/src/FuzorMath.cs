@@ -388,11 +388,11 @@ namespace Fuzor_Navisworks
             return sLength;
         }
 
-        public static string GetAreaString(double length)
+        public static string GetAreaString(double area)
         {
             string sLength;
             // Area scales by the conversion factor squared. Volume below uses it cubed.
-            double value = length * DOCUNIT2METER * DOCUNIT2METER;
+            double value = area * DOCUNIT2METER * DOCUNIT2METER;
             switch (userPrefLinearUnits)
             {
                 case LinearUnits.Kilometers:
@@ -442,10 +442,10 @@ namespace Fuzor_Navisworks
             return sLength;
         }
 
-        public static string GetVolumeString(double length)
+        public static string GetVolumeString(double volume)
         {
             string sLength;
-            double value = length * DOCUNIT2METER * DOCUNIT2METER * DOCUNIT2METER;
+            double value = volume * DOCUNIT2METER * DOCUNIT2METER * DOCUNIT2METER;
             switch (userPrefLinearUnits)
             {
                 case LinearUnits.Kilometers:

@@ -218,11 +218,11 @@ namespace Fuzor_Navisworks
 
     public static ulong GenerateObjectId(ref ulong modelId, DocumentNode documentNode, List<DocumentNode> subDocumentNodes, bool bIsRCP, uint a_DocumentId)
     {
-      bool something = subDocumentNodes != null && subDocumentNodes.Count > 0;
+      bool hasSubNodes = subDocumentNodes != null && subDocumentNodes.Count > 0;
 
       // Point clouds and single nodes use the node's own id. Groups of sub-nodes use the first
       // sub-node's id.
-      modelId = (ulong)(bIsRCP || !something ? documentNode.m_dwUniqueId : subDocumentNodes[0].m_dwUniqueId);
+      modelId = (ulong)(bIsRCP || !hasSubNodes ? documentNode.m_dwUniqueId : subDocumentNodes[0].m_dwUniqueId);
 
       // The document id fills the high 32 bits. For example, document 3 and node 42 give
       // 0x000000030000002A.
@@ -1925,19 +1925,19 @@ namespace Fuzor_Navisworks
           {
             // A later visit reuses an existing vertex when the UV matches within 1e-6.
             List<Vector> iSameList = iHashToVertMap[hash];
-            bool bIsNewUV = false;
+            bool bUVExists = false;
             foreach (Vector pair in iSameList)
             {
               if ((System.Math.Abs(pair.x - tu) < 0.000001) && (System.Math.Abs(pair.y - tv) < 0.000001))
               {
                 // This UV exists!
-                bIsNewUV = true;
+                bUVExists = true;
                 mIndices32[i * 3 + indexInTri] = new Index32((uint)pair.w);
               }
             }
             // A new UV at a known position duplicates the vertex and redirects this corner to the
             // copy. This splits vertices at UV seams.
-            if (!bIsNewUV)
+            if (!bUVExists)
             {
               VertexUVF32 newVert = new VertexUVF32(mVertexData[(int)mIndices32[i * 3 + indexInTri].index]);
               newVert.tu = (float)tu;
@@ -2188,64 +2188,64 @@ namespace Fuzor_Navisworks
           Vector ptLeft = Vector.Add(t2, camRightDirScaled);
           Vector ptBack = Vector.Subtract(t2, camRightDirScaled);
 
-          VertexUVF32 v888 = new VertexUVF32(ptFront.x, ptFront.y, ptFront.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
-          v888.TransformBy(mHostCommand.mVertAdjust);
-          VertexUVF32 v654 = new VertexUVF32(ptBack.x, ptBack.y, ptBack.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
-          v654.TransformBy(mHostCommand.mVertAdjust);
-          VertexUVF32 v432 = new VertexUVF32(ptRight.x, ptRight.y, ptRight.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
-          v432.TransformBy(mHostCommand.mVertAdjust);
+          VertexUVF32 tri1Front = new VertexUVF32(ptFront.x, ptFront.y, ptFront.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
+          tri1Front.TransformBy(mHostCommand.mVertAdjust);
+          VertexUVF32 tri1Back = new VertexUVF32(ptBack.x, ptBack.y, ptBack.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
+          tri1Back.TransformBy(mHostCommand.mVertAdjust);
+          VertexUVF32 tri1Right = new VertexUVF32(ptRight.x, ptRight.y, ptRight.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
+          tri1Right.TransformBy(mHostCommand.mVertAdjust);
 
           // The hash is fed in the same order the vertices are added. Identical geometry then
           // gives an identical hash, which drives instancing.
-          mGeometryHash = v888.ContinueHash64(mGeometryHash);
-          mGeometryHash = v654.ContinueHash64(mGeometryHash);
-          mGeometryHash = v432.ContinueHash64(mGeometryHash);
+          mGeometryHash = tri1Front.ContinueHash64(mGeometryHash);
+          mGeometryHash = tri1Back.ContinueHash64(mGeometryHash);
+          mGeometryHash = tri1Right.ContinueHash64(mGeometryHash);
 
-          mVertices.Add(v888);
-          mVertices.Add(v654);
-          mVertices.Add(v432);
+          mVertices.Add(tri1Front);
+          mVertices.Add(tri1Back);
+          mVertices.Add(tri1Right);
 
-          VertexUVF32 v121 = new VertexUVF32(ptFront.x, ptFront.y, ptFront.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
-          v121.TransformBy(mHostCommand.mVertAdjust);
-          VertexUVF32 v765 = new VertexUVF32(ptLeft.x, ptLeft.y, ptLeft.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
-          v765.TransformBy(mHostCommand.mVertAdjust);
-          VertexUVF32 v543 = new VertexUVF32(ptBack.x, ptBack.y, ptBack.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
-          v543.TransformBy(mHostCommand.mVertAdjust);
+          VertexUVF32 tri2Front = new VertexUVF32(ptFront.x, ptFront.y, ptFront.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
+          tri2Front.TransformBy(mHostCommand.mVertAdjust);
+          VertexUVF32 tri2Left = new VertexUVF32(ptLeft.x, ptLeft.y, ptLeft.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
+          tri2Left.TransformBy(mHostCommand.mVertAdjust);
+          VertexUVF32 tri2Back = new VertexUVF32(ptBack.x, ptBack.y, ptBack.z, v1.x, v1.y, v1.z, 0, 0, fuzorMaterial, mCompositeIndex);
+          tri2Back.TransformBy(mHostCommand.mVertAdjust);
 
-          mGeometryHash = v121.ContinueHash64(mGeometryHash);
-          mGeometryHash = v765.ContinueHash64(mGeometryHash);
-          mGeometryHash = v543.ContinueHash64(mGeometryHash);
+          mGeometryHash = tri2Front.ContinueHash64(mGeometryHash);
+          mGeometryHash = tri2Left.ContinueHash64(mGeometryHash);
+          mGeometryHash = tri2Back.ContinueHash64(mGeometryHash);
 
-          mVertices.Add(v121);
-          mVertices.Add(v765);
-          mVertices.Add(v543);
+          mVertices.Add(tri2Front);
+          mVertices.Add(tri2Left);
+          mVertices.Add(tri2Back);
 
           // The back faces repeat each triangle with reversed winding and negated normals.
           if (mDoubleSided)
           {
-            VertexUVF32 v112 = new VertexUVF32(v888.x, v888.y, v888.z, -v888.nx, -v888.ny, -v888.nz, v888.tu, v888.tv, v888.materialId, v888.compositeIndex);
-            VertexUVF32 v334 = new VertexUVF32(v432.x, v432.y, v432.z, -v432.nx, -v432.ny, -v432.nz, v432.tu, v432.tv, v432.materialId, v888.compositeIndex);
-            VertexUVF32 v556 = new VertexUVF32(v654.x, v654.y, v654.z, -v654.nx, -v654.ny, -v654.nz, v654.tu, v654.tv, v654.materialId, v888.compositeIndex);
+            VertexUVF32 tri1FrontFlipped = new VertexUVF32(tri1Front.x, tri1Front.y, tri1Front.z, -tri1Front.nx, -tri1Front.ny, -tri1Front.nz, tri1Front.tu, tri1Front.tv, tri1Front.materialId, tri1Front.compositeIndex);
+            VertexUVF32 tri1RightFlipped = new VertexUVF32(tri1Right.x, tri1Right.y, tri1Right.z, -tri1Right.nx, -tri1Right.ny, -tri1Right.nz, tri1Right.tu, tri1Right.tv, tri1Right.materialId, tri1Front.compositeIndex);
+            VertexUVF32 tri1BackFlipped = new VertexUVF32(tri1Back.x, tri1Back.y, tri1Back.z, -tri1Back.nx, -tri1Back.ny, -tri1Back.nz, tri1Back.tu, tri1Back.tv, tri1Back.materialId, tri1Front.compositeIndex);
 
-            mGeometryHash = v112.ContinueHash64(mGeometryHash);
-            mGeometryHash = v334.ContinueHash64(mGeometryHash);
-            mGeometryHash = v556.ContinueHash64(mGeometryHash);
+            mGeometryHash = tri1FrontFlipped.ContinueHash64(mGeometryHash);
+            mGeometryHash = tri1RightFlipped.ContinueHash64(mGeometryHash);
+            mGeometryHash = tri1BackFlipped.ContinueHash64(mGeometryHash);
 
-            mVertices.Add(v112);
-            mVertices.Add(v334);
-            mVertices.Add(v556);
+            mVertices.Add(tri1FrontFlipped);
+            mVertices.Add(tri1RightFlipped);
+            mVertices.Add(tri1BackFlipped);
 
-            VertexUVF32 v878 = new VertexUVF32(v543.x, v543.y, v543.z, -v543.nx, -v543.ny, -v543.nz, v543.tu, v543.tv, v543.materialId, v543.compositeIndex);
-            VertexUVF32 v776 = new VertexUVF32(v765.x, v765.y, v765.z, -v765.nx, -v765.ny, -v765.nz, v765.tu, v765.tv, v765.materialId, v765.compositeIndex);
-            VertexUVF32 v554 = new VertexUVF32(v121.x, v121.y, v121.z, -v121.nx, -v121.ny, -v121.nz, v121.tu, v121.tv, v121.materialId, v121.compositeIndex);
+            VertexUVF32 tri2BackFlipped = new VertexUVF32(tri2Back.x, tri2Back.y, tri2Back.z, -tri2Back.nx, -tri2Back.ny, -tri2Back.nz, tri2Back.tu, tri2Back.tv, tri2Back.materialId, tri2Back.compositeIndex);
+            VertexUVF32 tri2LeftFlipped = new VertexUVF32(tri2Left.x, tri2Left.y, tri2Left.z, -tri2Left.nx, -tri2Left.ny, -tri2Left.nz, tri2Left.tu, tri2Left.tv, tri2Left.materialId, tri2Left.compositeIndex);
+            VertexUVF32 tri2FrontFlipped = new VertexUVF32(tri2Front.x, tri2Front.y, tri2Front.z, -tri2Front.nx, -tri2Front.ny, -tri2Front.nz, tri2Front.tu, tri2Front.tv, tri2Front.materialId, tri2Front.compositeIndex);
 
-            mGeometryHash = v878.ContinueHash64(mGeometryHash);
-            mGeometryHash = v776.ContinueHash64(mGeometryHash);
-            mGeometryHash = v554.ContinueHash64(mGeometryHash);
+            mGeometryHash = tri2BackFlipped.ContinueHash64(mGeometryHash);
+            mGeometryHash = tri2LeftFlipped.ContinueHash64(mGeometryHash);
+            mGeometryHash = tri2FrontFlipped.ContinueHash64(mGeometryHash);
 
-            mVertices.Add(v878);
-            mVertices.Add(v776);
-            mVertices.Add(v554);
+            mVertices.Add(tri2BackFlipped);
+            mVertices.Add(tri2LeftFlipped);
+            mVertices.Add(tri2FrontFlipped);
           }
         }
       }

@@ -15,7 +15,6 @@ using Adsk = Autodesk.Navisworks.Api.Interop.ComApi;
 using Autodesk.Navisworks.Api.Plugins;
 using System.Threading;
 using Application = Autodesk.Navisworks.Api.Application;
-using MyPoint = Autodesk.Navisworks.Api.Point3D;
 using Visibility = Autodesk.Navisworks.Api.Visibility;
 using Point3D = Autodesk.Navisworks.Api.Point3D;
 
@@ -594,7 +593,7 @@ namespace Fuzor_Navisworks
                                     // outliers do not pull it away from most of the geometry.
                                     if ((bounds.Size.Length * FuzorMath.DOCUNIT2METER) < 4000)
                                     {
-                                        MyPoint bookmarkOffsetPoint = bounds.Center;
+                                        Point3D bookmarkOffsetPoint = bounds.Center;
                                         bookmarkOffset.x = bookmarkOffsetPoint.X;
                                         bookmarkOffset.y = bookmarkOffsetPoint.Y;
                                         bookmarkOffset.z = bookmarkOffsetPoint.Z;
@@ -603,29 +602,29 @@ namespace Fuzor_Navisworks
                                     {
                                         // For large bounds use the median center of the geometry document nodes.
 
-                                        List<DocumentNodeInfo> dummyList = new List<DocumentNodeInfo>(mGeometryDocumentNodes);
-                                        dummyList.Sort(delegate (DocumentNodeInfo first, DocumentNodeInfo second)
+                                        List<DocumentNodeInfo> sortedNodes = new List<DocumentNodeInfo>(mGeometryDocumentNodes);
+                                        sortedNodes.Sort(delegate (DocumentNodeInfo first, DocumentNodeInfo second)
                                         {
                                             return first.center.X < second.center.X ? -1 : first.center.X > second.center.X ? 1 : 0;
                                         });
 
                                         // Count/2 picks the upper median. With 4 nodes, this is
                                         // index 2.
-                                        bookmarkOffset.x = dummyList[dummyList.Count / 2].center.X;
+                                        bookmarkOffset.x = sortedNodes[sortedNodes.Count / 2].center.X;
 
-                                        dummyList.Sort(delegate (DocumentNodeInfo first, DocumentNodeInfo second)
+                                        sortedNodes.Sort(delegate (DocumentNodeInfo first, DocumentNodeInfo second)
                                         {
                                             return first.center.Y < second.center.Y ? -1 : first.center.Y > second.center.Y ? 1 : 0;
                                         });
 
-                                        bookmarkOffset.y = dummyList[dummyList.Count / 2].center.Y;
+                                        bookmarkOffset.y = sortedNodes[sortedNodes.Count / 2].center.Y;
 
-                                        dummyList.Sort(delegate (DocumentNodeInfo first, DocumentNodeInfo second)
+                                        sortedNodes.Sort(delegate (DocumentNodeInfo first, DocumentNodeInfo second)
                                         {
                                             return first.center.Z < second.center.Z ? -1 : first.center.Z > second.center.Z ? 1 : 0;
                                         });
 
-                                        bookmarkOffset.z = dummyList[dummyList.Count / 2].center.Z;
+                                        bookmarkOffset.z = sortedNodes[sortedNodes.Count / 2].center.Z;
                                     }
 
 
@@ -1693,7 +1692,7 @@ namespace Fuzor_Navisworks
                     double maxY = bounds.Max.Y + epsilon;
                     double maxZ = bounds.Max.Z + epsilon;
 
-                    newDocBucket.bounds = new BoundingBox3D(new MyPoint(minX, minY, minZ), new MyPoint(maxX, maxY, maxZ));
+                    newDocBucket.bounds = new BoundingBox3D(new Point3D(minX, minY, minZ), new Point3D(maxX, maxY, maxZ));
 
                     buckets.Add(newDocBucket);
                 }
