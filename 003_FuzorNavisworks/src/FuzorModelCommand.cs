@@ -1333,12 +1333,9 @@ namespace Fuzor_Navisworks
         for (int an = 0; an < 8; an++)
         {
           mOBB[an] = default(Vector);
-          ref Vector r18 = ref mOBB[an];
-          r18.x = ((an % 2 == 0) ? mAABB[0].x : mAABB[1].x);
-          ref Vector r19 = ref mOBB[an];
-          r19.y = ((an / 2 % 2 == 0) ? mAABB[0].y : mAABB[1].y);
-          ref Vector r20 = ref mOBB[an];
-          r20.z = ((an / 4 == 0) ? mAABB[0].z : mAABB[1].z);
+          mOBB[an].x = ((an % 2 == 0) ? mAABB[0].x : mAABB[1].x);
+          mOBB[an].y = ((an / 2 % 2 == 0) ? mAABB[0].y : mAABB[1].y);
+          mOBB[an].z = ((an / 4 == 0) ? mAABB[0].z : mAABB[1].z);
           mOBB[an].w = 1.0;
         }
 
@@ -1956,13 +1953,12 @@ namespace Fuzor_Navisworks
       // The 16 values fill the matrix in order. Elements 12-14 become m30-m32, the translation row
       // that serialization shifts by the bookmark offset.
       double[] l2w = fragmentInfo.mLocalToWorld;
-      Matrix ret = new Matrix(
+      return new Matrix(
         l2w[0], l2w[1], l2w[2], l2w[3],
         l2w[4], l2w[5], l2w[6], l2w[7],
         l2w[8], l2w[9], l2w[10], l2w[11],
         l2w[12], l2w[13], l2w[14], l2w[15]
         );
-      return ret;
     }
 
     /// <summary>

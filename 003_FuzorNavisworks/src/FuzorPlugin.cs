@@ -1033,13 +1033,11 @@ namespace Fuzor_Navisworks
                 
                 // id is a running counter passed by ref, so the ids produced depend on the order
                 // of mGeometryDocumentNodes.
-                UInt64 duplicateId = FuzorModelCommand.GenerateObjectId(ref id, 
+                UInt64 fuzorId = FuzorModelCommand.GenerateObjectId(ref id, 
                     documentNode, 
                     geometryDocumentNode.subNodesList, 
                     documentNode.IsPointCloud(), 
                     mDocumentId);
-
-                UInt64 fuzorId = duplicateId;
 
 
                 if (hasMultipleNodes)
