@@ -477,7 +477,7 @@ namespace Fuzor_Navisworks
 			// The id is a 31-bit hash of every field that reaches the record, so materials whose
 			// fields all match share one id. Masking off the top bit keeps the id non-negative if
 			// it is ever read as a signed int.
-			mMaterialId = (uint)( ( CalculateHash() ) & 0x7fffffff );
+			mMaterialId = CalculateHash() & 0x7fffffff;
 		}
 
 		/// <summary>

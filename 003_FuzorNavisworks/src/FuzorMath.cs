@@ -544,7 +544,7 @@ namespace Fuzor_Navisworks
 
         //Fowler/Noll/Vo hash
 
-        const uint InitialValue32 = (uint)0x811C9DC5;
+        const uint InitialValue32 = 0x811C9DC5;
         /// <summary>
         /// FNV-1a: each byte is XORed in before the multiply. The arithmetic runs unchecked, so
         /// overflow wraps instead of throwing.
@@ -593,7 +593,7 @@ namespace Fuzor_Navisworks
             return uiValue;
         }
 
-        const ulong InitialValue64 = ((ulong)(0xcbf29ce4ul << 32) | (ulong)(0x84222325ul));
+        const ulong InitialValue64 = ((0xcbf29ce4ul << 32) | 0x84222325ul);
         /// <summary>
         /// 64-bit FNV-1a with the same XOR-then-multiply order as the 32-bit version.
         /// </summary>
@@ -647,7 +647,7 @@ namespace Fuzor_Navisworks
             //hash byte by byte since lower bytes can change while upper bytes don't
             for (int i = 0; i < 4; i++)
             {
-                ulong curVal = ((ulong)((data & (uint)((uint)0xFF << (i * 8))) >> (i * 8)));
+                ulong curVal = ((ulong)((data & ((uint)0xFF << (i * 8))) >> (i * 8)));
                 uiValue ^= curVal;
                 uiValue *= (ulong)(0x100000001b3);
             }

@@ -1471,7 +1471,7 @@ namespace Fuzor_Navisworks
       uint dwGreen = (uint)(vert.ny * 255);
       uint dwBlue = (uint)(vert.nz * 255);
       // Alpha is fixed at 255, so the intensity passed below is always 1.0.
-      uint dwAlpha = (uint)(255);
+      uint dwAlpha = 255;
       uint lightLinear = ConvertSRGBToLinearU32(dwRed, dwGreen, dwBlue, (float)dwAlpha / 255.0f);
       mVertexColors.Add(lightLinear);
       vert.nx = 0.0f;
@@ -1480,14 +1480,14 @@ namespace Fuzor_Navisworks
       mVertexData.Add(vert);
 
       // Min
-      mAABB[0].x = Math.Min(mAABB[0].x, (double)vert.x);
-      mAABB[0].y = Math.Min(mAABB[0].y, (double)vert.y);
-      mAABB[0].z = Math.Min(mAABB[0].z, (double)vert.z);
+      mAABB[0].x = Math.Min(mAABB[0].x, vert.x);
+      mAABB[0].y = Math.Min(mAABB[0].y, vert.y);
+      mAABB[0].z = Math.Min(mAABB[0].z, vert.z);
 
       // Max
-      mAABB[1].x = Math.Max(mAABB[1].x, (double)vert.x);
-      mAABB[1].y = Math.Max(mAABB[1].y, (double)vert.y);
-      mAABB[1].z = Math.Max(mAABB[1].z, (double)vert.z);
+      mAABB[1].x = Math.Max(mAABB[1].x, vert.x);
+      mAABB[1].y = Math.Max(mAABB[1].y, vert.y);
+      mAABB[1].z = Math.Max(mAABB[1].z, vert.z);
 
       // These arrays get one entry per point, in step with mVertexData, so they stay
       // index-aligned.
@@ -1656,7 +1656,7 @@ namespace Fuzor_Navisworks
               writer.Write(false);
               writer.Write(mMirrored);
               writer.Write(0U);
-              writer.Write((uint)1396985413U);
+              writer.Write(1396985413U);
             }
           }
           else // If instance, serialize only instance info
