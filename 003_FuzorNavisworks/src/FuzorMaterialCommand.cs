@@ -2142,7 +2142,7 @@ namespace Fuzor_Navisworks
 		private bool mIsColorSet;
 		private bool mIsTransparencySet;
 
-		private uint mMatType = 2;
+		private uint mMatType = (uint)MaterialTypes.Generic;
 		private uint mMatOptions;
 		private double mShininess;
 		private double mShininess2;

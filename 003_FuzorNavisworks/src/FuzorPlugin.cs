@@ -1720,7 +1720,7 @@ namespace Fuzor_Navisworks
             // - 1), all sub nodes go out as one batch. Otherwise they are split into batches of
             // about 1,000,000 vertices. For example, 4,000,000 triangles give 12,000,000 vertices,
             // which splits into roughly 36 batches of about 333,333 triangles.
-            if ((primitiveCount * ConcanatenatedVertexCount) < 8388607)
+            if ((primitiveCount * ConcanatenatedVertexCount) < FuzorModelCommand.c_dwVertLimit)
             {
                 mGeometryDocumentNodes.Add(new DocumentNodeInfo(documentNode, subDocumentNodes));
             }
@@ -1734,7 +1734,7 @@ namespace Fuzor_Navisworks
                     // The geometry.Count > 0 check lets a single sub node larger than the limit
                     // still form its own batch, rather than being skipped or looping.
                     if (geometry.Count > 0 &&
-                        (((primitiveCount + subDocumentNode.GetPrimitiveCount()) * ConcanatenatedVertexCount) > 1000000))
+                        (((primitiveCount + subDocumentNode.GetPrimitiveCount()) * ConcanatenatedVertexCount) > FuzorModelCommand.c_dwSplitBy))
                     {
                         mGeometryDocumentNodes.Add(new DocumentNodeInfo(documentNode, geometry));
                         geometry.Clear();
