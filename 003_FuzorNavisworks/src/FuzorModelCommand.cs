@@ -1328,15 +1328,15 @@ namespace Fuzor_Navisworks
           throw new OperationCanceledException();
         }
         // Corner index bits choose min or max per axis: bit 0 picks x, bit 1 picks y, bit 2 picks
-        // z. For example, an = 5 (binary 101) gives (max x, min y, max z). FragmentData.vBounds
+        // z. For example, corner = 5 (binary 101) gives (max x, min y, max z). FragmentData.vBounds
         // uses the opposite bit order.
-        for (int an = 0; an < 8; an++)
+        for (int corner = 0; corner < 8; corner++)
         {
-          mOBB[an] = default(Vector);
-          mOBB[an].x = ((an % 2 == 0) ? mAABB[0].x : mAABB[1].x);
-          mOBB[an].y = ((an / 2 % 2 == 0) ? mAABB[0].y : mAABB[1].y);
-          mOBB[an].z = ((an / 4 == 0) ? mAABB[0].z : mAABB[1].z);
-          mOBB[an].w = 1.0;
+          mOBB[corner] = default(Vector);
+          mOBB[corner].x = ((corner % 2 == 0) ? mAABB[0].x : mAABB[1].x);
+          mOBB[corner].y = ((corner / 2 % 2 == 0) ? mAABB[0].y : mAABB[1].y);
+          mOBB[corner].z = ((corner / 4 == 0) ? mAABB[0].z : mAABB[1].z);
+          mOBB[corner].w = 1.0;
         }
 
         if (!m_bIsRCPExtraROs)

@@ -160,8 +160,8 @@ namespace Fuzor_Navisworks
 
                         double qx;
                         double qy;
-                        double z;
-                        double w;
+                        double qz;
+                        double qw;
                         double trace = m[0, 0] + m[1, 1] + m[2, 2];
 
                         // Standard matrix-to-quaternion conversion; the positive-trace branch
@@ -169,11 +169,11 @@ namespace Fuzor_Navisworks
                         if (trace > 0.0)
                         {
                             double s = Math.Sqrt(trace + 1);
-                            w = s * 0.5f;
+                            qw = s * 0.5f;
                             s = 0.5f / s;
                             qx = (m[1, 2] - m[2, 1]) * s;
                             qy = (m[2, 0] - m[0, 2]) * s;
-                            z = (m[0, 1] - m[1, 0]) * s;
+                            qz = (m[0, 1] - m[1, 0]) * s;
                         }
                         else
                         {
@@ -195,11 +195,11 @@ namespace Fuzor_Navisworks
                             tempArray[k] = (m[i, k] + m[k, i]) * s;
                             qx = tempArray[0];
                             qy = tempArray[1];
-                            z = tempArray[2];
-                            w = tempArray[3];
+                            qz = tempArray[2];
+                            qw = tempArray[3];
                         }
 
-                        rotation = new Rotation3D(qx, qy, z, w);
+                        rotation = new Rotation3D(qx, qy, qz, qw);
                     }
 
                     Vector3D translation = new Vector3D(worldPoint.X,
