@@ -86,7 +86,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                 bool bMatches = false;
                 // A difference of more than 1 K counts as a change. bMatches is set whenever any
                 // compared value differs.
-                double dOriginalTemperature = lt.GetInitialColor().TemperatureValue - (double)m_fColorTemperature;
+                double dOriginalTemperature = lt.GetInitialColor().TemperatureValue - m_fColorTemperature;
                 if (System.Math.Abs(dOriginalTemperature) > 1.0)
                 {
                     bMatches = true;

@@ -11,7 +11,7 @@ internal partial class Module1
         // A count this close to the 999999 cap given to GetPoints means the read may have been cut
         // off, so the box is split and read again; once depth passes 10, the points passed in are
         // exported as they are.
-        if ((float) dwCount >= 989999f && depth <= 10)
+        if (dwCount >= 989999f && depth <= 10)
         {
             Autodesk.Revit.DB.BoundingBoxXYZ testBounds; System.Collections.Generic.List<Autodesk.Revit.DB.Plane> planes; Autodesk.Revit.DB.PointClouds.PointCollection testPoints; int pointCount;
             System.Collections.Generic.List <Autodesk.Revit.DB.BoundingBoxXYZ> largePointBounds = new System.Collections.Generic.List<Autodesk.Revit.DB.BoundingBoxXYZ>();
@@ -51,7 +51,7 @@ internal partial class Module1
                 catch (System.Exception e)
                 {
                     // A failure in one box is logged and the remaining boxes are still read.
-                    System.Diagnostics.Debug.Print("{0}", (object) e.ToString());
+                    System.Diagnostics.Debug.Print("{0}", e.ToString());
                 }
             }
             return;

@@ -30,7 +30,7 @@ internal partial class Module1
       }
       if (output == null)
         return;
-      BinaryWriter binaryWriter = new BinaryWriter((Stream) output);
+      BinaryWriter binaryWriter = new BinaryWriter(output);
       if (binaryWriter == null)
       {
         output.Close();
@@ -59,7 +59,7 @@ internal partial class Module1
       FileStream fileStream = File.OpenRead(path2);
       if (fileStream == null)
         return null;
-      BinaryReader binaryReader = new BinaryReader((Stream) fileStream);
+      BinaryReader binaryReader = new BinaryReader(fileStream);
       if (binaryReader == null)
       {
         fileStream.Close();

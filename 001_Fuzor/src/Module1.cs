@@ -4,7 +4,7 @@ internal partial class Module1 {
         collector.OfClass(typeof(Autodesk.Revit.DB.Phase));
         int phaseId = 0;
         foreach (Autodesk.Revit.DB.Element element in collector) {
-            if ((object)element != null) {
+            if (element != null) {
                 if (element.Name == "Existing") {
                     return element.Id.IntegerValue;
                 }
@@ -22,7 +22,7 @@ internal partial class Module1 {
         Autodesk.Revit.DB.FilteredElementCollector collector = new Autodesk.Revit.DB.FilteredElementCollector(doc);
         collector.OfClass(typeof(Autodesk.Revit.DB.View3D));
         foreach (Autodesk.Revit.DB.View3D view in collector) {
-            if ((object)view != null && szSelectedSyncView != null && view.Name == szSelectedSyncView) {
+            if (view != null && szSelectedSyncView != null && view.Name == szSelectedSyncView) {
                 return view;
             }
         }

@@ -1461,7 +1461,7 @@ namespace Fuzor
                   }
                   else
                   {
-                    if ((int)curCategory == (int)BuiltInCategory.OST_Walls)
+                    if (curCategory == BuiltInCategory.OST_Walls)
                     {
                       Wall curWall = (modelElem as Wall);
                       if (curWall != null)
@@ -2631,7 +2631,7 @@ namespace Fuzor
               // zero value yields infinity rather than an exception. Matching uses Contains, so
               // any property name that holds this text applies.
               double dwOut = Convert.ToDouble(curProp.m_sValue);
-              dwOut = Convert.ToDouble(0.3048 / dwOut);
+              dwOut = 0.3048 / dwOut;
               if (eCurStage == XML_STAGE.XML_STAGE_BASE)
               {
                 materialData.m_fBaseScaleU = dwOut;
@@ -2656,7 +2656,7 @@ namespace Fuzor
             else if (szPropName.Contains("RealWorldScaleY"))
             {
               double dwOut = Convert.ToDouble(curProp.m_sValue);
-              dwOut = Convert.ToDouble(0.3048 / dwOut);
+              dwOut = 0.3048 / dwOut;
               if (eCurStage == XML_STAGE.XML_STAGE_BASE)
               {
                 materialData.m_fBaseScaleV = dwOut;
