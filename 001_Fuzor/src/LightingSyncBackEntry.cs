@@ -301,9 +301,7 @@ public class LightingSyncBackEntry : SyncBackEntry
 
     public override string GetEntryName()
     {
-        string output;
-        output = "Light Adjustment";
-        return output;
+        return "Light Adjustment";
     }
 
     public override string GetEntryDescription()
@@ -311,9 +309,7 @@ public class LightingSyncBackEntry : SyncBackEntry
         float colorTemp = m_fColorTemperature;
         float intensity = m_fIntensity;
         uint eId = m_dwElementId;
-        string output;
-        output = "Adjusted Light: " + eId.ToString() + " to temperature = " + colorTemp.ToString("0.00") + " ,intensity = " + intensity.ToString("0.00");
-        return output;
+        return "Adjusted Light: " + eId.ToString() + " to temperature = " + colorTemp.ToString("0.00") + " ,intensity = " + intensity.ToString("0.00");
     }
     
     public override int GetEntryId()

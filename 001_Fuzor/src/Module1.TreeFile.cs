@@ -81,9 +81,7 @@ internal partial class Module1
           Fuzor.SyncBackManager.Get().SetDefaultTreePath(szFileName);
           // Returns the folder with a trailing backslash, e.g. "C:\Plants\oak.dat" gives
           // "C:\Plants\".
-          string str1 = szFileName.Substring(0, szFileName.LastIndexOf('\\'));
-          string str2 = str1 + "\\";
-          return str2;
+          return szFileName.Substring(0, szFileName.LastIndexOf('\\')) + "\\";
         }
       }
     }

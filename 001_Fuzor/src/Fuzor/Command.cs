@@ -129,11 +129,10 @@ namespace Fuzor
       /// </summary>
       static public Matrix4x4v TransformToMatrix(Transform pTransform)
       {
-        Matrix4x4v matResult = new Matrix4x4v((float)pTransform.BasisX.X, (float)pTransform.BasisX.Y, (float)pTransform.BasisX.Z, 0.0f,
-                                              (float)pTransform.BasisY.X, (float)pTransform.BasisY.Y, (float)pTransform.BasisY.Z, 0.0f,
-                                              (float)pTransform.BasisZ.X, (float)pTransform.BasisZ.Y, (float)pTransform.BasisZ.Z, 0.0f,
-                                              (float)pTransform.Origin.X, (float)pTransform.Origin.Y, (float)pTransform.Origin.Z, 1.0f);
-        return matResult;
+        return new Matrix4x4v((float)pTransform.BasisX.X, (float)pTransform.BasisX.Y, (float)pTransform.BasisX.Z, 0.0f,
+                              (float)pTransform.BasisY.X, (float)pTransform.BasisY.Y, (float)pTransform.BasisY.Z, 0.0f,
+                              (float)pTransform.BasisZ.X, (float)pTransform.BasisZ.Y, (float)pTransform.BasisZ.Z, 0.0f,
+                              (float)pTransform.Origin.X, (float)pTransform.Origin.Y, (float)pTransform.Origin.Z, 1.0f);
       }
 
       static public View Get3DView(Document doc)
@@ -791,14 +790,12 @@ namespace Fuzor
 
       private UInt32 GetHashCodeFromBBox(BoundingBoxXYZ curBB)
       {
-        UInt32 hash = 0;
-        return hash;
+        return 0;
       }
 
       private UInt32 GetHashCodeFromMaterial(Material curMat)
       {
-        UInt32 hash = 0;
-        return hash;
+        return 0;
       }
 
       /// <summary>
@@ -979,10 +976,7 @@ namespace Fuzor
         }
         catch (Exception error)
         {
-          String errorString = error.ToString();
-          Object[] args = new Object[1];
-          args[0] = errorString;
-          Debug.Print("Error: {0}", args);
+          Debug.Print("Error: {0}", error.ToString());
         }
       }
 
@@ -1884,12 +1878,10 @@ namespace Fuzor
               Vector4fv vBasis = MeshData.GetBasis(ref vMin, ref matTransform);
               Vector4fv vBasis2 = MeshData.GetBasis(ref vMax, ref matTransform);
               // vTrans is half the sum of the two GetBasis results.
-              Vector4fv vBasisDiff = vBasis2 + vBasis;
-              Vector4fv vTrans = 0.5f * vBasisDiff;
+              Vector4fv vTrans = 0.5f * (vBasis2 + vBasis);
               // Half extents scale each box axis to form the matrix columns. For Min (0,0,0) and
               // Max (10,4,2), the half sizes are 5, 2 and 1.
-              Vector4fv vBasisSize = vMax - vMin;
-              Vector4fv vBasisDirSize = 0.5f * vBasisSize;
+              Vector4fv vBasisDirSize = 0.5f * (vMax - vMin);
               Vector4fv vX = new Vector4fv(pSectionBox.Transform.BasisX, 0.0f);
               Vector4fv vY = new Vector4fv(pSectionBox.Transform.BasisY, 0.0f);
               Vector4fv vZ = new Vector4fv(pSectionBox.Transform.BasisZ, 0.0f);
@@ -1968,10 +1960,8 @@ namespace Fuzor
                 pSavedView = new FuzorSavedView();
                 pSavedView.m_sFileName = szDocName;
                 pSavedView.m_sName = view3DFuzor.ViewName;
-                Vector4fv v = new Vector4fv(view3DFuzor.GetOrientation().ForwardDirection);
-                pSavedView.m_vDirection = v;
-                Vector4fv vv = new Vector4fv(view3DFuzor.GetOrientation().EyePosition);
-                pSavedView.m_vPosition = vv;
+                pSavedView.m_vDirection = new Vector4fv(view3DFuzor.GetOrientation().ForwardDirection);
+                pSavedView.m_vPosition = new Vector4fv(view3DFuzor.GetOrientation().EyePosition);
                 pSavedView.m_vPosition.W = 1.0f;
                 if (view3DFuzor.IsSectionBoxActive)
                 {
@@ -2485,8 +2475,7 @@ namespace Fuzor
       {
         RawMaterialData pTempData = new RawMaterialData();
         pTempData.m_sName = material.m_sName;
-        int id = material.m_dwId;
-        pTempData.m_sID = id.ToString();
+        pTempData.m_sID = material.m_dwId.ToString();
         pTempData.m_dwDocName = material.m_dwDocumentId;
         ExportedAsset pMainAsset = material.m_Asset;
 
@@ -2494,8 +2483,7 @@ namespace Fuzor
         {
           FillRawMaterialData(pTempData, pMainAsset.m_sAssetProperties, XML_STAGE.XML_STAGE_ROOT);
           string szType = material.m_Asset.m_sAssetType;
-          string sz1 = szType;
-          if (sz1 != null && sz1 == "Appearance")
+          if (szType != null && szType == "Appearance")
           {
             pTempData.m_sAppearanceName = material.m_Asset.m_sAssetName;
           }
@@ -2753,8 +2741,7 @@ namespace Fuzor
             {
               FillRawMaterialData(materialData, assetProperties.m_sAssetProperties, eCurStage);
               string szType = curProp.m_AssetValue.m_sAssetType;
-              string sz1 = szType;
-              if (sz1 != null && sz1 == "Appearance")
+              if (szType != null && szType == "Appearance")
               {
                 materialData.m_sAppearanceName = curProp.m_AssetValue.m_sAssetName;
               }
