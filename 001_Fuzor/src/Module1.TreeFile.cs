@@ -9,24 +9,24 @@ internal partial class Module1
 {
     internal static void SaveDefaultTreeFile(string szFileName)
     {
-      string path1 = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-      string path1_1 = path1 + "\\Fuzor\\";
-      if (!Directory.Exists(path1_1))
-        Directory.CreateDirectory(path1_1);
-      string path2 = path1_1 + "CachedData\\";
-      if (!Directory.Exists(path2))
-        Directory.CreateDirectory(path2);
-      string path = path2 + "DefaultPlantingPath.ini";
+      string szDocumentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+      string szFuzorPath = szDocumentsPath + "\\Fuzor\\";
+      if (!Directory.Exists(szFuzorPath))
+        Directory.CreateDirectory(szFuzorPath);
+      string szCachedDataPath = szFuzorPath + "CachedData\\";
+      if (!Directory.Exists(szCachedDataPath))
+        Directory.CreateDirectory(szCachedDataPath);
+      string szIniPath = szCachedDataPath + "DefaultPlantingPath.ini";
       FileStream output;
-      if (!File.Exists(path))
+      if (!File.Exists(szIniPath))
       {
-        output = File.Create(path);
+        output = File.Create(szIniPath);
       }
       else
       {
         // Any earlier path is replaced, so only the latest choice is remembered.
-        File.Delete(path);
-        output = File.Create(path);
+        File.Delete(szIniPath);
+        output = File.Create(szIniPath);
       }
       if (output == null)
         return;
@@ -46,17 +46,17 @@ internal partial class Module1
 
     internal static string LoadDefaultTreeFile()
     {
-      string path1 = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-      string str = path1 + "\\Fuzor\\";
-      if (!Directory.Exists(str))
-        Directory.CreateDirectory(str);
-      string path1_1 = str + "CachedData\\";
-      if (!Directory.Exists(path1_1))
-        Directory.CreateDirectory(path1_1);
-      string path2 = path1_1 + "DefaultPlantingPath.ini";
-      if (!File.Exists(path2))
+      string szDocumentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+      string szFuzorPath = szDocumentsPath + "\\Fuzor\\";
+      if (!Directory.Exists(szFuzorPath))
+        Directory.CreateDirectory(szFuzorPath);
+      string szCachedDataPath = szFuzorPath + "CachedData\\";
+      if (!Directory.Exists(szCachedDataPath))
+        Directory.CreateDirectory(szCachedDataPath);
+      string szIniPath = szCachedDataPath + "DefaultPlantingPath.ini";
+      if (!File.Exists(szIniPath))
         return null;
-      FileStream fileStream = File.OpenRead(path2);
+      FileStream fileStream = File.OpenRead(szIniPath);
       if (fileStream == null)
         return null;
       BinaryReader binaryReader = new BinaryReader(fileStream);
