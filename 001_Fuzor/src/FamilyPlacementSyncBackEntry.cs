@@ -289,7 +289,7 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
         FamilyInstanceFilter pInstanceFilter = new FamilyInstanceFilter(Fuzor.SyncBackManager.Get().GetActiveDocument(), new ElementId(m_dwRevitSymbolId));
 
         FilteredElementCollector pInstanceFc = new FilteredElementCollector(Fuzor.SyncBackManager.Get().GetActiveDocument());
-        double fMaxDistance = 99999999;
+        double dNearestDistance = 99999999;
         FamilyInstance pMatchedFamilyInstance = null;
         IEnumerator pEnum = pInstanceFc.WherePasses(pInstanceFilter).ToElements().GetEnumerator();
         while (pEnum.MoveNext())
@@ -298,9 +298,9 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             if (pInstance != null)
             {
                 double dDist = pInstance.GetTransform().Origin.DistanceTo(m_vObjPos);
-                if (dDist < fMaxDistance)
+                if (dDist < dNearestDistance)
                 {
-                    fMaxDistance = dDist;
+                    dNearestDistance = dDist;
                     pMatchedFamilyInstance = pInstance;
                 }
             }

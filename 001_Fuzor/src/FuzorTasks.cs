@@ -367,7 +367,7 @@ public class FuzorMeshUpdateTask : FuzorCommand
 class FuzorRawMaterialTask : Fuzor_Navisworks.FuzorMaterialCommand
 {
     public FuzorRawMaterialTask(RawMaterialData pData, uint dwColor)
-        : base(pData.m_dwDocName, uint.Parse(pData.m_sID), pData.m_sName, new Fuzor_Civil3D.Color(Module1.SrgbToLinear((dwColor & 0xFF) / 255f), Module1.SrgbToLinear(((dwColor >> 8) & 0xFF) / 255f), Module1.SrgbToLinear(((dwColor >> 16) & 0xFF) / 255f), 1), false, false)
+        : base(pData.m_dwDocumentId, uint.Parse(pData.m_sID), pData.m_sName, new Fuzor_Civil3D.Color(Module1.SrgbToLinear((dwColor & 0xFF) / 255f), Module1.SrgbToLinear(((dwColor >> 8) & 0xFF) / 255f), Module1.SrgbToLinear(((dwColor >> 16) & 0xFF) / 255f), 1), false, false)
     {
         RawMaterialData d = pData;
         SetTextureSlot(0, d.m_sBaseName, d.m_fBaseOffsetU, d.m_fBaseOffsetV, d.m_fBaseScaleU, d.m_fBaseScaleV, d.m_fBaseRotation);

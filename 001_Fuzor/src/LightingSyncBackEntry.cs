@@ -83,13 +83,13 @@ public class LightingSyncBackEntry : SyncBackEntry
 
             if (lt != null)
             {
-                bool bMatches = false;
-                // A difference of more than 1 K counts as a change. bMatches is set whenever any
+                bool bChanged = false;
+                // A difference of more than 1 K counts as a change. bChanged is set whenever any
                 // compared value differs.
-                double dOriginalTemperature = lt.GetInitialColor().TemperatureValue - m_fColorTemperature;
-                if (System.Math.Abs(dOriginalTemperature) > 1.0)
+                double dTemperatureDiff = lt.GetInitialColor().TemperatureValue - m_fColorTemperature;
+                if (System.Math.Abs(dTemperatureDiff) > 1.0)
                 {
-                    bMatches = true;
+                    bChanged = true;
                 }
 
                 double doriginalIntensity = 0.0;
@@ -126,7 +126,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                 // Intensity changes under 1 lm are ignored.
                 if (System.Math.Abs(dOriginalIntensityDiff) > 1.0)
                 {
-                    bMatches = true;
+                    bChanged = true;
                 }
 
                 var simpleloss = lt.GetLossFactor() as BasicLossFactor;
@@ -137,7 +137,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                     // Loss factors are compared to within 0.00001.
                     if (System.Math.Abs(lossdiff) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                 }
                 else if (advancedloss != null)
@@ -145,37 +145,37 @@ public class LightingSyncBackEntry : SyncBackEntry
                     var diff = advancedloss.BallastLossFactor - m_fBallastLossFactor;
                     if (System.Math.Abs(diff) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                     var diffDirt = advancedloss.LuminaireDirtDepreciation - m_fDirtLossFactor;
                     if (System.Math.Abs(diffDirt) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                     var diffTilt = advancedloss.LampTiltLossFactor - m_fTiltLossFactor;
                     if (System.Math.Abs(diffTilt) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                     var diffLumen = advancedloss.LampLumenDepreciation - m_fLumenLossFactor;
                     if (System.Math.Abs(diffLumen) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                     var diffSurface = advancedloss.SurfaceDepreciationLossFactor - m_fSurfaceLossFactor;
                     if (System.Math.Abs(diffSurface) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                     var diffTemp = advancedloss.TemperatureLossFactor - m_fTemperatureLossFactor;
                     if (System.Math.Abs(diffTemp) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                     diff = advancedloss.VoltageLossFactor - m_fVoltageLossFactor;
                     if (System.Math.Abs(diff) > 0.00001)
                     {
-                        bMatches = true;
+                        bChanged = true;
                     }
                 }
                 else
@@ -186,7 +186,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                     return "Invalid Light Loss Type, this lighting fixture is neither basic nor advanced";
                 }
 
-                if (bMatches == true)
+                if (bChanged == true)
                 {
                     string newSymbolName = ele.Symbol.Name;
                     // Removing an earlier suffix keeps repeated syncs from stacking names, so

@@ -80,7 +80,7 @@ public class RawMaterialData
 {
     public string m_sName;
     public string m_sID;
-    public uint m_dwDocName;
+    public uint m_dwDocumentId;
     public string m_sAppearanceName;
     public string m_sUIName;
     public string m_sGUIDName;

@@ -1820,7 +1820,7 @@ namespace Fuzor
       /// </summary>
       private void CheckNorth(Document pActiveDoc)
       {
-        double dwNorthAngle = 0;
+        double dNorthAngle = 0;
         XYZ pLocation = null;
         ProjectPosition pProjPos = null;
         ProjectLocation pProjLocation = pActiveDoc.ActiveProjectLocation;
@@ -1832,7 +1832,7 @@ namespace Fuzor
             pProjPos = pProjLocation.get_ProjectPosition(pLocation);
             if (pProjPos != null)
             {
-              dwNorthAngle = pProjPos.Angle;
+              dNorthAngle = pProjPos.Angle;
             }
           }
           catch (Exception)
@@ -1840,10 +1840,10 @@ namespace Fuzor
 
           }
 
-          if (dwNorthAngle != m_lastNorthAngle)
+          if (dNorthAngle != m_lastNorthAngle)
           {
-            m_lastNorthAngle = dwNorthAngle;
-            FuzorTaskManager.Get().m_fNorthAngle = Convert.ToSingle(dwNorthAngle);
+            m_lastNorthAngle = dNorthAngle;
+            FuzorTaskManager.Get().m_fNorthAngle = Convert.ToSingle(dNorthAngle);
             if (m_eProjectCoordinates ==ProjectCoordinates.Shared)
             {
               FuzorTaskManager.Get().AddTask(new FuzorSunAngleTask(Convert.ToSingle(m_lastNorthAngle)));
@@ -2096,12 +2096,12 @@ namespace Fuzor
         }
       }
 
-      TreeInfo GetFoliageType(FamilyInstance m_selectedFamilyInstance)
+      TreeInfo GetFoliageType(FamilyInstance pFamilyInstance)
       {
         TreeInfo pTree = new TreeInfo();
         float fTreeHeight = 0;
         string sAssetId;
-        Parameter pParam = m_selectedFamilyInstance.Symbol.get_Parameter(BuiltInParameter.FAMILY_FOLIAGE_HEIGHT);
+        Parameter pParam = pFamilyInstance.Symbol.get_Parameter(BuiltInParameter.FAMILY_FOLIAGE_HEIGHT);
         if (pParam != null)
         {
           fTreeHeight = System.Convert.ToSingle(pParam.AsDouble());
@@ -2110,7 +2110,7 @@ namespace Fuzor
           fTreeHeight = fTreeHeight * 0.3048f;
         }
         pTree.m_sTreeAssetId = "";
-        pParam = m_selectedFamilyInstance.Symbol.get_Parameter(BuiltInParameter.FAMILY_FOLIAGE_ASSET);
+        pParam = pFamilyInstance.Symbol.get_Parameter(BuiltInParameter.FAMILY_FOLIAGE_ASSET);
         if (pParam != null)
         {
           sAssetId = pParam.AsString();
@@ -2120,7 +2120,7 @@ namespace Fuzor
             pTree.m_sTreeAssetId = sAssetId;
           }
         }
-        pTree.m_sTreeName = m_selectedFamilyInstance.Name;
+        pTree.m_sTreeName = pFamilyInstance.Name;
         pTree.m_fTreeHeight = fTreeHeight;
 
         return pTree;
@@ -2476,7 +2476,7 @@ namespace Fuzor
         RawMaterialData pTempData = new RawMaterialData();
         pTempData.m_sName = material.m_sName;
         pTempData.m_sID = material.m_dwId.ToString();
-        pTempData.m_dwDocName = material.m_dwDocumentId;
+        pTempData.m_dwDocumentId = material.m_dwDocumentId;
         ExportedAsset pMainAsset = material.m_Asset;
 
         if (pMainAsset != null)
@@ -2618,52 +2618,52 @@ namespace Fuzor
               // The scale becomes 0.3048 divided by the value, so a value of 2 gives 0.1524. A
               // zero value yields infinity rather than an exception. Matching uses Contains, so
               // any property name that holds this text applies.
-              double dwOut = Convert.ToDouble(curProp.m_sValue);
-              dwOut = 0.3048 / dwOut;
+              double dScale = Convert.ToDouble(curProp.m_sValue);
+              dScale = 0.3048 / dScale;
               if (eCurStage == XML_STAGE.XML_STAGE_BASE)
               {
-                materialData.m_fBaseScaleU = dwOut;
+                materialData.m_fBaseScaleU = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_BUMP)
               {
-                materialData.m_fBumpScaleU = dwOut;
+                materialData.m_fBumpScaleU = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_RELIEF)
               {
-                materialData.m_fReliefScaleU = dwOut;
+                materialData.m_fReliefScaleU = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_CUTOUT)
               {
-                materialData.m_fCutoutScaleU = dwOut;
+                materialData.m_fCutoutScaleU = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_TRANSPARENCY)
               {
-                materialData.m_fTransparencyScaleU = dwOut;
+                materialData.m_fTransparencyScaleU = dScale;
               }
             }
             else if (szPropName.Contains("RealWorldScaleY"))
             {
-              double dwOut = Convert.ToDouble(curProp.m_sValue);
-              dwOut = 0.3048 / dwOut;
+              double dScale = Convert.ToDouble(curProp.m_sValue);
+              dScale = 0.3048 / dScale;
               if (eCurStage == XML_STAGE.XML_STAGE_BASE)
               {
-                materialData.m_fBaseScaleV = dwOut;
+                materialData.m_fBaseScaleV = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_BUMP)
               {
-                materialData.m_fBumpScaleV = dwOut;
+                materialData.m_fBumpScaleV = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_RELIEF)
               {
-                materialData.m_fReliefScaleV = dwOut;
+                materialData.m_fReliefScaleV = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_CUTOUT)
               {
-                materialData.m_fCutoutScaleV = dwOut;
+                materialData.m_fCutoutScaleV = dScale;
               }
               else if (eCurStage == XML_STAGE.XML_STAGE_TRANSPARENCY)
               {
-                materialData.m_fTransparencyScaleV = dwOut;
+                materialData.m_fTransparencyScaleV = dScale;
               }
             }
             else if (szPropName.Contains("RealWorldOffsetX"))
@@ -2790,7 +2790,7 @@ namespace Fuzor
       /// Matches are collected first and removed afterwards, because the list cannot change while
       /// it is being enumerated.
       /// </summary>
-      private void RemoveMaterialsByDoc(ArrayList pMatsList, UInt32 dwDocName)
+      private void RemoveMaterialsByDoc(ArrayList pMatsList, UInt32 dwDocumentId)
       {
         ArrayList pMaterialDeleteList = new ArrayList();
         IEnumerator pIt1 = pMatsList.GetEnumerator();
@@ -2799,7 +2799,7 @@ namespace Fuzor
             while (pIt1.MoveNext())
             {
                 RawMaterialData pMatInfo = (RawMaterialData)(pIt1.Current);
-                if (pMatInfo.m_dwDocName == dwDocName)
+                if (pMatInfo.m_dwDocumentId == dwDocumentId)
                 {
                     pMaterialDeleteList.Insert(pMaterialDeleteList.Count, pMatInfo);
                 }
@@ -2869,12 +2869,12 @@ namespace Fuzor
           catch (ArgumentException)
           {
           }
-          string dwTemp;
+          string szNormalisedName;
           // Both separators are normalised so the name can be cut after the last backslash:
           // "C:/tex/brick.jpg" becomes "brick.jpg".
-          dwTemp = pTextureName.Replace("/", "\\");
-          pTextureName = dwTemp;
-          pTextureName = pTextureName.Substring(dwTemp.LastIndexOf("\\") + 1);
+          szNormalisedName = pTextureName.Replace("/", "\\");
+          pTextureName = szNormalisedName;
+          pTextureName = pTextureName.Substring(szNormalisedName.LastIndexOf("\\") + 1);
           foreach (string curIgnoredTextureName in m_IgnoredTextureNameList)
           {
             if (curIgnoredTextureName.Equals(pTextureName))

@@ -31,11 +31,11 @@ namespace Fuzor
                 Document doc = uidoc.Document;
                 Transaction transLoadFamily = new Transaction(doc, "Load QR Family");
                 transLoadFamily.Start();
-                string strAppDataLocalDirectory = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(HoloLensQRCommand).Assembly.Location), "FuzorQR.rfa");
+                string strQRFamilyPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(HoloLensQRCommand).Assembly.Location), "FuzorQR.rfa");
                 FamilySymbol qrSymbol = null;
                 // The host does not load a family the project already has (an earlier run loaded
                 // it): its type is then found in the project.
-                if (doc.LoadFamilySymbol(strAppDataLocalDirectory, "FuzorQR", out qrSymbol) ||
+                if (doc.LoadFamilySymbol(strQRFamilyPath, "FuzorQR", out qrSymbol) ||
                     (qrSymbol = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().FirstOrDefault(s => s.Family.Name == "FuzorQR" && s.Name == "FuzorQR")) != null)
                 {
                     transLoadFamily.Commit();
