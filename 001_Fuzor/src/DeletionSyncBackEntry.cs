@@ -34,7 +34,7 @@ public class DeletionSyncBackEntry : SyncBackEntry
         {
             SyncBackManager.Get().GetActiveDocument().Delete(new ElementId((int)m_dwObjectId));
         }
-        catch (System.Exception let)
+        catch (System.Exception ex)
         {
             // On failure the transaction is rolled back and the entry keeps its id, so it can be
             // run again.

@@ -311,11 +311,11 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
             XYZ vDiff = m_vObjPos - pMatchedFamilyInstance.GetTransform().Origin;
             // CopyElement returns a collection of ids. The first one that is a FamilyInstance is
             // taken.
-            IEnumerator<ElementId> n = Autodesk.Revit.DB.ElementTransformUtils.CopyElement(Fuzor.SyncBackManager.Get().GetActiveDocument(), pMatchedFamilyInstance.Id, vDiff).
+            IEnumerator<ElementId> pCopiedIds = Autodesk.Revit.DB.ElementTransformUtils.CopyElement(Fuzor.SyncBackManager.Get().GetActiveDocument(), pMatchedFamilyInstance.Id, vDiff).
                 GetEnumerator();
-            while (n.MoveNext())
+            while (pCopiedIds.MoveNext())
             {
-                ElementId id = n.Current;
+                ElementId id = pCopiedIds.Current;
                 pFamilyInstance = Fuzor.SyncBackManager.Get().GetActiveDocument().GetElement(id) as FamilyInstance;
                 if (pFamilyInstance != null)
                 {
@@ -542,12 +542,12 @@ public class FamilyPlacementSyncBackEntry : SyncBackEntry
         }
         
 
-        Double dPoxZ = m_vObjPos.Z;
+        Double dPosZ = m_vObjPos.Z;
         Double dPosY = m_vObjPos.Y;
         Double dPosX = m_vObjPos.X;
 
         return "Place Family : ( " + szDesc + " ) ," 
-            + "at x: " + dPosX.ToString("0.00") + " ,y: " + dPosY.ToString("0.00") + " ,z: " + dPoxZ.ToString("0.00");
+            + "at x: " + dPosX.ToString("0.00") + " ,y: " + dPosY.ToString("0.00") + " ,z: " + dPosZ.ToString("0.00");
     }
 
     /// <summary>

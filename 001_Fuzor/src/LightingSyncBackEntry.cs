@@ -118,7 +118,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                 else if (pWattage != null)
                 {
                     var watt = pWattage.Wattage;
-                    var efa = pWattage.Efficacy;
+                    var efficacy = pWattage.Efficacy;
                     doriginalIntensity = pWattage.InitialIntensityValue;
                 }
 

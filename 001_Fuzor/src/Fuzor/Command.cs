@@ -1632,49 +1632,49 @@ namespace Fuzor
                     }
 
                     ulong ullElemHashId = ((ulong) dwFileNameHashCode << 32);
-                    ulong curVal_INT64;
+                    ulong ullRepresentativeId;
                     if (m_CompositeElemHash.ContainsKey(ullElemHashId + (UInt32)dwLevelId))
                     {
-                      curVal_INT64 = (UInt64)m_CompositeElemHash[ullElemHashId + (UInt32)dwLevelId];
+                      ullRepresentativeId = (UInt64)m_CompositeElemHash[ullElemHashId + (UInt32)dwLevelId];
                     }
                     else
                     {
-                      curVal_INT64 = (UInt32)modelElem.Id.IntegerValue + ullElemHashId;
-                      m_CompositeElemHash.Add(ullElemHashId + (UInt32)dwLevelId, curVal_INT64);
+                      ullRepresentativeId = (UInt32)modelElem.Id.IntegerValue + ullElemHashId;
+                      m_CompositeElemHash.Add(ullElemHashId + (UInt32)dwLevelId, ullRepresentativeId);
                     }
 
                     if (curCategory == BuiltInCategory.OST_CurtainWallPanels)
                     {
-                      if (m_CurtainPanelMap.ContainsKey(curVal_INT64) == true)
+                      if (m_CurtainPanelMap.ContainsKey(ullRepresentativeId) == true)
                       {
-                        uint dwCount = ++m_CurtainPanelMap[curVal_INT64];
-                        m_CurtainPanelMap[curVal_INT64] = dwCount;
+                        uint dwCount = ++m_CurtainPanelMap[ullRepresentativeId];
+                        m_CurtainPanelMap[ullRepresentativeId] = dwCount;
                       }
                       else
                       {
-                        m_CurtainPanelMap.Add(curVal_INT64, 1);
+                        m_CurtainPanelMap.Add(ullRepresentativeId, 1);
                       }
                     }
                     else if (curCategory == BuiltInCategory.OST_CurtainWallMullions)
                     {
-                      if (m_CurtainMullionMap.ContainsKey(curVal_INT64) == true)
+                      if (m_CurtainMullionMap.ContainsKey(ullRepresentativeId) == true)
                       {
-                        uint dwCount = ++m_CurtainMullionMap[curVal_INT64];
-                        m_CurtainMullionMap[curVal_INT64] = dwCount;
+                        uint dwCount = ++m_CurtainMullionMap[ullRepresentativeId];
+                        m_CurtainMullionMap[ullRepresentativeId] = dwCount;
                       }
                       else
                       {
-                        m_CurtainMullionMap.Add(curVal_INT64, 1);
+                        m_CurtainMullionMap.Add(ullRepresentativeId, 1);
                       }
                     }
 
                     // The representative itself is collected; the other members only join its
                     // queue.
-                    if (m_HostTypeMap.ContainsKey(curVal_INT64) == true)
+                    if (m_HostTypeMap.ContainsKey(ullRepresentativeId) == true)
                     {
-                      if (curVal_INT64 != pElementInfo.m_ullFinalElementId)
+                      if (ullRepresentativeId != pElementInfo.m_ullFinalElementId)
                       {
-                        m_HostTypeMap[curVal_INT64].Enqueue(pElementInfo);
+                        m_HostTypeMap[ullRepresentativeId].Enqueue(pElementInfo);
                       }
                       else
                       {
@@ -1693,7 +1693,7 @@ namespace Fuzor
                     {
                       Queue<ElementInfoTuple> pTypeQueue = new Queue<ElementInfoTuple>();
                       pTypeQueue.Enqueue(pElementInfo);
-                      m_HostTypeMap.Add(curVal_INT64, pTypeQueue);
+                      m_HostTypeMap.Add(ullRepresentativeId, pTypeQueue);
                       if (m_CollectionHash.ContainsKey(pElementInfo.m_ullFinalElementId) == false)
                       {
                         m_CollectionHash.Add(pElementInfo.m_ullFinalElementId, 1ul);
@@ -1709,11 +1709,11 @@ namespace Fuzor
                     // as its state.
                     if (m_CollectionHash.ContainsKey(pElementInfo.m_ullFinalElementId) == false)
                     {
-                      m_CollectionHash.Add(pElementInfo.m_ullFinalElementId, curVal_INT64);
+                      m_CollectionHash.Add(pElementInfo.m_ullFinalElementId, ullRepresentativeId);
                     }
                     else
                     {
-                      m_CollectionHash[pElementInfo.m_ullFinalElementId] = curVal_INT64;
+                      m_CollectionHash[pElementInfo.m_ullFinalElementId] = ullRepresentativeId;
                     }
                   }
                 }
@@ -1875,20 +1875,20 @@ namespace Fuzor
               Matrix4x4v matTransform = TransformToMatrix(pSectionBox.Transform);
               Vector4fv vMin = new Vector4fv(pSectionBox.Min, 1.0f);
               Vector4fv vMax = new Vector4fv(pSectionBox.Max, 1.0f);
-              Vector4fv vBasis = MeshData.GetBasis(ref vMin, ref matTransform);
-              Vector4fv vBasis2 = MeshData.GetBasis(ref vMax, ref matTransform);
+              Vector4fv vBasisMin = MeshData.GetBasis(ref vMin, ref matTransform);
+              Vector4fv vBasisMax = MeshData.GetBasis(ref vMax, ref matTransform);
               // vTrans is half the sum of the two GetBasis results.
-              Vector4fv vTrans = 0.5f * (vBasis2 + vBasis);
+              Vector4fv vTrans = 0.5f * (vBasisMax + vBasisMin);
               // Half extents scale each box axis to form the matrix columns. For Min (0,0,0) and
               // Max (10,4,2), the half sizes are 5, 2 and 1.
               Vector4fv vBasisDirSize = 0.5f * (vMax - vMin);
               Vector4fv vX = new Vector4fv(pSectionBox.Transform.BasisX, 0.0f);
               Vector4fv vY = new Vector4fv(pSectionBox.Transform.BasisY, 0.0f);
               Vector4fv vZ = new Vector4fv(pSectionBox.Transform.BasisZ, 0.0f);
-              Vector4fv vAmp = vX * vBasisDirSize.X;
-              Vector4fv vAmp1 = vY * vBasisDirSize.Y;
-              Vector4fv vAmp2 = vZ * vBasisDirSize.Z;
-              Matrix4x4v matScale = new Matrix4x4v(ref vAmp, ref vAmp1, ref vAmp2, ref vTrans);
+              Vector4fv vAmpX = vX * vBasisDirSize.X;
+              Vector4fv vAmpY = vY * vBasisDirSize.Y;
+              Vector4fv vAmpZ = vZ * vBasisDirSize.Z;
+              Matrix4x4v matScale = new Matrix4x4v(ref vAmpX, ref vAmpY, ref vAmpZ, ref vTrans);
               FuzorTaskManager.Get().AddTask(new FuzorSetSectionBoxTask(ref matScale));
             }
           }

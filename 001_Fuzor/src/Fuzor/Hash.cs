@@ -309,11 +309,11 @@ public class ManagedHasher
     /// </summary>
     public static ulong ContinueHash(byte[] data, ulong uiValue)
     {
-        for (int dwSiteIdx = 0, count = data.Length; dwSiteIdx < count; ++dwSiteIdx)
+        for (int dwByteIdx = 0, count = data.Length; dwByteIdx < count; ++dwByteIdx)
         {
             // 64-bit FNV-1a step: XOR in the byte, then multiply by the FNV prime. ulong overflow
             // wraps in the default unchecked context.
-            uiValue = (data[dwSiteIdx] ^ uiValue) * 1099511628211UL;
+            uiValue = (data[dwByteIdx] ^ uiValue) * 1099511628211UL;
         }
 
         return uiValue;
@@ -324,9 +324,9 @@ public class ManagedHasher
         // FNV-1a 64-bit offset basis, returned as is for an empty array.
         ulong hashed = 14695981039346656037u;
 
-        for (int dwSiteIdx = 0, count = data.Length; dwSiteIdx < count; ++dwSiteIdx)
+        for (int dwByteIdx = 0, count = data.Length; dwByteIdx < count; ++dwByteIdx)
         {
-            hashed = (data[dwSiteIdx] ^ hashed) * 1099511628211UL;
+            hashed = (data[dwByteIdx] ^ hashed) * 1099511628211UL;
         }
 
         return hashed;
