@@ -32,7 +32,7 @@ internal partial class Module1
                 try
                 {
                     Sleep(100);
-                    testPoints = pPointCloudInstance.GetPoints(filter, 0.00100000004749745f, 999999);
+                    testPoints = pPointCloudInstance.GetPoints(filter, 0.001f, 999999);
                     // Empty boxes are skipped.
                     if (testPoints == null) continue;
                     pointCount = testPoints.Count;
