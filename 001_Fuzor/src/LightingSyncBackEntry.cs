@@ -56,8 +56,8 @@ public class LightingSyncBackEntry : SyncBackEntry
             return "Adjusted lights is not in current active document";
         }
         Document targetDoc = Fuzor.SyncBackManager.Get().GetActiveDocument();
-        Transaction t = new Transaction(targetDoc, "Adjust Light");
-        t.Start();
+        Transaction transaction = new Transaction(targetDoc, "Adjust Light");
+        transaction.Start();
         // Convert.ToInt32 throws OverflowException for ids above int.MaxValue.
         Autodesk.Revit.DB.FamilyInstance ele = Fuzor.SyncBackManager.Get().GetActiveDocument().GetElement(new Autodesk.Revit.DB.ElementId(System.Convert.ToInt32( m_dwElementId))) as Autodesk.Revit.DB.FamilyInstance;
 
@@ -76,7 +76,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                 catch (System.Exception e)
                 {
                     FuzorTaskManager.Get().m_InvalidLightFamilyIdHash.Add(ele.Symbol.Family.Id.IntegerValue, 0);
-                    t.RollBack();
+                    transaction.RollBack();
                     return "Invalid Light Type, this lighting fixture does not have valid light information";
                 }
             }
@@ -182,7 +182,7 @@ public class LightingSyncBackEntry : SyncBackEntry
                 {
                     // Only basic and advanced loss factors are handled. Any other kind ends the
                     // entry here.
-                    t.RollBack();
+                    transaction.RollBack();
                     return "Invalid Light Loss Type, this lighting fixture is neither basic nor advanced";
                 }
 
@@ -275,7 +275,7 @@ public class LightingSyncBackEntry : SyncBackEntry
 
                         if (bNewTypeFound == false)
                         {
-                            t.RollBack();
+                            transaction.RollBack();
                             return "Invalid Light Type, this lighting fixture does not have completed lighting information";
                         }
 
@@ -284,18 +284,18 @@ public class LightingSyncBackEntry : SyncBackEntry
             }
             else
             {
-                t.RollBack();
+                transaction.RollBack();
                 return "Invalid Light Type, this lighting fixture does not have valid light information";
             }
 
         }
         else
         {
-            t.RollBack();
+            transaction.RollBack();
             return "Cannot Find Light In The File";
         }
 
-        t.Commit();
+        transaction.Commit();
         return null;
     }
 
